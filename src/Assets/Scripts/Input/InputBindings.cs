@@ -1,0 +1,15 @@
+namespace ZalveZo
+{
+    public enum BindAction
+    {
+        Thrust,
+        Brake,
+        SteerLeft,
+        SteerRight,
+        AirbrakeLeft,
+        AirbrakeRight,
+        Boost,
+        Respawn,
+        Camera,
+    }
+}
