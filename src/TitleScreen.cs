@@ -693,7 +693,7 @@ namespace ZalveZo
             {
                 Item.Continue => MenuSound.Start,
                 Item.Start => locked && StoreLicence.Offered && Progression.NeedsFullGame(Browsed)
-                    ? MenuSound.Confirm : locked || noPad ? MenuSound.Deny : MenuSound.Confirm,
+                    ? MenuSound.Confirm : locked || noPad ? MenuSound.Denied : MenuSound.Confirm,
                 Item.Quit => MenuSound.Back,
                 _ => MenuSound.Confirm
             });

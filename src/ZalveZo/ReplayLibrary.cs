@@ -208,7 +208,7 @@ namespace ZalveZo
 
         void LateUpdate()
         {
-            if (race == null || stopped || race.Phase == RacePhase.Inactive ||
+            if (race == null || stopped || race.Phase == RacePhase.Title ||
                 PauseMenu.Paused || race.Frozen) return;
 
             if (Data.Frames.Count == 0)

@@ -185,7 +185,7 @@ namespace ZalveZo
     // The development flags the test runners read.
     public static class DevArgs
     {
-        public static readonly string[] All = new string[0];
+        public static readonly string[] All = System.Environment.GetCommandLineArgs();
         public static bool Has(string name) => System.Array.IndexOf(All, name) >= 0;
 
         // The value after a flag, or null when it is missing or is itself a flag.
@@ -266,7 +266,7 @@ namespace ZalveZo
                 yield return Shot($"3_sweep_{i}.png");
                 yield return new WaitForSecondsRealtime(1f);
             }
-            while (race.Phase == RacePhase.Grid) yield return null;
+            while (race.Phase == RacePhase.Title) yield return null;
             Debug.Log($"[ZalveZo] TEST sweep done: phase {race.Phase}");
             yield return Shot("4_countdown.png");
 
@@ -604,7 +604,7 @@ namespace ZalveZo
             FindFirstObjectByType<TitleScreen>().StartRace(head2Head: true, solo: false);
 
             float limit = Time.realtimeSinceStartup + 30f;
-            while ((race.Phase == RacePhase.Grid || race.Phase == RacePhase.Countdown) && Time.realtimeSinceStartup < limit)
+            while ((race.Phase == RacePhase.Title || race.Phase == RacePhase.Countdown) && Time.realtimeSinceStartup < limit)
                 yield return null;
             Log("at GO", race, grid);
 

@@ -413,7 +413,7 @@ namespace ZalveZo
             Seek(0f);
             playing = true;
             exporter.Begin(cam, rec.Info.Def?.Name ?? "ZalveZo", rec.Length,
-                (ok, message) => { Toast(message); MenuSounds.Play(ok ? MenuSound.Race : MenuSound.Denied); });
+                (ok, message) => { Toast(message); MenuSounds.Play(ok ? MenuSound.Confirm : MenuSound.Denied); });
         }
 
         /// <summary>Where the playback head is, 0–1.</summary>

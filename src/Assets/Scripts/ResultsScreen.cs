@@ -168,8 +168,8 @@ namespace ZalveZo
 
         public void Choose(Option option)
         {
-            MenuSounds.Play(option == Option.NextTrack || option == Option.RaceAgain ? MenuSound.Go
-                            : option == Option.Replay ? MenuSound.Open : MenuSound.Back);
+            MenuSounds.Play(option == Option.NextTrack || option == Option.RaceAgain ? MenuSound.Start
+                            : option == Option.Replay ? MenuSound.Confirm : MenuSound.Back);
             AudioMix.Duck = 1f;
 
             // Every way out of the screen - continuing, racing again, replay or menu -

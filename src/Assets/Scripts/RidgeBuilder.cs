@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZalveZo.UI;
 using UnityEngine;
 
 namespace ZalveZo

@@ -47,7 +47,7 @@ namespace ZalveZo
 
         private void OnGUI()
         {
-            if (Race == null || Race.Seat(Seat) == null || Race.Phase == RacePhase.Idle ||
+            if (Race == null || Race.Seat(Seat) == null || Race.Phase == RacePhase.Title ||
                 Race.Phase == RacePhase.Finished || PhotoMode.Active) return;
 
             var split = SplitScreen.Active;

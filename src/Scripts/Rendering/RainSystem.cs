@@ -227,7 +227,7 @@ namespace ZalveZo
             if (race == null) race = Object.FindFirstObjectByType<RaceManager>();
             // Menu density before the race (unless the drone sweeps), after the finish and while
             // paused; none at all while the menu rain is on.
-            bool sweeping = race != null && (race.Phase != RacePhase.Intro || DroneCamera.Sweeping) && race.Phase != RacePhase.Finished;
+            bool sweeping = race != null && (race.Phase != RacePhase.Title || DroneCamera.Sweeping) && race.Phase != RacePhase.Finished;
             bool intro = race != null && (!sweeping || PauseMenu.Paused);
             menuEase = Mathf.MoveTowards(menuEase, MenuRain.On ? 0f : intro ? MenuDensity : 1f, Time.unscaledDeltaTime * (1f / 1.25f));
             float density = menuEase * (style == Style.Meteors ? Shower : style == Style.Dust ? 0.7f : style == Style.Methane ? 0.45f : style == Style.Drizzle ? 0.3f : 1f);

@@ -524,7 +524,7 @@ namespace ZalveZo
             {
                 activating = false;
                 keyNote = message;
-                MenuSounds.Play(ok ? MenuSound.Confirm : MenuSound.Deny);
+                MenuSounds.Play(ok ? MenuSound.Confirm : MenuSound.Denied);
             });
         }
 

@@ -187,7 +187,7 @@ namespace ZalveZo
             yield return new WaitForSecondsRealtime(2f);
             race = FindFirstObjectByType<RaceManager>();
             Check($"the restart races (phase {race.Phase}) with player one on pad G, player two on F",
-                race.Phase != RacePhase.Getready && PlayerCraftInput.PadFor(0) == padSeven && PlayerCraftInput.PadFor(1) == padSix);
+                race.Phase != RacePhase.Title && PlayerCraftInput.PadFor(0) == padSeven && PlayerCraftInput.PadFor(1) == padSix);
             yield return new WaitForSecondsRealtime(1f);
             pause = FindFirstObjectByType<PauseMenu>();
 
@@ -238,7 +238,7 @@ namespace ZalveZo
             yield return new WaitForSecondsRealtime(2.5f);
             race = FindFirstObjectByType<RaceManager>();
             Check($"the restart after player one's pad went races (phase {race.Phase}) without pausing",
-                race.Phase != RacePhase.Getready && !PauseMenu.Paused);
+                race.Phase != RacePhase.Title && !PauseMenu.Paused);
 
             Debug.Log("[ZalveZo] TEST pad drop: " + (failures == 0 ? "all passed" : $"{failures} failed"));
             foreach (var left in Gamepad.all.ToArray()) InputSystem.RemoveDevice(left);

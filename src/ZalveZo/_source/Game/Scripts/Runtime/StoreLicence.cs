@@ -70,7 +70,7 @@ namespace ZalveZo
             last = result;
             lastAt = Time.unscaledTime;
             Debug.Log("[ZalveZo] Microsoft Store purchase: " + (result == Bought ? "bought" : result == Waiting ? "bought, waiting for its license" : result == Canceled ? "canceled" : "failed"));
-            if (result != Canceled) MenuSounds.Play(result == Failed ? MenuSound.Cancel : MenuSound.Confirm);
+            if (result != Canceled) MenuSounds.Play(result == Failed ? MenuSound.Back : MenuSound.Confirm);
             Buying = false;
             Object.Destroy(go);
         }
