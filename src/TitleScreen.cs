@@ -863,7 +863,7 @@ namespace ZalveZo
                 { "TO QUALIFY", TrackGallery.Qualify(t) },
                 { t.Loop ? "★ BEST LAP" : "★ BEST RUN", record > 0f ? NeonGui.FormatTime(record) : "--:--.---" }
             };
-            var cap = NeonGui.Derive(small, 16), val = new GUIStyle(blurb) { fontSize = 19 };
+            GUIStyle cap = NeonGui.Derive(small, 16), val = new GUIStyle(blurb) { fontSize = 19 };
             float col = (pw - 20f) * 0.5f;
             for (int r = 0; r < rows.GetLength(0); r += 2)
             {

@@ -422,13 +422,13 @@ public class OnlineScreen : MonoBehaviour
             string line = !session.OverSteam ? "CONNECTING TO " + session.Address.ToUpperInvariant()
                 : session.Address == "STEAM" ? "JOINING THE RACE ON STEAM"
                 : "CONNECTING TO " + session.Address + " ON STEAM";
-            NeonGui.Glow(new Rect(0, 420, w, 50), line + dots, NeonGui.Derive(item, alignment: TextAnchor.MiddleCenter), Color.white);
+            NeonGui.Glow(new Rect(0, 420, w, 50), line + dots, NeonGui.Derive(item, align: TextAnchor.MiddleCenter), Color.white);
         }
         else if (session.Phase == NetSession.State.Closed)
         {
             // When nothing answered, the likely causes are spelled out.
-            NeonGui.Glow(new Rect(0, 400, w, 60), session.LocalSlot < 0 && !session.IsHost ? "COULDN'T JOIN" : "DISCONNECTED", NeonGui.Derive(item, alignment: TextAnchor.MiddleCenter), Warn);
-            NeonGui.Text(new Rect(0, 470, w, 40), session.EndReason, NeonGui.Derive(value, alignment: TextAnchor.MiddleCenter), Color.white);
+            NeonGui.Glow(new Rect(0, 400, w, 60), session.LocalSlot < 0 && !session.IsHost ? "COULDN'T JOIN" : "DISCONNECTED", NeonGui.Derive(item, align: TextAnchor.MiddleCenter), Warn);
+            NeonGui.Text(new Rect(0, 470, w, 40), session.EndReason, NeonGui.Derive(value, align: TextAnchor.MiddleCenter), Color.white);
             if (session.EndReason != null && session.EndReason.StartsWith("NO ANSWER"))
             {
                 var centred = NeonGui.Derive(small, 20);
@@ -439,7 +439,7 @@ public class OnlineScreen : MonoBehaviour
         else                                            DrawLobby(x, session);
 
         if (note != null && Time.unscaledTime - noteAt < 4f)
-            NeonGui.Glow(new Rect(0, 950, w, 30), note, NeonGui.Derive(value, alignment: TextAnchor.MiddleCenter), Warn);
+            NeonGui.Glow(new Rect(0, 950, w, 30), note, NeonGui.Derive(value, align: TextAnchor.MiddleCenter), Warn);
         NeonGui.Text(new Rect(0, 1000, w, 30), Prompt(session), small, new Color(Dim.r, Dim.g, Dim.b, 0.6f));
         motion.EndPanel();
 
@@ -514,7 +514,7 @@ public class OnlineScreen : MonoBehaviour
 
     void DrawFirstPage(float x)
     {
-        var hint = NeonGui.Derive(value, 20), line = NeonGui.Derive(value, 20);
+        GUIStyle hint = NeonGui.Derive(value, 20), line = NeonGui.Derive(value, 20);
         bool steam = NetSession.SteamOnline;
         float y = 165;
         foreach (var row in rows) switch (row)

@@ -73,7 +73,7 @@ namespace ZalveZo
             AddSphere(mb, dir * PlanetDistance, radius, 32, 20);
             var mat = WorldMaterials.Plain(mats.Metal, color, smoothness, name);
             if (glow.HasValue) mat.SetColor("_EmissiveColor", glow.Value);
-            mb.Emit(transform, name, mat, emitLight: false);
+            mb.Emit(transform, name, mat, shadows: false);
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace ZalveZo
             mat.SetColor("_EmissiveColor", Color.white * 4f);
             mat.SetFloat("_Smoothness", 0.15f);
             mat.SetFloat("_CoatMask", 0f);
-            globe.Emit(transform, "Earth", mat, emitLight: false);
+            globe.Emit(transform, "Earth", mat, shadows: false);
 
             // The atmosphere: one quad facing the eye just behind the globe, sized to its edge in the same perspective.
             float far = PlanetDistance + radius;
@@ -163,7 +163,7 @@ namespace ZalveZo
             mat.SetColor("_EmissiveColor", Color.black);
             mat.SetFloat("_Smoothness", 0.1f);   // a moon is dry rock, not ocean
             mat.SetFloat("_CoatMask", 0f);
-            mb.Emit(transform, name, mat, emitLight: false);
+            mb.Emit(transform, name, mat, shadows: false);
         }
 
         /// <summary>The first directional light in the scene, or null.</summary>
@@ -225,7 +225,7 @@ namespace ZalveZo
                     mb.AddQuad(p00, p01, p11, p10, Rect.zero);
                     mb.AddQuad(p10, p11, p01, p00, Rect.zero);
                 }
-            mb.Emit(transform, name, WorldMaterials.Plain(mats.Metal, color, 0.2f, name), emitLight: false);
+            mb.Emit(transform, name, WorldMaterials.Plain(mats.Metal, color, 0.2f, name), shadows: false);
         }
 
         public void AddSun(float bearing, float elevation, float radius, Color color)
@@ -233,11 +233,11 @@ namespace ZalveZo
             Vector3 dir = Quaternion.Euler(-elevation, bearing, 0f) * Vector3.forward;
             var mb = new MeshBuilder();
             AddSphere(mb, dir * PlanetDistance, radius, 16, 10);
-            mb.Emit(transform, "Sun", Glow(mats.LaneLight, color * 60f, "Sun"), emitLight: false);
+            mb.Emit(transform, "Sun", Glow(mats.LaneLight, color * 60f, "Sun"), shadows: false);
         }
 
         /// <summary>UV sphere; (around+1)x(down+1) vertices, smooth-normaled (they're just the offset, normalised).</summary>
-        public static void AddSphere(MeshBuilder mb, Vector3 center, float radius, int around, int down)
+        public static void AddSphere(MeshBuilder mb, Vector3 center, float radius, int around = 12, int down = 8)
         {
             int start = mb.Vertices.Count;
             for (int y = 0; y <= down; y++)

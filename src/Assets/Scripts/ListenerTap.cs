@@ -259,7 +259,7 @@ namespace ZalveZo
 
             // 2. The race runs on the drone view. Everything sits still while the grid is toured.
             GameSettings.Current.RaceCamera = RaceView.Drone;
-            title.StartRace(head2Head: false, solo: false);
+            title.StartRace(instant: false, flyover: false);
             yield return new WaitForSecondsRealtime(0.85f);
             for (int i = 0; i < 3; i++)
             {
@@ -359,7 +359,7 @@ namespace ZalveZo
         System.Collections.IEnumerator Run()
         {
             yield return new WaitForSecondsRealtime(1f);
-            FindFirstObjectByType<TitleScreen>().StartRace(head2Head: true, solo: false);
+            FindFirstObjectByType<TitleScreen>().StartRace(instant: true, flyover: false);
             yield return new WaitForSecondsRealtime(0.5f);
             var race = FindFirstObjectByType<RaceManager>();
             race.Player.Craft.Input = new AIDriver(race.Track, 1f, 0f);
@@ -402,7 +402,7 @@ namespace ZalveZo
         System.Collections.IEnumerator Run()
         {
             yield return new WaitForSecondsRealtime(1f);
-            FindFirstObjectByType<TitleScreen>().StartRace(head2Head: true, solo: false);
+            FindFirstObjectByType<TitleScreen>().StartRace(instant: true, flyover: false);
             var race = FindFirstObjectByType<RaceManager>();
             while (race.Phase != RacePhase.Racing) yield return null;
 
@@ -490,7 +490,7 @@ namespace ZalveZo
         System.Collections.IEnumerator Run()
         {
             yield return new WaitForSecondsRealtime(1f);
-            FindFirstObjectByType<TitleScreen>().StartRace(head2Head: true, solo: false);
+            FindFirstObjectByType<TitleScreen>().StartRace(instant: true, flyover: false);
             yield return new WaitForSecondsRealtime(0.5f);
             var race = Race;
             race.Player.Craft.Input = new AIDriver(race.Track, 1f, 0f);
@@ -601,7 +601,7 @@ namespace ZalveZo
             yield return new WaitForSecondsRealtime(wait);
             Log("after the menu", race, grid);
 
-            FindFirstObjectByType<TitleScreen>().StartRace(head2Head: true, solo: false);
+            FindFirstObjectByType<TitleScreen>().StartRace(instant: true, flyover: false);
 
             float limit = Time.realtimeSinceStartup + 30f;
             while ((race.Phase == RacePhase.Title || race.Phase == RacePhase.Countdown) && Time.realtimeSinceStartup < limit)

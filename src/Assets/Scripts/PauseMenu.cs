@@ -336,7 +336,7 @@ namespace ZalveZo
             NeonGui.Box(new Rect(card.x, card.y, card.width, 4f), Magenta);
             NeonGui.Box(new Rect(card.x, card.yMax - 4f, card.width, 4f), Cyan);
 
-            NeonGui.FlickerGlow(new Rect(card.x, card.y + 30f, card.width, 110f), "PAUSED", title, Magenta);
+            NeonGui.FlickerGlow(new Rect(card.x, card.y + 30f, card.width, 110f), "PAUSED", title, Magenta, 7);
             var r = race.Player;
             string status = race.Phase == RacePhase.Countdown
                 ? "GET READY"

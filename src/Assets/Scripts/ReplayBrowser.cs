@@ -116,7 +116,7 @@ namespace ZalveZo
             Rect panel = new Rect(w * 0.5f - 640, 150, 1280, 82 * Shown + 22);
             if (entries.Count == 0)
             {
-                NeonGui.Text(new Rect(0, 420, w, 40), "NO REPLAYS YET", NeonGui.Derive(name, anchor: TextAnchor.MiddleCenter), Dim);
+                NeonGui.Text(new Rect(0, 420, w, 40), "NO REPLAYS YET", NeonGui.Derive(name, align: TextAnchor.MiddleCenter), Dim);
                 NeonGui.Text(new Rect(0, 470, w, 30), "FINISH A RACE AND ITS REPLAY IS KEPT HERE  ·  SAVE ONE FROM ITS REPLAY TO KEEP IT FOR GOOD", small, new Color(Dim.r, Dim.g, Dim.b, 0.6f));
             }
             for (int row = 0; row < Shown && top + row < entries.Count; row++)
@@ -189,7 +189,7 @@ namespace ZalveZo
                 NeonGui.Text(new Rect(0, panel.y + 82 * Shown, w, 26), $"{selected + 1} OF {entries.Count}", small, new Color(Dim.r, Dim.g, Dim.b, 0.6f));
 
             if (note != null)
-                NeonGui.Glow(new Rect(0f, 940, w, 30), note, NeonGui.Derive(value, anchor: TextAnchor.MiddleCenter), new Color(1f, 0.3f, 0.35f));
+                NeonGui.Glow(new Rect(0f, 940, w, 30), note, NeonGui.Derive(value, align: TextAnchor.MiddleCenter), new Color(1f, 0.3f, 0.35f));
             NeonGui.Text(new Rect(0, 1000, w, 30), InputPrompts.Either(
                 "↑ ↓  CHOOSE   ·   ENTER  WATCH   ·   DEL  DELETE   ·   ESC  BACK",
                 $"↑ ↓  CHOOSE   ·   {InputPrompts.Confirm}  WATCH   ·   {InputPrompts.Camera}  DELETE   ·   {InputPrompts.Back}  BACK"), small, new Color(Dim.r, Dim.g, Dim.b, 0.6f));

@@ -571,7 +571,7 @@ namespace ZalveZo
                     24, TextAnchor.MiddleCenter), new Color(1f, 1f, 1f, Mathf.Clamp01((4f - age) * 2f)));
             bool flash = !playing || Mathf.Repeat(Time.unscaledTime, 1f) < 0.6f;
             NeonGui.Box(new Rect(60f, 112f, 18f, 18f), new Color(1f, 0.15f, 0.2f, flash ? 1f : 0.25f));
-            NeonGui.Glow(new Rect(92f, 98f, 400f, 46f), "REPLAY", big);
+            NeonGui.Glow(new Rect(92f, 98f, 400f, 46f), "REPLAY", big, accent);
             NeonGui.Text(new Rect(60f, 148f, 900f, 30f), $"{f.Craft.DisplayName.ToUpperInvariant()}   ·   {(swapped ? "SKY VIEW" : ViewNames[(int)view])}", label, f.Craft.AccentColor);
 
             NeonGui.Box(new Rect(0f, 920f, w, 160f), new Color(0.01f, 0f, 0.03f, 0.75f));

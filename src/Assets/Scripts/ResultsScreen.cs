@@ -314,7 +314,7 @@ namespace ZalveZo
                         : "QUALIFIED FOR " + next.Name)
                     : $"TOP {next.QualifyingPlaces} QUALIFY FOR {next.Name}  ·  NOT THIS TIME";
                 NeonGui.Glow(new Rect(panel.x, panel.y + 124, panel.width, 30), when,
-                             NeonGui.Derive(small, 22, style: FontStyle.Bold),
+                             NeonGui.Derive(small, 22, fontStyle: FontStyle.Bold),
                              Qualified ? Cyan : new Color(Dim.r, Dim.g, Dim.b, 0.8f));
             }
 
@@ -433,7 +433,7 @@ namespace ZalveZo
                       + "   ·   YOUR BEST LAP  " + (me.BestLap < float.MaxValue ? NeonGui.FormatTime(me.BestLap) : "--:--.---")
                     : "★  " + recordWord + "  "
                       + (race.SavedRecord > 0f ? NeonGui.FormatTime(race.SavedRecord) : "--:--.---");
-            var recordStyle = NeonGui.Derive(small, 24, style: FontStyle.Bold);
+            var recordStyle = NeonGui.Derive(small, 24, fontStyle: FontStyle.Bold);
             if (newRecord)
                 NeonGui.Glow(new Rect(panel.x, y + 14, panel.width, 34), recordLine, recordStyle, Gold);
             else
@@ -447,7 +447,7 @@ namespace ZalveZo
 
             if (rival == null && Leaderboards.TryGetRank(race.Def, out Leaderboards.Rank rank))
                 NeonGui.Text(new Rect(panel.x, y + (race.Track.Loop && !timed ? 80 : 50), panel.width, 30),
-                             $"WORLD RANK  #{rank.Position:N0}  OF  {rank.Of:N0}", NeonGui.Derive(small, 20, style: FontStyle.Bold), Cyan);
+                             $"WORLD RANK  #{rank.Position:N0}  OF  {rank.Of:N0}", NeonGui.Derive(small, 20, fontStyle: FontStyle.Bold), Cyan);
 
             if (race.Net != null && NetSession.Current != null && !NetSession.Current.IsHost)
                 NeonGui.Text(new Rect(panel.x, panel.yMax - 160, panel.width, 30),
@@ -455,7 +455,7 @@ namespace ZalveZo
             if (newUnlocks.Count > 0)
                 NeonGui.Glow(new Rect(panel.x, panel.yMax - 160, panel.width, 30),
                              "NEW IN THE GARAGE   ·   " + string.Join("   ·   ", newUnlocks),
-                             NeonGui.Derive(small, 20, style: FontStyle.Bold), Magenta);
+                             NeonGui.Derive(small, 20, fontStyle: FontStyle.Bold), Magenta);
 
             // Options
             float buttonW = options.Length > 4 ? 200 : options.Length > 3 ? 240 : 300;

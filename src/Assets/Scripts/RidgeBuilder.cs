@@ -65,10 +65,10 @@ namespace ZalveZo
             scree = TrackSurface.MaterialFor(TrackZone.Scree, mats);
             tundra = WorldMaterials.Plain(mats.Metal, new Color(0.05f, 0.058f, 0.04f), 0.3f, "AlpineTundra");
             forestFloor = WorldMaterials.Plain(mats.Metal, new Color(0.02f, 0.04f, 0.03f), 0.25f, "ForestFloor");
-            cliff = WorldMaterials.Plain(mats.Metal, new Color(0.07f, 0.074f, 0.082f), 0.5f, "Cliff", emission: 0.3f);
+            cliff = WorldMaterials.Plain(mats.Metal, new Color(0.07f, 0.074f, 0.082f), 0.5f, "Cliff", metallic: 0.3f);
             needles = WorldMaterials.Plain(mats.Metal, new Color(0.012f, 0.026f, 0.02f), 0.3f, "Krummholz");
             spruce = WorldMaterials.Plain(mats.Metal, new Color(0.01f, 0.03f, 0.022f), 0.3f, "Spruce");
-            water = WorldMaterials.Plain(mats.Metal, new Color(0.006f, 0.01f, 0.018f), 0.96f, "LakeWater", emission: 1f);
+            water = WorldMaterials.Plain(mats.Metal, new Color(0.006f, 0.01f, 0.018f), 0.96f, "LakeWater", metallic: 1f);
             logs = WorldMaterials.Plain(mats.Metal, new Color(0.08f, 0.055f, 0.04f), 0.4f, "RangerLogs");
             int step = Mathf.Max(1, Mathf.RoundToInt(12f / track.Spacing));
             for (int i = 0; i < track.Count; i += step)
@@ -205,7 +205,7 @@ namespace ZalveZo
                 for (float z = -6000f; z < 5000f; z += g)
                 valley.AddQuad(new Vector3(x, LakeY, z), new Vector3(x, LakeY, z + g),
                                new Vector3(x + g, LakeY, z + g), new Vector3(x + g, LakeY, z), Vector2.zero, Vector2.up, Vector2.one, Vector2.right, Vector3.up);
-            valley.Emit(root, "ValleyLakes", water, castShadow: false);
+            valley.Emit(root, "ValleyLakes", water, shadows: false);
             Vector3 tarn = new Vector3(PondCenter.x, PondY, PondCenter.y);
             const int steps = 48;
             for (int s = 0; s < steps; s++)
@@ -215,7 +215,7 @@ namespace ZalveZo
                 Vector3 q = tarn + new Vector3(Mathf.Cos(b) * PondRadii.x, 0f, Mathf.Sin(b) * PondRadii.y);
                 pond.AddQuad(tarn, q, q, p, Vector2.zero, Vector2.up, Vector2.up, Vector2.right, Vector3.up);
             }
-            pond.Emit(root, "ChimneyPond", water, castShadow: false);
+            pond.Emit(root, "ChimneyPond", water, shadows: false);
         }
 
         private void BuildBasin()
@@ -346,9 +346,9 @@ namespace ZalveZo
             foreach (float tilt in new float[] { -12f, 12f })
                 wood.AddBox(p + Vector3.up * 1.9f, rot * Quaternion.Euler(tilt, 0f, 0f), new Vector3(2.6f, 1.3f, 0.08f));
             CityBuilder.AddText(unlitBatches.For(glow), p + Vector3.up * 2.15f + face.normalized * 0.4f, face.normalized, Vector3.up,
-                                "KATAHDIN", 0.24f, center: true);
+                                "KATAHDIN", 0.24f, horizontal: true);
             CityBuilder.AddText(unlitBatches.For(glow), p + Vector3.up * 1.7f + face.normalized * 0.42f, face.normalized, Vector3.up,
-                                "BAXTER PEAK 5267 FT", 0.12f, center: true);
+                                "BAXTER PEAK 5267 FT", 0.12f, horizontal: true);
             RequestLight(p + face.normalized * 7f + Vector3.up * 3f, WorldMaterials.SkyBluePalette[7], 2000f, 18f);
             Take(stand, 4f);
         }
@@ -539,7 +539,7 @@ namespace ZalveZo
                     mb.Triangles.Add(i); mb.Triangles.Add(l); mb.Triangles.Add(k);
                     mb.Triangles.Add(i); mb.Triangles.Add(j); mb.Triangles.Add(l);
                 }
-            mb.Emit(root, "Ranges", cliff, castShadow: false);
+            mb.Emit(root, "Ranges", cliff, shadows: false);
         }
 
         private void BuildClouds()

@@ -319,7 +319,7 @@ namespace ZalveZo
             drift.Bob = 0.25f;
             drift.Roll = 3f;
             drift.Facing = Quaternion.LookRotation(toward, Vector3.up);
-            RequestLight(at.Value + Vector3.up * 6f, WorldMaterials.OrangePalette[3], 5000, 30f, loop: true, ground: true);
+            RequestLight(at.Value + Vector3.up * 6f, WorldMaterials.OrangePalette[3], 5000, 30f, force: true, volumetric: true);
             AddTrailSign(f.Distance - 60, -1, "TITAN SUBMARINE", 1.0f, 3.2f);
         }
 
@@ -363,7 +363,7 @@ namespace ZalveZo
             for (int k = 0; k < 16; k += 4) // the lines, up to the pod
                 batches.For(mats.Metal).AddBeam(rim(k), p + Vector3.up * 1.2f, 0.025f, Vector3.up);
             RequestLight(Vector3.Lerp(p, chute, 0.5f) + away * 4f + Vector3.up * 9f,
-                WorldMaterials.OrangePalette[3], 9000, 32f, loop: true, ground: true);
+                WorldMaterials.OrangePalette[3], 9000, 32f, force: true, volumetric: true);
             AddTrailSign(f.Distance - 50, side, "SURVEY PROBE", 1.0f, 3.2f);
             Take(p, Beach);
             Take(chute, radius + 2f);
@@ -456,7 +456,7 @@ namespace ZalveZo
                 unlitBatches.For(warning).AddBox(p + Vector3.up * (radius * 0.65f + 0.3f), Quaternion.identity, new Vector3(Shoulder, Shoulder, Shoulder));
                 GlowStrip(mats.RailMagenta, p + away * (radius * 0.95f) + Vector3.up * 1.2f,
                     away, Vector3.up, radius * 1.2f, 0.2f);
-                RequestLight(p + away * (radius + 3f) + Vector3.up * 3f, WorldMaterials.OrangePalette[3], 4000, 20, loop: true, ground: true);
+                RequestLight(p + away * (radius + 3f) + Vector3.up * 3f, WorldMaterials.OrangePalette[3], 4000, 20, force: true, volumetric: true);
                 Take(p, radius + 2f);
             }
             AddSignPanel(at + away * 14f + Vector3.up * 9f, away, sign, 1.4f, 0);
@@ -537,7 +537,7 @@ namespace ZalveZo
                 batches.For(mats.Metal).AddBox(top, Quaternion.identity, new Vector3(2.4f, 0.8f, 2.4f));
                 unlitBatches.For(warning).AddBox(top - Vector3.up * 4f + away * 0.8f, Quaternion.identity, new Vector3(0.7f, 0.7f, 0.7f));
                 BuildFlame(top + Vector3.up * Shoulder);
-                var fire = CityBuilder.CreatePointLight(root, top + Vector3.up * 3f, new Color(1f, 0.32f, 0.1f), 60000, 90f, castShadows: true);
+                var fire = CityBuilder.CreatePointLight(root, top + Vector3.up * 3f, new Color(1f, 0.32f, 0.1f), 60000, 90f, volumetric: true);
                 fire.gameObject.AddComponent<Firelight>();
                 AddSound(top, ProceduralAudio.FireLoop(), 0.9f, 15f, 140f);
                 Take(p, 6f);

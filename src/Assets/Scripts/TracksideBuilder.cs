@@ -245,7 +245,7 @@ namespace ZalveZo
             unlitBatches.For(mats.SignBacking).AddBox(center - normal * 0.08f, rot, new Vector3(w, h, 0.16f), 1f);
             var mb = unlitBatches.For(neon);
             var glowPos = center + normal * 0.005f;
-            CityBuilder.AddText(mb, glowPos, normal, Vector3.up, text, letter);
+            CityBuilder.AddText(mb, glowPos, normal, Vector3.up, text, letter, true);
             CityBuilder.AddFrame(mb, glowPos, normal, Vector3.up, Vector3.Cross(normal, Vector3.up).normalized, w, h);
             RequestLight(center + normal * 2.5f, mats.NeonColors[neonIndex], 2500f + text.Length * 250f, 14f);
             return w;

@@ -106,11 +106,11 @@ namespace ZalveZo
 
             // Position and lap, top left. Time Trial has no position.
             if (RaceManager.TimeTrial)
-                NeonGui.Glow(new Rect(55f, 70f, 400f, 70f), "TIME TRIAL", NeonGui.WithDisplayFont(NeonGui.Derive(mid, 44, alignment: TextAnchor.UpperLeft)), Magenta);
+                NeonGui.Glow(new Rect(55f, 70f, 400f, 70f), "TIME TRIAL", NeonGui.WithDisplayFont(NeonGui.Derive(mid, 44, align: TextAnchor.UpperLeft)), Magenta);
             else
                 NeonGui.Outlined(new Rect(50f, 30f, 300f, 120f),
                                  p.Position + "<size=40>/" + Race.Racers.Count + "</size>",
-                                 NeonGui.Derive(big, alignment: TextAnchor.UpperLeft, richText: true), NeonGui.Legible(Magenta, 0.6f));
+                                 NeonGui.Derive(big, align: TextAnchor.UpperLeft, rich: true), NeonGui.Legible(Magenta, 0.6f));
             int lap = Mathf.Clamp(p.Lap, 1, Race.Laps);
             string lapText = Race.Track.Loop ? "LAP " + lap + "/" + Race.Laps
                                              : NeonGui.FormatDistance(Race.Track.Length - Mathf.Max(p.Progress, 0f)) + " TO GO";
@@ -176,7 +176,7 @@ namespace ZalveZo
                         ? "LAUNCH ON GO   ·   JUMP IT AND YOU'RE HELD " + 1f.ToString("0.0") + " SECOND"
                         : ControlsHint(UsesPad);
                     var hr = split ? new Rect(cx, 600f, cw, 40f) : new Rect(0f, 680f, w, 40f);
-                    NeonGui.Text(hr, hint, Fit(NeonGui.Derive(small, alignment: TextAnchor.MiddleCenter), hint, cw), Dim);
+                    NeonGui.Text(hr, hint, Fit(NeonGui.Derive(small, align: TextAnchor.MiddleCenter), hint, cw), Dim);
                 }
             }
             else if (Race.RaceTime < 1f)
@@ -202,7 +202,7 @@ namespace ZalveZo
                 float age = Time.time - popupTime;
                 float a = Mathf.Clamp01(age * 6f) * Mathf.Clamp01((2.8f - age) * 2f);
                 NeonGui.Glow(new Rect(cx, 250f, cw, 90f), popup,
-                             Fit(NeonGui.Derive(center, 52, richText: true), popup, cw),
+                             Fit(NeonGui.Derive(center, 52, rich: true), popup, cw),
                              new Color(popupColor.r, popupColor.g, popupColor.b, a));
             }
 
@@ -416,7 +416,7 @@ namespace ZalveZo
         {
             float x = w - 470f - 40f, y = top;
             var labelStyle = NeonGui.Derive(label, 18);
-            var valueStyle = NeonGui.Derive(small, 22, alignment: TextAnchor.UpperRight);
+            var valueStyle = NeonGui.Derive(small, 22, align: TextAnchor.UpperRight);
             var valueRight = new Rect(x + 240f, 0f, 210f, 32f);
 
             void Row(float ry, string name, string value, Color valueColor, Color nameColor)
@@ -450,7 +450,7 @@ namespace ZalveZo
 
             NeonGui.Text(new Rect(x + 20f, y + 20f, 160f, 30f), "RACE TIME", labelStyle, Dim);
             NeonGui.Digits(new Rect(x + 150f, y + 12f, 300f, 50f), NeonGui.FormatTime(Race.RaceTime),
-                           NeonGui.Derive(mid, 34, alignment: TextAnchor.UpperRight), Color.white);
+                           NeonGui.Derive(mid, 34, align: TextAnchor.UpperRight), Color.white);
             NeonGui.Box(new Rect(x + 16f, y + 64f, 438f, 1f), new Color(1f, 1f, 1f, 0.15f));
 
             if (!Race.Track.Loop)
@@ -541,7 +541,7 @@ namespace ZalveZo
             NeonGui.Box(new Rect(40f, 222f, 420f, 34 + Race.Racers.Count * 30), new Color(0.01f, 0f, 0.03f, 0.7f));
             NeonGui.Text(new Rect(55f, 226f, 200f, 24f), "POS   RACER", NeonGui.Derive(label, 18), Dim);
             if (Race.Track.Loop) NeonGui.Text(new Rect(282f, 226f, 60f, 24f), "LAP", NeonGui.Derive(label, 18), Dim);
-            NeonGui.Text(new Rect(340f, 226f, 100f, 24f), "GAP", NeonGui.Derive(label, 18, alignment: TextAnchor.UpperRight), Dim);
+            NeonGui.Text(new Rect(340f, 226f, 100f, 24f), "GAP", NeonGui.Derive(label, 18, align: TextAnchor.UpperRight), Dim);
 
             float metresPerSecond = Mathf.Max(45f, Race.RaceTime > 2f ? Mathf.Max(p.Progress, 0f) / Race.RaceTime : 0f);
             float rowY = 254f;
@@ -566,7 +566,7 @@ namespace ZalveZo
                     gap = Mathf.Abs(seconds) >= 99.5f && Race.Track.Loop ? (seconds > 0f ? "+LAP" : "-LAP") : seconds.ToString("+0.0;-0.0") + "s";
                     if (Mathf.Abs(seconds) < 1.5f) gapColor = seconds > 0f ? new Color(1f, 0.4f, 0.4f) : new Color(0.4f, 1f, 0.6f);
                 }
-                NeonGui.Text(new Rect(340f, rowY + 2f, 100f, 28f), gap, NeonGui.Derive(label, 18, alignment: TextAnchor.UpperRight), gapColor);
+                NeonGui.Text(new Rect(340f, rowY + 2f, 100f, 28f), gap, NeonGui.Derive(label, 18, align: TextAnchor.UpperRight), gapColor);
                 rowY += 30f;
             }
         }

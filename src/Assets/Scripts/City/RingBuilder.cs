@@ -111,8 +111,8 @@ namespace ZalveZo
 
             // Starfield, Earth and sun outside the ring.
             var sky = SpaceSky.Build(root, mats, def.Seed, stars: 3000);
-            sky.AddEarth(phi: 90f, tilt: -25f, radius: 1900f);
-            sky.AddSun(x: -70f, y: 20f, z: 70f, new Color(1f, 0.95f, 0.85f));
+            sky.AddEarth(bearing: 90f, elevation: -25f, radius: 1900f);
+            sky.AddSun(bearing: -70f, elevation: 20f, radius: 70f, new Color(1f, 0.95f, 0.85f));
 
             Finish(MaxLights);
         }
@@ -221,7 +221,7 @@ namespace ZalveZo
                         0.3f, Vector3.right);
                 }
             }
-            RequestLight(Centre, WorldMaterials.VioletPalette[3], 80000f, 200f, stencilGated: true, crisp: true);
+            RequestLight(Centre, WorldMaterials.VioletPalette[3], 80000f, 200f, force: true, volumetric: true);
         }
 
         /// <summary>Names for the town block signs.</summary>
@@ -375,7 +375,7 @@ namespace ZalveZo
                         stems.AddBeam(top, top + up * 4.5f, 0.1f, AroundAt(phi));
                         SpaceSky.AddSphere(marker, top + up * 4.8f, 0.5f);
                         RequestLight(top + up * 4.2f, WorldMaterials.VioletPalette[7], 5000f, 22f,
-                            stencilGated: false, crisp: true);
+                            force: false, volumetric: true);
                     }
                 }
                 // Copses, clear of the paths, the lakes and the tram wings.
@@ -427,7 +427,7 @@ namespace ZalveZo
                 stem.AddBeam(p, p + up * 4f, 0.12f, AroundAt(rp));
                 rim.AddBox(p + up * 4.2f, Quaternion.LookRotation(AroundAt(rp), up),
                     new Vector3(0.5f, 0.5f, 0.5f));
-                RequestLight(p + up * 3.6f, WorldMaterials.VioletPalette[3], 3000f, 18f, stencilGated: true, crisp: true);
+                RequestLight(p + up * 3.6f, WorldMaterials.VioletPalette[3], 3000f, 18f, force: true, volumetric: true);
             }
         }
 
@@ -455,11 +455,11 @@ namespace ZalveZo
                 {
                 var mesh = new MeshBuilder();
                 mesh.AddBox(Vector3.zero, Quaternion.identity, new Vector3(3f, 3.2f, 12f), 2f);
-                var go = mesh.Emit(root, "Tram", hullMat, flatten: false);
+                var go = mesh.Emit(root, "Tram", hullMat, shadows: false);
                 go.isStatic = false;        // moves every frame
                 var glass = new MeshBuilder();
                 glass.AddBox(Vector3.up * 0.4f, Quaternion.identity, new Vector3(3.08f, 1f, 10.5f));
-                glass.Emit(go.transform, "TramWindows", mats.LaneLight, flatten: false).isStatic = false;
+                glass.Emit(go.transform, "TramWindows", mats.LaneLight, shadows: false).isStatic = false;
                 var tram = go.AddComponent<RingTram>();
                 tram.X = wing; tram.Radius = 487.2f;
                 // The two lines run in opposite directions.
@@ -480,11 +480,11 @@ namespace ZalveZo
                 {
                     var mesh = new MeshBuilder();
                     mesh.AddBox(Vector3.zero, Quaternion.identity, new Vector3(7f, 7f, 7f), 2f);
-                    var go = mesh.Emit(root, "SpokeLift", hullMat, flatten: false);
+                    var go = mesh.Emit(root, "SpokeLift", hullMat, shadows: false);
                     go.isStatic = false;
                     var glass = new MeshBuilder();
                     glass.AddBox(Vector3.zero, Quaternion.identity, new Vector3(7.1f, 1.4f, 7.1f));
-                    glass.Emit(go.transform, "LiftWindows", mats.LaneLight, flatten: false).isStatic = false;
+                    glass.Emit(go.transform, "LiftWindows", mats.LaneLight, shadows: false).isStatic = false;
                     go.transform.rotation = Quaternion.LookRotation(Vector3.right, UpAt(phi));
                     var lift = go.AddComponent<SpokeLift>();
                     // Beside the spoke, from just above the deck up to the hub.
@@ -506,10 +506,10 @@ namespace ZalveZo
                 Quaternion.LookRotation(normal, up), new Vector3(w, h, 0.16f));
             var glyph = unlitBatches.For(mats.Neon[neonIndex]);
             var p = center + normal * 0.005f;
-            CityBuilder.AddText(glyph, p, normal, up, text, letter, stencilGated: true);
+            CityBuilder.AddText(glyph, p, normal, up, text, letter, horizontal: true);
             CityBuilder.AddFrame(glyph, p, normal, up, Vector3.Cross(normal, up).normalized, w, h);
             RequestLight(center + normal * 2.5f, mats.NeonColors[neonIndex], 2500f + text.Length * 250f,
-                14f, stencilGated: false, crisp: true);
+                14f, force: false, volumetric: true);
         }
 
         /// <summary>
@@ -532,8 +532,8 @@ namespace ZalveZo
                     Quaternion.LookRotation(f.Forward, f.Up),
                     new Vector3(2.2f, 0.12f, 0.3f));
                 RequestLight(lamp - f.Right * side * 1.2f - f.Up * 0.6f,
-                    WorldMaterials.VioletPalette[2], intensity: 9000f, radius: 28f,
-                    stencilGated: true, crisp: true);
+                    WorldMaterials.VioletPalette[2], lumens: 9000f, range: 28f,
+                    force: true, volumetric: true);
             }
         }
     }

@@ -361,7 +361,7 @@ namespace ZalveZo
 
                 // a light on the ram, from the river side
                 RequestLight(at + toward * 6f + Vector3.up * 4f, WorldMaterials.PurplePalette[3],
-                    2500f, Beach, true, global: true);
+                    2500f, Beach, true, volumetric: true);
                 AddBighorn(at, Quaternion.Euler(0, Range(-50f, 50f), 0) * toward, 1f, ram: true);
                 Take(at, 4f);
 
@@ -470,8 +470,8 @@ namespace ZalveZo
             CreateBreaker(foot + along * 3f + Vector3.up * 0.2f, 1.1f, 6f, along, mats.Spray, false, 1f);
             AddSound(foot + Vector3.up * 3f, ProceduralAudio.FallsLoop(), 1f, near: 20f, far: 160f);
 
-            RequestLight(foot + Vector3.up * 4f - outward * 3f, WorldMaterials.PurplePalette[3], 9000f, 40f, true, global: true);
-            RequestLight(Vector3.Lerp(foot, lip, Shoulder) - outward * 6f, WorldMaterials.PurplePalette[2], 9000f, 45f, true, global: true);
+            RequestLight(foot + Vector3.up * 4f - outward * 3f, WorldMaterials.PurplePalette[3], 9000f, 40f, true, volumetric: true);
+            RequestLight(Vector3.Lerp(foot, lip, Shoulder) - outward * 6f, WorldMaterials.PurplePalette[2], 9000f, 45f, true, volumetric: true);
             AddTrailSign(distance - 70f, side, name, 1.1f, 3.2f);
             Debug.Log(string.Format("[ZalveZo] Canyon falls: lip {0:F0}, foot {1:F0}, {2:0} m high.",
                 lip, foot, lip.y - f.Position.y));
@@ -659,7 +659,7 @@ namespace ZalveZo
                     spot.y = GroundAt(spot);
                     TracksideBuilder.AddCone(batches.For(canvas), spot - Vector3.up * 0.2f,
                         2.6f, 2.2f, Range(0f, 90f), 6);
-                    RequestLight(spot + Vector3.up * 1.4f, WorldMaterials.PurplePalette[3], 1200f, 8f, false, global: true);
+                    RequestLight(spot + Vector3.up * 1.4f, WorldMaterials.PurplePalette[3], 1200f, 8f, false, volumetric: true);
                 }
             }
             AddTrailSign(-40f, 1, "LEES FERRY", 1.3f, 4f);
@@ -783,7 +783,7 @@ namespace ZalveZo
             Vector3 board = c + toRiver * 1.6f + Vector3.up * 1.2f;
             unlitBatches.For(mats.WarmLamp).AddBox(board, rot, new Vector3(0.25f, 0.35f, 0.25f), 1f);
             RequestLight(board + toRiver * 0.8f, WorldMaterials.PurplePalette[3], 6000f, 22f, true,
-                global: true);
+                volumetric: true);
             Take(c, 10f);
         }
 
@@ -906,7 +906,7 @@ namespace ZalveZo
                               new Vector3(foot.x, deck + 2.6f, foot.z) + along * 1.8f, 0.30f, Vector3.up);
                 // and its own light
                 RequestLight(new Vector3(foot.x, deck + 9f + 1f, foot.z) - outward * side * 2f,
-                             WorldMaterials.PurplePalette[2], 6000f, 30f, true, global: true);
+                             WorldMaterials.PurplePalette[2], 6000f, 30f, true, volumetric: true);
                 // stays from the pier tops down to the ground beyond the ends
                 Vector3 abutTop = mid + outward * (side * (span + 14f));
                 abutTop.y = GroundAt(abutTop);
@@ -957,7 +957,7 @@ namespace ZalveZo
             // a deck stub running on into the abutment
             steel.AddBox(new Vector3(mid.x, deck, mid.z) + outward * (span + 2.5f), deckRot, new Vector3(2.6f, 0.45f, 5f), 2f);
 
-            RequestLight(new Vector3(mid.x, deck, mid.z) - Vector3.up * 2f, WorldMaterials.PurplePalette[3], 8000f, 30f, true, global: true);
+            RequestLight(new Vector3(mid.x, deck, mid.z) - Vector3.up * 2f, WorldMaterials.PurplePalette[3], 8000f, 30f, true, volumetric: true);
             AddTrailSign(distance - 120f, -1, "BLACK BRIDGE", 1.1f, 3.2f);
         }
         // -- Take-out -------------------------------------------------------

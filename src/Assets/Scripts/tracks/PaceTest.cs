@@ -39,7 +39,7 @@ namespace ZalveZo
         IEnumerator Run()
         {
             yield return new WaitForSecondsRealtime(1);
-            FindFirstObjectByType<TitleScreen>().StartRace(testRun: true, campaignRace: false);
+            FindFirstObjectByType<TitleScreen>().StartRace(instant: true, flyover: false);
             yield return new WaitForSecondsRealtime(0.5f);
             var race = FindFirstObjectByType<RaceManager>();
 

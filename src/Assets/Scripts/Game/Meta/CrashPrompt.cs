@@ -82,7 +82,7 @@ namespace ZalveZo
             {
                 sending = true;
                 result = "SENDING...";
-                Reporter.SendLogs(logs, note: note, contact: contact, onDone: (ok, id) =>
+                Reporter.SendLogs(logs, note: note, contact: contact, done: (ok, id) =>
                 {
                     sending = false;
                     result = ok

@@ -99,7 +99,7 @@ namespace ZalveZo
         /// and gaps.
         public TrackSpline(IReadOnlyList<TrackNode> nodes, bool loop, float runUp, float runOut,
             float spacing = 2f, float bankPerCurvature = 700f, float maxBank = 16,
-            bool freeform = false, AirShape air = null)
+            bool freeform = false, AirShape air = null, float lampEnds = 0f)
         {
             Loop = loop;
             Freeform = freeform;

@@ -19,9 +19,9 @@ namespace ZalveZo
         {
             regolith = TrackSurface.MaterialFor(TrackZone.Regolith, mats);
             darkRock = WorldMaterials.Plain(mats.Metal, new Color(0.06f, 0.06f, 0.065f), 0.25f, "LunarRock",
-                detail: 0f, weather: 0f);
-            hull = WorldMaterials.Plain(mats.Metal, new Color(0.5f, 0.5f, 0.52f), 0.55f, "BaseHull", detail: 0.5f, weather: 0f);
-            foil = WorldMaterials.Plain(mats.Metal, new Color(0.75f, 0.55f, 0.18f), 0.7f, "LanderFoil", detail: 1f, weather: 0f);
+                metallic: 0f, coat: 0f);
+            hull = WorldMaterials.Plain(mats.Metal, new Color(0.5f, 0.5f, 0.52f), 0.55f, "BaseHull", metallic: 0.5f, coat: 0f);
+            foil = WorldMaterials.Plain(mats.Metal, new Color(0.75f, 0.55f, 0.18f), 0.7f, "LanderFoil", metallic: 1f, coat: 0f);
 
             var rng = new System.Random(def.Seed + 7);
             for (int i = 0; i < 70; i++)
@@ -117,7 +117,7 @@ namespace ZalveZo
             {
                 if (under.Zone != TrackZone.Loop || under.Up.y >= -0.9f) continue;
                 RequestLight(under.Position + Vector3.down * 40f, WorldMaterials.SilverPalette[3],
-                    30000f, 90f, shadows: true, pinned: true);
+                    30000f, 90f, force: true, volumetric: true);
                 return;
             }
         }
@@ -163,7 +163,7 @@ namespace ZalveZo
             fm.AddQuad(flying - Vector3.up * 0.95f, flying, top, top - Vector3.up * 0.95f, new Rect(1, 0f, -1, 1));   // back
 
             RequestLight(center + tangent * 9f + Vector3.up * 6f, WorldMaterials.SilverPalette[3], 6000f, 22f,
-                shadows: true, pinned: true);
+                force: true, volumetric: true);
             AddTrailSign(f.Distance - 40f, side, "APOLLO 11" + "  ·  " + "JULY 1969", 1f, 3.2f);
             Take(center, 9f);
         }
@@ -208,8 +208,8 @@ namespace ZalveZo
                 for (int k = 0; k < 3; k++) mb.AddBeam(P(5, k * 28 / 3), feed, 0.18f, axis);
                 unlitBatches.For(mats.Beacon).AddBox(feed, Quaternion.LookRotation(axis), Vector3.one * 0.9f, 1f, true);
                 RequestLight(hub + axis * 6f + Vector3.up * 3f, WorldMaterials.SilverPalette[3], 9000f, 30f,
-                    shadows: true, pinned: true);
-                RequestLight(hub - axis * 9f, WorldMaterials.SilverPalette[3], 9000f, 30f, shadows: true, pinned: true);
+                    force: true, volumetric: true);
+                RequestLight(hub - axis * 9f, WorldMaterials.SilverPalette[3], 9000f, 30f, force: true, volumetric: true);
                 Take(baseP, 18f);
             }
             AddTrailSign(distance - 140f, -1, "DEEP SPACE ARRAY", 1.2f, 3.2f);
@@ -235,7 +235,7 @@ namespace ZalveZo
                 }
                 GlowStrip(mats.LaneLight, c + right * (r * 0.92f) + Vector3.up * 2f, right, Vector3.up, r * 0.8f, Shoulder);
                 RequestLight(c + right * (r + 3f) + Vector3.up * 3f, WorldMaterials.SilverPalette[3], 3500f, 18f,
-                    shadows: true, pinned: true);
+                    force: true, volumetric: true);
                 Take(c, r + 3f);
             }
             var mast = center - right * 20f; mast.y = GroundAt(mast);

@@ -201,7 +201,7 @@ namespace ZalveZo
                     new Vector3(f.Width + 1f, 1.4f, 2.6f), 4f);
                 if ((i - a) % 45 == 0)
                     RequestLight(new Vector3(f.Position.x, h * 0.4f, f.Position.z),
-                        WorldMaterials.PinkPalette[1], 26000f, LampSpacing, x: true);
+                        WorldMaterials.PinkPalette[1], 26000f, LampSpacing, force: true);
             }
         }
 
@@ -274,7 +274,7 @@ namespace ZalveZo
                     Blink b = mesh.Emit(root, "DrawbridgeFlasher", red).AddComponent<Blink>();
                     b.Period = 1f; b.On = .5f; b.Phase = side > 0 ? .5f : 0f;
                 }
-                RequestLight(f.Lateral(0f, 3f), new Color(1f, .1f, .08f), 9000f, 30f, x: true);
+                RequestLight(f.Lateral(0f, 3f), new Color(1f, .1f, .08f), 9000f, 30f, force: true);
             }
             redMesh.Emit(root, "DrawbridgeStripes", stripes);
             warmMesh.Emit(root, "DrawbridgeLit", lit);
@@ -329,7 +329,7 @@ namespace ZalveZo
             while (d < track.Length)
             {
                 TrackFrame f = track.FrameAt(d);
-                if (f.Zone != TrackZone.West) break;
+                if (f.Zone != TrackZone.Avenue) break;
                 float w = Range(24f, 44f), depth = Range(24f, 40f);
                 Vector3 outward = -Flat(f.Right);
                 Vector3 rc = f.Lateral(-f.HalfWidth, 0f);     // the frame, not MainlandEdge
@@ -354,7 +354,7 @@ namespace ZalveZo
                             Mathf.FloorToInt(w * .85f / (tsize * .85f)), rng);
                         CityBuilder.AddText(unlitBatches.For(mats.Neon[RandomNeon()]),
                             fasc - outward * .2f + Vector3.up * (h - tsize * 1.5f), -outward,
-                            Vector3.up, title, tsize, bold: true);
+                            Vector3.up, title, tsize, horizontal: true);
                     }
                 }
                 d += w + Range(4f, 12f);
@@ -454,7 +454,7 @@ namespace ZalveZo
                 Strip(mats.Neon[RandomNeon()], foot + rot * new Vector3(0f, 8.1f, -8.05f), rot * Vector3.back, Vector3.up, 24f, .25f);
                 Vector3 near = foot + rot * new Vector3(0f, .05f, -16f);
                 unlitBatches.For(mats.RailCyan).AddFacingQuad(near, Vector3.up, rot * Vector3.forward, 12f, 6f, GlyphAtlas.Solid);
-                RequestLight(near + Vector3.up * 2f, WorldMaterials.PinkPalette[2], 6000f, 30f, x: true);
+                RequestLight(near + Vector3.up * 2f, WorldMaterials.PinkPalette[2], 6000f, 30f, force: true);
                 for (int p = 0; p < 12; p++)
                 {
                     float a = Range(0f, Mathf.PI * 2f), r = Range(18f, size - 12f);
@@ -514,7 +514,7 @@ namespace ZalveZo
 
             // Facade, pastel cornice, a stepped parapet and floor bands.
             batches.For(mats.Facades[rng.Next(mats.Facades.Length)]).AddBox(center + Vector3.up * height * .5f, rot,
-                new Vector3(frontage, height, depth), 32f, tileUVs: new Vector2(rng.Next(8) / 8f, rng.Next(8) / 8f));
+                new Vector3(frontage, height, depth), 32f, uvOffset: new Vector2(rng.Next(8) / 8f, rng.Next(8) / 8f));
             batches.For(pastel).AddBox(front + Vector3.up * (height - 1.2f) - inward * .3f, rot,
                 new Vector3(frontage + .4f, 2.4f, 1.2f), 2f, true);
             batches.For(pastel).AddBox(front + Vector3.up * (height + .9f) - inward * 2f, rot,
@@ -532,7 +532,7 @@ namespace ZalveZo
             float tsize = Mathf.Min(1.9f, (th - 6f) / (name.Length * 1.15f + .5f));
             Vector3 tf = towerBase + inward * .92f;
             CityBuilder.AddText(unlitBatches.For(neon), tf + Vector3.up * (th * .5f + 1.5f), inward, Vector3.up,
-                name, tsize, bold: false);
+                name, tsize, horizontal: false);
             // Neon strips on the tower top, the cornice, the ground floor and the corners.
             Strip(neon, tf + Vector3.up * (th + .1f), inward, Vector3.up, 2.8f, .18f);
             Strip(neon, front + Vector3.up * (height - .1f) + inward * .32f, inward, Vector3.up, frontage + .4f, .16f);
@@ -641,7 +641,7 @@ namespace ZalveZo
                 Material neon = mats.Neon[RandomNeon()];
                 foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
                     Strip(neon, deck + Vector3.up * 1.45f + n * 1.82f, n, Vector3.up, 3.6f, .12f);
-                RequestLight(deck + Vector3.up * 3f, mats.NeonColors[System.Array.IndexOf(mats.Neon, neon)], 4000f, 18f, x: true);
+                RequestLight(deck + Vector3.up * 3f, mats.NeonColors[System.Array.IndexOf(mats.Neon, neon)], 4000f, 18f, force: true);
             }
 
             // Breakers along the shoreline.
