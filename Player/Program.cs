@@ -21,9 +21,10 @@ namespace Player
         public static int Main(string[] args)
         {
             Host.BatchMode = Array.IndexOf(args, "-batchmode") >= 0;
-            Host.CompanyName = "Calvinix";
+            Host.CompanyName = "MiviRa";
             Host.ProductName = "ZalveZo";
             Host.Version = "1.0.0";
+            Host.SetLayerName(8, "Track");
 
             var typed = new BlockingCollection<string>();
             var reader = new Thread(() =>

@@ -31,6 +31,6 @@ namespace ZalveZo
 
         public TrackSpline BuildSpline()
             => !Loop ? new TrackSpline(Nodes, false, RunUp, RunOut, freeform: Freeform, air: Air, lampEnds: Theme == TrackTheme.River ? 1.5f : 8f) // the river's lighting is its surface glint, not its banks
-                     : new TrackSpline(Nodes, true, 0, 0, freeform: Freeform, air: Air, lampEnds: Set == TrackSet.None || Engineered ? 16f : 6f);
+                     : new TrackSpline(Nodes, true, 0, 0, freeform: Freeform, air: Air, lampEnds: Set == TrackSet.City || Engineered ? 16f : 6f);
     }
 }

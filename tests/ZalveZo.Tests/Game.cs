@@ -14,6 +14,8 @@ namespace ZalveZo.Tests
     {
         public string Output { get; private set; }
         public string Home { get; } = Directory.CreateTempSubdirectory("zalvezo-home-").FullName;
+        /// <summary>Environment variables set for the game's process, beside HOME.</summary>
+        public System.Collections.Generic.Dictionary<string, string> Env { get; } = new System.Collections.Generic.Dictionary<string, string>();
 
         /// <summary>Runs the game to its end: the typed commands in order, then quit unless they end the game.</summary>
         public Game Run(string args, params string[] commands) => Run(args, 120, commands);
@@ -29,6 +31,7 @@ namespace ZalveZo.Tests
             info.ArgumentList.Add("-batchmode");
             foreach (string a in args.Split(' ', StringSplitOptions.RemoveEmptyEntries)) info.ArgumentList.Add(a);
             info.Environment["HOME"] = Home;
+            foreach (var e in Env) info.Environment[e.Key] = e.Value;
             using var process = Process.Start(info);
             var stdout = process.StandardOutput.ReadToEndAsync();
             var stderr = process.StandardError.ReadToEndAsync();

@@ -197,14 +197,14 @@ namespace ZalveZo
             {
                 Vector3 post = Vector3.Lerp(padC, apex, f);
                 float w = Mathf.Lerp(8f, 1.6f, f);
-                batches.For(mats.Metal).AddBox(post, Quaternion.LookRotation(outward, up), new Vector3(w, w, 0.4f), 1f, shadow: true);
+                batches.For(mats.Metal).AddBox(post, Quaternion.LookRotation(outward, up), new Vector3(w, w, 0.4f), 1f, bottom: true);
             }
-            batches.For(mats.Concrete).AddBox(padC, Quaternion.LookRotation(outward, up), new Vector3(16f, 16f, 1.2f), 4f, shadow: true);
+            batches.For(mats.Concrete).AddBox(padC, Quaternion.LookRotation(outward, up), new Vector3(16f, 16f, 1.2f), 4f, bottom: true);
 
             MeshBuilder drillMb = new MeshBuilder();
             drillMb.AddBox(Vector3.zero, Quaternion.identity, new Vector3(5f, 5f, 2f), 1f);
             drillMb.AddBox(Vector3.zero, Quaternion.Euler(0f, 0f, 45f), new Vector3(5f, 5f, 2f), 1f);
-            GameObject drill = drillMb.Emit(root, "Drill", mats.Metal, shadow: true);
+            GameObject drill = drillMb.Emit(root, "Drill", mats.Metal, shadows: true);
             drill.isStatic = false;
             drill.transform.SetPositionAndRotation(padC + outward * 2f, Quaternion.LookRotation(outward, up));
             Spinner spin = drill.AddComponent<Spinner>();
@@ -213,7 +213,7 @@ namespace ZalveZo
 
             MeshBuilder lampMb = new MeshBuilder();
             lampMb.AddBox(apex + outward * 1.2f, Quaternion.identity, new Vector3(2.2f, 2.2f, 2.2f), 1f);
-            lampMb.Emit(root, "RigBeacon", warning, shadow: false).AddComponent<Blink>().Period = Range(1.4f, 2.4f);
+            lampMb.Emit(root, "RigBeacon", warning, shadows: false).AddComponent<Blink>().Period = Range(1.4f, 2.4f);
             unlitBatches.For(mats.Neon[colour]).AddBeam(padC + side * 8f + outward * 0.8f, padC - side * 8f + outward * 0.8f, 0.5f, up);
             AddSignPanel(padC + outward * 3f + up * 12f, outward, GlyphAtlas.Pick(RigWords, 10, rng), Range(2f, 3.5f), colour);
             RequestLight(padC + outward * 10f, mats.NeonColors[colour], 40000f, 70f, true, true);
@@ -231,7 +231,7 @@ namespace ZalveZo
                 if (FromCauseway(p) < r + 40f) continue;
                 MeshBuilder mb = new MeshBuilder();
                 Lump(mb, Vector3.zero, r);
-                GameObject o = mb.Emit(root, "Tumbler", Chance(0.5) ? rock : darkRock, shadow: true);
+                GameObject o = mb.Emit(root, "Tumbler", Chance(0.5) ? rock : darkRock, shadows: true);
                 o.isStatic = false;
                 o.transform.position = p;
                 Spinner s = o.AddComponent<Spinner>();
@@ -293,7 +293,7 @@ namespace ZalveZo
             chase.transform.SetParent(root, false);
             chase.Groups = new Renderer[groups];
             for (int g = 0; g < groups; g++)
-                chase.Groups[g] = gm[g].Emit(chase.transform, "ChaseGroup", mats.Neon[g % mats.Neon.Length], shadow: false).GetComponent<Renderer>();
+                chase.Groups[g] = gm[g].Emit(chase.transform, "ChaseGroup", mats.Neon[g % mats.Neon.Length], shadows: false).GetComponent<Renderer>();
         }
 
         // ------------------------------------------------------------------
@@ -313,22 +313,22 @@ namespace ZalveZo
                 for (int c = 0; c < 6; c++)                                                            // ore hoppers
                     hull.AddBox(new Vector3(0f, 6f, -26f + c * 9f), Quaternion.identity,
                                 new Vector3(Range(7f, 9f), Range(4f, 6f), 8f), 2f);
-                hull.Emit(h.transform, "HaulerHull", mats.Metal, shadow: true).isStatic = false;
+                hull.Emit(h.transform, "HaulerHull", mats.Metal, shadows: true).isStatic = false;
 
                 MeshBuilder eng = new MeshBuilder();
                 foreach (float x in new[] { -2.6f, 2.6f })
                     eng.AddBox(new Vector3(x, 0f, -35.4f), Quaternion.identity, new Vector3(3.6f, 3.6f, 0.4f), 1f);
-                eng.Emit(h.transform, "HaulerEngines", Glow(mats.NeonColors[(i * 2) % mats.NeonColors.Length] * 60f), shadow: false).isStatic = false;
+                eng.Emit(h.transform, "HaulerEngines", Glow(mats.NeonColors[(i * 2) % mats.NeonColors.Length] * 60f), shadows: false).isStatic = false;
 
                 MeshBuilder win = new MeshBuilder();
                 win.AddBox(new Vector3(0f, 4f, 38.1f), Quaternion.identity, new Vector3(10f, 1.2f, 0.2f), 1f);
-                win.Emit(h.transform, "HaulerWindows", mats.LaneLight, shadow: false).isStatic = false;
+                win.Emit(h.transform, "HaulerWindows", mats.LaneLight, shadows: false).isStatic = false;
 
                 foreach (Vector3 bp in new[] { new Vector3(-4.6f, 0f, 30f), new Vector3(4.6f, 0f, 30f), new Vector3(0f, 4f, -34f) })
                 {
                     MeshBuilder lamp = new MeshBuilder();
                     lamp.AddBox(bp, Quaternion.identity, new Vector3(0.9f, 0.9f, 0.9f), 1f);
-                    GameObject l = lamp.Emit(h.transform, "HaulerLamp", warning, shadow: false);
+                    GameObject l = lamp.Emit(h.transform, "HaulerLamp", warning, shadows: false);
                     l.isStatic = false;
                     l.AddComponent<Blink>().Period = 1.3f;
                 }
@@ -373,17 +373,17 @@ namespace ZalveZo
             }
             // The core at the hub.
             ring.AddBox(Vector3.zero, Quaternion.identity, new Vector3(84f, 84f, 60f), 6f);
-            ring.Emit(o.transform, "DepotHull", mats.Metal, shadow: true).isStatic = false;
-            portals.Emit(o.transform, "DepotWindows", mats.LaneLight, shadow: false).isStatic = false;
+            ring.Emit(o.transform, "DepotHull", mats.Metal, shadows: true).isStatic = false;
+            portals.Emit(o.transform, "DepotWindows", mats.LaneLight, shadows: false).isStatic = false;
             Material[] bands = { mats.RailCyan, mats.RailMagenta, mats.Neon[rng.Next(mats.Neon.Length)] };
             for (int s = 0; s < spokes.Length; s++)
-                spokes[s].Emit(o.transform, "DepotBand", bands[s], shadow: false).isStatic = false;
+                spokes[s].Emit(o.transform, "DepotBand", bands[s], shadows: false).isStatic = false;
             o.AddComponent<Spinner>().Axis = Vector3.forward;
             o.GetComponent<Spinner>().DegreesPerSecond = 4f;
 
             MeshBuilder bay = new MeshBuilder();
             bay.AddBox(depot - Vector3.forward * 30.4f - Vector3.up * 14f, Quaternion.identity, new Vector3(48f, 26f, 0.3f), 1f);   // bay light wall
-            bay.Emit(root, "DockingBay", mats.LaneLight, shadow: false);
+            bay.Emit(root, "DockingBay", mats.LaneLight, shadows: false);
             AddSignPanel(depot - Vector3.forward * 31f + Vector3.up * SunElevation, -Vector3.forward,
                          "CERES DEPOT", 6.5f, rng.Next(mats.Neon.Length));
             RequestLight(depot - Vector3.forward * 60f, mats.NeonColors[0], 400000f, 260f, true, true);

@@ -316,7 +316,7 @@ namespace ZalveZo
             for (float d = 0f; d < track.Length; d += Range(18f, 26f))
             {
                 TrackFrame f = track.FrameAt(d);
-                if (f.Zone != TrackZone.Street || f.Position.x < 400f) continue;
+                if (f.Zone != TrackZone.Avenue || f.Position.x < 400f) continue;
                 for (int side = -1; side <= 1; side += 2)
                 {
                     Vector3 c = f.Lateral(side * (f.HalfWidth + Range(3.5f, 5f)), 0f);

@@ -31,7 +31,7 @@ namespace ZalveZo
             root.SetParent(parent, false);
 
             bool city = def.Theme == TrackTheme.City;
-            if (def.Set != TrackSet.Challenge)
+            if (def.Set != TrackSet.City)
             {
                 BuildCourse(track, def, mats, root, trackLayer);
                 BuildMarkers(track, def, mats, root);
@@ -45,7 +45,7 @@ namespace ZalveZo
                 BuildRails(track, mats, root);                  // low barrier
                 BuildLaneLights(track, mats, root);
             }
-            BuildWalls(track, root, height: def.Set == TrackSet.Challenge ? 6f : def.Gravity < 20f ? 40f : 16f);
+            BuildWalls(track, root, height: def.Set == TrackSet.City ? 6f : def.Gravity < 20f ? 40f : 16f);
             if (city)
                 BuildSupports(track, mats, root);               // streets need pillars; rides don't
             BuildGantry(track, mats, root, 0f, "Start");
@@ -529,8 +529,8 @@ namespace ZalveZo
 
             for (int side = -1; side <= 1; side += 2)
                 girder.AddBox(f.Lateral(side * span * 0.5f, gantryH * 0.5f), rot,
-                    new Vector3(1.2f, gantryH, 1.2f), cornerRadius: 2f);
-            girder.AddBox(f.Lateral(0f, gantryH), rot, new Vector3(span + 1.2f, 1.6f, SlabThickness), cornerRadius: 2f);
+                    new Vector3(1.2f, gantryH, 1.2f), uvScale: 2f);
+            girder.AddBox(f.Lateral(0f, gantryH), rot, new Vector3(span + 1.2f, 1.6f, SlabThickness), uvScale: 2f);
 
             // Chequered light strips on both faces of the beam, and a chequered line on the road beneath it.
             // Emissive, so they read without a real light.
@@ -569,7 +569,7 @@ namespace ZalveZo
             Quaternion rot = Quaternion.LookRotation(f.Forward, f.Up);
             const float barH = 2.7f;
             Vector3 barC = f.Lateral(0f, h - 2.7f);
-            metal.AddBox(barC, rot, new Vector3(8.4f, barH, 0.5f), cornerRadius: 2f);
+            metal.AddBox(barC, rot, new Vector3(8.4f, barH, 0.5f), uvScale: 2f);
             const float spacing = 2.6f;
             const float lampR = 0.95f;
             foreach (float side in new[] { -2.6f, 2.6f })   // hangers from the beam down to the bar
@@ -620,7 +620,7 @@ namespace ZalveZo
 
             MeshBuilder glow = new MeshBuilder();
             MeshBuilder post = new MeshBuilder();
-            post.AddBox(c, rot, size, cornerRadius: 2f);
+            post.AddBox(c, rot, size, uvScale: 2f);
             for (int t = 0; t < 2; t++)   // two light strips on the inner face
                 glow.AddFacingQuad(c - f.Forward * (outward * 0.61f) + f.Up * (t * RailHeight - 0.45f), -f.Forward * outward, f.Up, f.Width, 0.25f, GlyphAtlas.Solid);
             post.Emit(root, "EndBarrier", mats.Metal, shadows: true);

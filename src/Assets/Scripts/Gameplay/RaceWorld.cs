@@ -222,7 +222,7 @@ namespace ZalveZo
             if (layer < 0) layer = 0;
             List<BoostPadInfo> pads = TrackBuilder.Build(spline, def, mats, transform, layer);
             List<FlagMount> mounts = new List<FlagMount>();
-            if (def.Theme == TrackTheme.Neon)
+            if (def.Theme == TrackTheme.City)
             {
                 CityBuilder city = new CityBuilder(spline, mats, transform, def.Seed);
                 city.Build();
@@ -288,7 +288,7 @@ namespace ZalveZo
             }
 
             FlagBuilder.Build(spline, mats, transform, mounts,
-                              def.Theme == TrackTheme.Neon || def.Theme == TrackTheme.Coast);
+                              def.Theme == TrackTheme.City || def.Theme == TrackTheme.Coast);
             TrackTitle.Build(spline, def, mats, transform);
             TrackSurface.ForgetCourse();
 
@@ -602,7 +602,7 @@ namespace ZalveZo
         /// <summary>Gravity settings for the tracks off the street set</summary>
         private static void ApplyGravity(HoverCraft craft, TrackDef def)
         {
-            if (def.Set == TrackSet.Street) return;
+            if (def.Set == TrackSet.City) return;
             craft.AirGravity = def.Gravity;
             craft.SlopeGravity = def.Engineered ? 0f : OffRoadSlopeGravity * def.Gravity / 26f;
             if (!def.Engineered)

@@ -100,7 +100,7 @@ namespace ZalveZo
                 while (s < track.Length)
                 {
                     var f = track.FrameAt(s);
-                    float frontage = f.Zone == TrackZone.Main ? Range(14f, 30f) :
+                    float frontage = f.Zone == TrackZone.Avenue ? Range(14f, 30f) :
                                      f.Zone == TrackZone.Alley ? Range(7f, 15f) : Range(18f, 40f);
                     PlaceTracksideBuilding(f, side, frontage);
                     s += frontage + Range(0.5f, 3f);
@@ -114,7 +114,7 @@ namespace ZalveZo
             float setback, depth, height;
             switch (f.Zone)
             {
-                case TrackZone.Main:
+                case TrackZone.Avenue:
                     setback = Range(5f, 10f); depth = Range(16f, 30f);
                     height = Chance(0.25) ? Range(80f, 160f) : Range(22f, 70f);
                     break;
@@ -145,7 +145,7 @@ namespace ZalveZo
             DecorateFacade(bottom, normal, flatFwd, frontage, height, f, side);
 
             // Cabs prowl the widest lanes at street level.
-            if (f.Zone == TrackZone.Main && setback > 6f && Chance(0.4))
+            if (f.Zone == TrackZone.Avenue && setback > 6f && Chance(0.4))
             {
                 var inPos = new Vector3(wall.x, 0f, wall.z) + outward * 1.5f
                             + flatFwd * (Range(-0.3f, 0.3f) * frontage);
@@ -252,7 +252,7 @@ namespace ZalveZo
                 AddSkywaySigns(facadeBottom, normal, along, frontage, height, f.Position.y);
 
             // Flag hoisted off a bracket on the facade.
-            if (f.Zone == TrackZone.Main && height > 14f && Chance(0.3))
+            if (f.Zone == TrackZone.Avenue && height > 14f && Chance(0.3))
             {
                 var hoist = facadeBottom + along * Range(-0.35f, 0.35f) * frontage
                             + Vector3.up * Range(8f, Mathf.Min(height - 3f, 14f));

@@ -1,0 +1,200 @@
+// Stand-in for Steam: Steamworks.NET's SteamAPI, callback dispatch and callback structs, working in-process.
+using System;
+using System.Collections.Generic;
+
+namespace Steamworks
+{
+    public static partial class SteamAPI
+    {
+        public static bool Init() { return true; }
+
+        public static void Shutdown() { Dispatch.Clear(); }
+
+        /// <summary>Delivers the callbacks and call results posted before this call.</summary>
+        public static void RunCallbacks() { Dispatch.Run(); }
+    }
+
+    public static partial class Packsize
+    {
+        public static bool Test() { return true; }
+    }
+
+    public static partial class DllCheck
+    {
+        public static bool Test() { return true; }
+    }
+
+    public static partial class Constants
+    {
+        public const int k_nSteamNetworkingSend_Unreliable = 0;
+        public const int k_nSteamNetworkingSend_NoNagle = 1;
+        public const int k_nSteamNetworkingSend_UnreliableNoNagle = k_nSteamNetworkingSend_Unreliable | k_nSteamNetworkingSend_NoNagle;
+        public const int k_nSteamNetworkingSend_Reliable = 8;
+        public const int k_nSteamNetworkingSend_ReliableNoNagle = k_nSteamNetworkingSend_Reliable | k_nSteamNetworkingSend_NoNagle;
+    }
+
+    public enum EResult
+    {
+        k_EResultNone = 0,
+        k_EResultOK = 1,
+        k_EResultFail = 2,
+        k_EResultNoConnection = 3,
+        k_EResultInvalidParam = 8,
+        k_EResultInvalidState = 11,
+    }
+
+    /// <summary>The queue of posted callbacks and call results, emptied by SteamAPI.RunCallbacks.</summary>
+    internal static class Dispatch
+    {
+        static readonly Queue<Action> pending = new Queue<Action>();
+        static ulong lastCall;
+
+        internal static void Post<T>(T data) { pending.Enqueue(() => Callback<T>.Raise(data)); }
+
+        internal static SteamAPICall_t Call<T>(T result)
+        {
+            var call = new SteamAPICall_t(++lastCall);
+            pending.Enqueue(() => CallResult<T>.Complete(call, result));
+            return call;
+        }
+
+        internal static void Run()
+        {
+            for (int n = pending.Count; n > 0 && pending.Count > 0; n--) pending.Dequeue()();
+        }
+
+        internal static void Clear() { pending.Clear(); }
+    }
+
+    public sealed partial class Callback<T> : IDisposable
+    {
+        public delegate void DispatchDelegate(T param);
+
+        static readonly List<Callback<T>> live = new List<Callback<T>>();
+        DispatchDelegate func;
+
+        public static Callback<T> Create(DispatchDelegate func)
+        {
+            var c = new Callback<T> { func = func };
+            live.Add(c);
+            return c;
+        }
+
+        public void Dispose() { live.Remove(this); }
+
+        internal static void Raise(T data)
+        {
+            foreach (var c in live.ToArray())
+                if (live.Contains(c)) c.func?.Invoke(data);
+        }
+    }
+
+    public sealed partial class CallResult<T> : IDisposable
+    {
+        public delegate void APIDispatchDelegate(T param, bool bIOFailure);
+
+        static readonly List<CallResult<T>> waiting = new List<CallResult<T>>();
+        SteamAPICall_t call = SteamAPICall_t.Invalid;
+        APIDispatchDelegate func;
+
+        public static CallResult<T> Create(APIDispatchDelegate func = null) { return new CallResult<T> { func = func }; }
+
+        public void Set(SteamAPICall_t hAPICall, APIDispatchDelegate func = null)
+        {
+            if (func != null) this.func = func;
+            call = hAPICall;
+            if (!waiting.Contains(this)) waiting.Add(this);
+        }
+
+        public void Dispose()
+        {
+            waiting.Remove(this);
+            call = SteamAPICall_t.Invalid;
+        }
+
+        internal static void Complete(SteamAPICall_t call, T result)
+        {
+            foreach (var r in waiting.ToArray())
+            {
+                if (r.call != call) continue;
+                waiting.Remove(r);
+                r.call = SteamAPICall_t.Invalid;
+                r.func?.Invoke(result, false);
+            }
+        }
+    }
+
+    // ---- callback structs --------------------------------------------------------
+
+    public partial struct GameOverlayActivated_t
+    {
+        public byte m_bActive;
+        public bool m_bUserInitiated;
+        public AppId_t m_nAppID;
+    }
+
+    public partial struct GameLobbyJoinRequested_t
+    {
+        public CSteamID m_steamIDLobby;
+        public CSteamID m_steamIDFriend;
+    }
+
+    public partial struct GameRichPresenceJoinRequested_t
+    {
+        public CSteamID m_steamIDFriend;
+        public string m_rgchConnect;
+    }
+
+    public partial struct LobbyCreated_t
+    {
+        public EResult m_eResult;
+        public ulong m_ulSteamIDLobby;
+    }
+
+    public partial struct LobbyEnter_t
+    {
+        public ulong m_ulSteamIDLobby;
+        public uint m_rgfChatPermissions;
+        public bool m_bLocked;
+        public uint m_EChatRoomEnterResponse;
+    }
+
+    public partial struct LobbyDataUpdate_t
+    {
+        public ulong m_ulSteamIDLobby;
+        public ulong m_ulSteamIDMember;
+        public byte m_bSuccess;
+    }
+
+    public partial struct LeaderboardFindResult_t
+    {
+        public SteamLeaderboard_t m_hSteamLeaderboard;
+        public byte m_bLeaderboardFound;
+    }
+
+    public partial struct LeaderboardScoreUploaded_t
+    {
+        public byte m_bSuccess;
+        public SteamLeaderboard_t m_hSteamLeaderboard;
+        public int m_nScore;
+        public byte m_bScoreChanged;
+        public int m_nGlobalRankNew;
+        public int m_nGlobalRankPrevious;
+    }
+
+    public partial struct SteamNetConnectionStatusChangedCallback_t
+    {
+        public HSteamNetConnection m_hConn;
+        public SteamNetConnectionInfo_t m_info;
+        public ESteamNetworkingConnectionState m_eOldState;
+    }
+
+    public partial struct SteamRelayNetworkStatus_t
+    {
+        public ESteamNetworkingAvailability m_eAvail;
+        public int m_bPingMeasurementInProgress;
+        public ESteamNetworkingAvailability m_eAvailNetworkConfig;
+        public ESteamNetworkingAvailability m_eAvailAnyRelay;
+        public string m_debugMsg;
+    }
+}

@@ -1,0 +1,144 @@
+// Stand-in for Unity: Component, Behaviour and MonoBehaviour (messages found once per type).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public partial class Component : Object
+    {
+        [ThreadStatic] internal static GameObject s_Constructing;
+        internal GameObject m_GameObject;
+        internal int m_TypeIndex = -1;
+
+        public Component() { m_GameObject = s_Constructing; }
+
+        /// <summary>Called right after the component is attached, before Awake.</summary>
+        internal virtual void StandInAdded() { }
+
+        public GameObject gameObject => m_GameObject;
+        public Transform transform => m_GameObject.m_Transform;
+        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
+        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
+        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+    }
+
+    public partial class Behaviour : Component
+    {
+        internal bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value) return;
+                m_Enabled = value;
+                if (this is MonoBehaviour mb && !m_Destroyed) Engine.EnabledChanged(mb);
+            }
+        }
+        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.m_ActiveInHierarchy;
+    }
+
+    public partial class MonoBehaviour : Behaviour
+    {
+        internal BehaviourInfo m_Info;
+        internal bool m_Awoken, m_Live, m_Started, m_StartQueued, m_InLoop, m_Incoming;
+        internal int m_LoopSerial;
+        internal List<Coroutine> m_Coroutines;
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!m_GameObject.m_ActiveInHierarchy || m_Destroyed)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return Coroutines.Start(this, routine);
+        }
+        public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
+        public void StopCoroutine(IEnumerator routine)
+        {
+            if (m_Coroutines == null || routine == null) return;
+            foreach (var c in m_Coroutines.ToArray()) if (c.m_Root == routine) Coroutines.Stop(c);
+        }
+        public void StopAllCoroutines()
+        {
+            if (m_Coroutines == null) return;
+            foreach (var c in m_Coroutines.ToArray()) Coroutines.Stop(c);
+        }
+    }
+
+    /// <summary>The messages one MonoBehaviour type answers, found once by reflection, and its execution order.</summary>
+    sealed class BehaviourInfo
+    {
+        static readonly Dictionary<Type, BehaviourInfo> cache = new Dictionary<Type, BehaviourInfo>();
+        internal int order;
+        internal Action<MonoBehaviour> awake, onEnable, start, update, lateUpdate, fixedUpdate, onGUI, onDisable, onDestroy, onQuit;
+        internal Func<MonoBehaviour, IEnumerator> startRoutine;
+
+        internal static BehaviourInfo Get(Type t)
+        {
+            lock (cache)
+            {
+                if (cache.TryGetValue(t, out var info)) return info;
+                info = new BehaviourInfo
+                {
+                    order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
+                    awake = Action(t, "Awake"), onEnable = Action(t, "OnEnable"), start = Action(t, "Start"),
+                    update = Action(t, "Update"), lateUpdate = Action(t, "LateUpdate"), fixedUpdate = Action(t, "FixedUpdate"),
+                    onGUI = Action(t, "OnGUI"), onDisable = Action(t, "OnDisable"), onDestroy = Action(t, "OnDestroy"),
+                    onQuit = Action(t, "OnApplicationQuit"),
+                };
+                var m = Find(t, "Start");
+                if (m != null && typeof(IEnumerator).IsAssignableFrom(m.ReturnType))
+                    info.startRoutine = Compile<Func<MonoBehaviour, IEnumerator>>(m);
+                return cache[t] = info;
+            }
+        }
+
+        static MethodInfo Find(Type t, string name)
+        {
+            for (var k = t; k != null && k != typeof(MonoBehaviour); k = k.BaseType)
+            {
+                var m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) return m;
+            }
+            return null;
+        }
+
+        static Action<MonoBehaviour> Action(Type t, string name)
+        {
+            var m = Find(t, name);
+            if (m == null || (name == "Start" && m.ReturnType != typeof(void))) return null;
+            return Compile<Action<MonoBehaviour>>(m);
+        }
+
+        static D Compile<D>(MethodInfo m)
+        {
+            var p = Expression.Parameter(typeof(MonoBehaviour));
+            Expression call = Expression.Call(Expression.Convert(p, m.DeclaringType), m);
+            if (typeof(D) == typeof(Func<MonoBehaviour, IEnumerator>)) call = Expression.Convert(call, typeof(IEnumerator));
+            return Expression.Lambda<D>(call, p).Compile();
+        }
+    }
+}
