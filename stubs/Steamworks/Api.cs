@@ -6,7 +6,10 @@ namespace Steamworks
 {
     public static partial class SteamAPI
     {
-        public static bool Init() { return true; }
+        /// <summary>True when the Steam client started the game (it sets SteamAppId) or a steam_appid.txt
+        /// stands in the working folder, as Steam's own Init answers; otherwise the game runs without Steam.</summary>
+        public static bool Init()
+            => System.Environment.GetEnvironmentVariable("SteamAppId") != null || System.IO.File.Exists("steam_appid.txt");
 
         public static void Shutdown() { Dispatch.Clear(); }
 

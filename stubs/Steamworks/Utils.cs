@@ -15,9 +15,11 @@ namespace Steamworks
         const uint SpacewarAppId = 480;
         static readonly AppId_t appId = new AppId_t(ReadAppId());
 
-        // As Steam does for a copy not started by Steam: the id in steam_appid.txt in the working directory.
+        // The id the Steam client started the game with, else, as Steam does for a copy not started by Steam,
+        // the id in steam_appid.txt in the working directory.
         static uint ReadAppId()
         {
+            if (uint.TryParse(Environment.GetEnvironmentVariable("SteamAppId"), out var started) && started != 0) return started;
             try { return uint.TryParse(File.ReadAllText("steam_appid.txt").Trim(), out var id) && id != 0 ? id : SpacewarAppId; }
             catch (IOException) { return SpacewarAppId; }
             catch (UnauthorizedAccessException) { return SpacewarAppId; }
