@@ -1,4 +1,4 @@
-// Stand-in for Unity: Application, Debug and LogType (the log goes to standard output).
+// Stand-in for Unity: Application, Debug and LogType (the log goes to standard output and Player.log).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -105,9 +105,26 @@ namespace UnityEngine
             Emit(type, text, Application.Listening ? new System.Diagnostics.StackTrace(2, false).ToString() : "");
         }
 
+        static StreamWriter playerLog;
+
         static void Emit(LogType type, string condition, string stackTrace)
         {
-            Console.WriteLine(type == LogType.Exception && stackTrace.Length > 0 ? condition + "\n" + stackTrace : condition);
+            string line = type == LogType.Exception && stackTrace.Length > 0 ? condition + "\n" + stackTrace : condition;
+            Console.WriteLine(line);
+            // Player.log, as the player writes it: the last run's moved to Player-prev.log at the first line.
+            lock (queued)
+                try
+                {
+                    if (playerLog == null)
+                    {
+                        string path = Application.consoleLogPath;
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        if (File.Exists(path)) File.Move(path, Path.Combine(Path.GetDirectoryName(path), "Player-prev.log"), true);
+                        playerLog = new StreamWriter(path) { AutoFlush = true };
+                    }
+                    playerLog.WriteLine(line);
+                }
+                catch (IOException) { }
             bool main = System.Threading.Thread.CurrentThread == Engine.mainThread;
             Application.Log(condition, stackTrace, type, false);
             if (main) Application.Log(condition, stackTrace, type, true);
