@@ -16,6 +16,8 @@ namespace ZalveZo.Tests
         public string Home { get; } = Directory.CreateTempSubdirectory("zalvezo-home-").FullName;
         /// <summary>Environment variables set for the game's process, beside HOME.</summary>
         public System.Collections.Generic.Dictionary<string, string> Env { get; } = new System.Collections.Generic.Dictionary<string, string>();
+        /// <summary>Frames paced at 60 a second (no -batchmode), for copies of the game that talk to each other in real time.</summary>
+        public bool Paced { get; set; }
 
         /// <summary>Runs the game to its end: the typed commands in order, then quit unless they end the game.</summary>
         public Game Run(string args, params string[] commands) => Run(args, 120, commands);
@@ -28,7 +30,7 @@ namespace ZalveZo.Tests
                 UseShellExecute = false, WorkingDirectory = Home
             };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            info.ArgumentList.Add("-batchmode");
+            if (!Paced) info.ArgumentList.Add("-batchmode");
             foreach (string a in args.Split(' ', StringSplitOptions.RemoveEmptyEntries)) info.ArgumentList.Add(a);
             info.Environment["HOME"] = Home;
             foreach (var e in Env) info.Environment[e.Key] = e.Value;

@@ -45,13 +45,15 @@ namespace ZalveZo
             elapsed += dt;
             float v = craft.ForwardSpeed;
 
-            // Ease off, then brake; harder when the end of the course is near
+            // Ease off, then brake; harder for a corner it would not make, or the end of a course
             float easeTime = Player ? 1.5f : 0.8f;
             float throttle = Mathf.Lerp(throttleAtFinish, 0f, elapsed / easeTime);
             float brake = 0f;
-            if (v > Crawl && elapsed > easeTime * 0.5f)
+            if (v > Crawl)
             {
-                brake = Mathf.Clamp01((v - Crawl) / 30f) * (Player ? 0.25f : 0.4f);
+                if (elapsed > easeTime * 0.5f) brake = Mathf.Clamp01((v - Crawl) / 30f) * (Player ? 0.25f : 0.4f);
+                float safe = AIDriver.SafeSpeed(craft, track, index, 0.9f, craft.BrakeDecel * 0.6f, 0.2f);
+                if (v > safe + 1f) brake = Mathf.Max(brake, Mathf.Clamp01((v - safe) / 5f));
                 if (!track.Loop)
                 {
                     float left = track.LastDistance - here.Distance - 15f;
@@ -60,12 +62,9 @@ namespace ZalveZo
                 }
             }
 
-            // Along the line, looking further ahead the faster it goes
-            float reach = Mathf.Clamp(8f + Mathf.Max(v, 0f) * 0.35f, 8f, 50f);
-            TrackFrame aim = track[index + Mathf.Max(1, Mathf.RoundToInt(reach / track.Spacing))];
-            float half = Mathf.Max(0.5f, aim.HalfWidth - EdgeMargin);
-            Vector3 local = craft.transform.InverseTransformPoint(aim.Lateral(Mathf.Clamp(line, -half, half)));
-            float steer = v < 1f ? 0f : Mathf.Clamp(Mathf.Atan2(local.x, local.z) * 2f, -1f, 1f);
+            // Along its line, inside the edges
+            float half = Mathf.Max(0.5f, here.HalfWidth - EdgeMargin);
+            float steer = v < 1f ? 0f : AIDriver.Steer(craft, track, index, Mathf.Clamp(line, -half, half), out _, out _);
 
             return new CraftControls { Throttle = throttle, Brake = brake, Steer = steer };
         }

@@ -435,10 +435,10 @@ namespace UnityEngine
             float inv = 1f / det;
             Vector3 s = o - a;
             float u = Dot(s, p) * inv;
-            if (u < 0f || u > 1f) return false;
+            if (u < -1e-5f || u > 1f + 1e-5f) return false;   // a little slack: a ray through a shared edge or corner hits
             Vector3 q = Cross(s, e1);
             float v = Dot(d, q) * inv;
-            if (v < 0f || u + v > 1f) return false;
+            if (v < -1e-5f || u + v > 1f + 1e-5f) return false;
             t = Dot(e2, q) * inv;
             return t >= 0f;
         }

@@ -32,7 +32,7 @@ namespace ZalveZo
 
 
 
-        public static GameSettings Current { get; private set; } = Load();
+        public static GameSettings Current { get => current ??= Load(); private set => current = value; } static GameSettings current; // loaded on first use: Load needs FrameCaps, RenderScales and SpareKeys, initialised below
 
 
 

@@ -30,7 +30,6 @@ namespace ZalveZo
         float wobble, wobbleTarget, wobbleTimer;
         float stuck, reversing;
         bool boosting;
-        int dbg;
 
         /// <summary>This driver's own racer, for the rubber band; unset means none.</summary>
         public RacerState Self;
@@ -69,31 +68,25 @@ namespace ZalveZo
             if (index < 0 && Self != null && Self.Index >= 0) index = Self.Index;
             index = track.ClosestIndex(pos, index, 50);
             TrackFrame here = track[index];
-            float v = craft.ForwardSpeed;
+            float v = Mathf.Max(craft.ForwardSpeed, 0f);
             float lateral = Vector3.Dot(pos - here.Position, here.Right);
             float push = Push();
 
             // --- How fast: the slowest corner ahead, with room to brake for it -------------------
             float corner = pace.Corner * style.Corner * Mathf.Lerp(0.6f, 1f, skill) * (1f + 0.03f * push);
             float decel = craft.BrakeDecel * 0.8f / Mathf.Max(0.5f, style.Brake);
-            float lag = Mathf.Lerp(0.45f, 0.12f, skill);
-            float look = Mathf.Max(v, 0f) * Mathf.Max(v, 0f) / (2f * decel) + Mathf.Max(v, 0f) * lag + 30f;
-            int steps = Mathf.CeilToInt(look / track.Spacing);
-            float target = float.MaxValue;
+            float target = SafeSpeed(craft, track, index, corner, decel, Mathf.Lerp(0.45f, 0.12f, skill));
+
+            // The bend across the boost look-ahead, and the sharpest corner coming up
             float bendAhead = 0f, sharpest = 0f;
-            float boostLook = Mathf.Max(v, 20f) * 1.5f + 20f;
-            for (int i = 1; i <= steps; i++)
+            float boostLook = Mathf.Max(v, 20f) * 1.5f + 20f, cornerLook = 20f + v * 1.2f;
+            for (int i = 1, n = Mathf.CeilToInt(Mathf.Max(boostLook, cornerLook) / track.Spacing); i <= n; i++)
             {
-                if (!track.Loop && index + i >= track.Count) break;
                 TrackFrame a = track[index + i];
-                float d = i * track.Spacing;
-                float k = Mathf.Abs(a.Curvature);
-                if (d <= boostLook) bendAhead += k * track.Spacing;
-                if (d <= 20f + Mathf.Max(v, 0f) * 1.2f && k > Mathf.Abs(sharpest)) sharpest = a.Curvature;
-                if (a.Gap || k < 1e-4f) continue;
-                float vCorner = CornerSpeed(craft, k) * corner * Mathf.Lerp(0.7f, 1f, TrackSurface.For(a.Zone).Grip);
-                float room = Mathf.Max(0f, d - Mathf.Max(v, 0f) * lag);
-                target = Mathf.Min(target, Mathf.Sqrt(vCorner * vCorner + 2f * decel * room));
+                float c = Mathf.Abs(a.Curvature)
+                          * Mathf.Sign(Vector3.Dot(Vector3.Cross(track[index + i - 1].Forward, track[index + i + 1].Forward), here.Up));
+                if (i * track.Spacing <= boostLook) bendAhead += Mathf.Abs(c) * track.Spacing;
+                if (i * track.Spacing <= cornerLook && Mathf.Abs(c) > Mathf.Abs(sharpest)) sharpest = c;
             }
 
             // --- Where: its lane, the inside of the corner, a pad, and a little wobble -----------
@@ -106,83 +99,139 @@ namespace ZalveZo
             }
             wobble = Mathf.MoveTowards(wobble, wobbleTarget, dt * 0.8f);
 
-            float reach = Mathf.Clamp(8f + Mathf.Max(v, 0f) * 0.35f, 8f, 60f);
-            TrackFrame aim = track[index + Mathf.Max(1, Mathf.RoundToInt(reach / track.Spacing))];
-            float half = Mathf.Max(0.5f, aim.HalfWidth - EdgeMargin);
+            TrackFrame aim = track[index + Mathf.Max(1, Mathf.RoundToInt((8f + v * 0.35f) / track.Spacing))];
+            float narrowest = Mathf.Min(aim.HalfWidth, here.HalfWidth);
+            float half = Mathf.Max(0.5f, narrowest - Mathf.Max(EdgeMargin, narrowest * 0.3f));
             float inside = Mathf.Clamp01(Mathf.Abs(sharpest) * 70f) * 0.6f * skill;
             float line = Mathf.Lerp(lane * half, Mathf.Sign(sharpest) * half * 0.8f, inside) + wobble;
             if (aim.Gap || here.Gap) line = 0f;   // over a break in the road, the middle is the safe way
-            if (Pads != null && PadAhead(here, lateral, Mathf.Max(v, 0f), out float padLateral)) line = padLateral;
+            // A pad, where the road runs straight enough to reach it without giving up the corner
+            if (Pads != null && bendAhead * Mathf.Rad2Deg < StraightBend
+                && PadAhead(here, lateral, v, out float padLateral)) line = padLateral;
             line = Mathf.Clamp(line, -half, half);
 
-            // Pure pursuit along the velocity: the arc that reaches the aim point
-            Vector3 point = aim.Lateral(line);
-            Vector3 local = craft.transform.InverseTransformPoint(point);
-            Vector3 heading = craft.transform.InverseTransformDirection(craft.Body.linearVelocity);
-            float toPoint = Mathf.Atan2(local.x, local.z);
-            float alpha = v > 8f ? Mathf.DeltaAngle(Mathf.Atan2(heading.x, heading.z) * Mathf.Rad2Deg,
-                                                    toPoint * Mathf.Rad2Deg) * Mathf.Deg2Rad
-                                 : toPoint;
-            float distance = Mathf.Max(new Vector2(local.x, local.z).magnitude, 1f);
-            float wantYaw = 2f * Mathf.Max(v, 6f) * Mathf.Sin(alpha) / distance;
-            float canYaw = TurnAt(craft, v);
-            float steer = Mathf.Abs(toPoint) > 1.6f ? Mathf.Sign(toPoint) : Mathf.Clamp(wantYaw / canYaw, -1f, 1f);
-            // At an edge and still heading out over it: turn back in, whatever the aim point says
-            if (Mathf.Abs(lateral) > here.HalfWidth - 1f
-                && Vector3.Dot(craft.Body.linearVelocity, here.Right) * Mathf.Sign(lateral) > 1f)
-                steer = -Mathf.Sign(lateral) * Mathf.Max(0.5f, Mathf.Abs(steer));
+            var controls = new CraftControls { Steer = Steer(craft, track, index, line, out float wantYaw, out float path) };
 
-            var c = new CraftControls { Steer = steer };
-            if (System.Environment.GetEnvironmentVariable("AIDBG") != null && lane == 0f && (dbg++ % 10) == 0)
-                Debug.Log($"AIDBG i{index} d{here.Distance:F0} lat{lateral:F1}/{here.HalfWidth:F1} v{v:F1} tgt{target:F1} line{line:F1} toP{toPoint:F2} a{alpha:F2} want{wantYaw:F2} can{canYaw:F2} st{steer:F2} fwd{Vector3.Dot(craft.transform.forward, here.Forward):F2} pos{pos} local{local} vel{craft.Body.linearVelocity}");
-
-            // More turn than the steering has: the airbrake on the inside
-            float short01 = Mathf.Abs(wantYaw) / canYaw - 1.05f;
-            if (short01 > 0f && v > 20f && Mathf.Abs(toPoint) <= 1.6f)
+            // More turn than the steering has: some airbrake on the inside (it costs grip)
+            float shortOf = Mathf.Abs(wantYaw) / TurnAt(craft, v) - 1.05f;
+            if (shortOf > 0f && v > 20f && Mathf.Abs(path) < 1.6f)
             {
-                float air = Mathf.Clamp01(short01 * 3f) * skill;
-                if (wantYaw > 0f) c.AirbrakeRight = air; else c.AirbrakeLeft = air;
+                float air = Mathf.Clamp01(shortOf * 2f) * 0.5f * skill;
+                if (wantYaw > 0f) controls.AirbrakeRight = air; else controls.AirbrakeLeft = air;
             }
 
             // --- Throttle, brake and boost ---------------------------------------------------------
+            // Asking for more turn than there is: no faster, and slower if it is well short
             float over = v - target;
-            float ease = 1f + 0.08f * Mathf.Min(0f, push);   // ahead of the players: a little off the pedal
-            if (over > 4f) c.Brake = Mathf.Clamp01(over / 12f);
-            else if (over > 0f) c.Throttle = (1f - over / 4f) * 0.3f;
-            else c.Throttle = ease;
+            if (shortOf > -0.05f) over = Mathf.Max(over, 0.5f + shortOf * 10f);
+            if (over > 1f) controls.Brake = Mathf.Clamp01(over / 5f);
+            else if (over > 0f) controls.Throttle = (1f - over) * 0.3f;
+            else controls.Throttle = 1f + 0.08f * Mathf.Min(0f, push);   // ahead of the players: a little off
 
             float reserve = Mathf.Clamp01((1f - pace.Boost) * 0.6f - 0.2f * Mathf.Max(0f, push)) + 0.05f;
-            bool straight = bendAhead * Mathf.Rad2Deg < StraightBend + style.BoostTurn;
-            bool roomToBoost = target > Mathf.Min(craft.BoostMaxSpeed, v + 25f);
-            bool want = straight && roomToBoost && craft.Grounded && c.Brake == 0f && Mathf.Abs(steer) < 0.5f
-                        && Mathf.Abs(toPoint) < 0.6f && push > -0.5f;
+            bool want = bendAhead * Mathf.Rad2Deg < StraightBend + style.BoostTurn
+                        && target > Mathf.Min(craft.BoostMaxSpeed, v + 25f)
+                        && craft.Grounded && controls.Brake == 0f && Mathf.Abs(controls.Steer) < 0.5f
+                        && Mathf.Abs(path) < 0.3f && push > -0.5f;
             boosting = want && craft.BoostEnergy > (boosting ? reserve - 0.03f : reserve + 0.1f);
-            c.Boost = boosting;
+            controls.Boost = boosting;
 
             // --- Stuck against something: back off it, turning towards the road -------------------
             if (reversing > 0f)
             {
                 reversing -= dt;
-                return new CraftControls { Brake = 1f, Steer = Mathf.Sign(toPoint) };
+                return new CraftControls { Brake = 1f, Steer = controls.Steer };
             }
-            stuck = c.Throttle > 0.5f && v < 2f ? stuck + dt : 0f;
+            stuck = controls.Throttle > 0.5f && craft.ForwardSpeed < 2f ? stuck + dt : 0f;
             if (stuck > 1.5f)
             {
                 stuck = 0f;
                 reversing = 1.2f;
             }
-            return c;
+            return controls;
         }
 
+        /// <summary>The steering that takes a craft onto a line (metres right of the middle of
+        /// the road): the road's own bend just ahead fed forward, and the heading of the craft's
+        /// path drawn towards one that closes on the line no steeper than can be straightened out
+        /// of in time. wantYaw is the yaw rate asked for, path the path's angle off the road.</summary>
+        internal static float Steer(HoverCraft craft, TrackSpline track, int index, float line,
+                                    out float wantYaw, out float path)
+        {
+            TrackFrame here = track[index];
+            float v = Mathf.Max(craft.ForwardSpeed, 0f);
+            float lateral = Vector3.Dot(craft.transform.position - here.Position, here.Right);
+            Vector3 velocity = Vector3.ProjectOnPlane(craft.Body.linearVelocity, here.Up);
+            Vector3 nose = Vector3.ProjectOnPlane(craft.transform.forward, here.Up);
+            path = Vector3.SignedAngle(here.Forward, v > 8f ? velocity : nose, here.Up) * Mathf.Deg2Rad;
+            float canYaw = TurnAt(craft, v);
+
+            // At heading h the craft needs v·h²/(2·yaw) metres to straighten up
+            float off = line - lateral;
+            float closing = Mathf.Sign(off) * Mathf.Min(0.25f, 0.04f * Mathf.Abs(off),
+                0.7f * Mathf.Sqrt(2f * canYaw * Mathf.Abs(off) / Mathf.Max(v, 10f)));
+            // The road's bend about this stretch's own up (a freeform track measures its
+            // curvature about another normal)
+            int j = index + Mathf.RoundToInt(v * 0.3f / track.Spacing);
+            TrackFrame soon = track[j];
+            float bend = Vector3.SignedAngle(track[j - 2].Forward, track[j + 2].Forward, here.Up)
+                         * Mathf.Deg2Rad / (4f * track.Spacing);
+            wantYaw = v * bend + 1.5f * (closing - path);
+
+            // Facing back down the road: turn round the short way
+            float facing = Vector3.SignedAngle(nose, here.Forward, here.Up) * Mathf.Deg2Rad;
+            float steer = Mathf.Abs(facing) > 1.6f ? Mathf.Sign(facing) : Mathf.Clamp(wantYaw / canYaw, -1f, 1f);
+            // Near an edge (of this stretch or of the narrower one coming) and not heading away
+            // from it: turn back in, harder the closer it is, whatever the line says
+            float edge = Mathf.Min(here.HalfWidth, soon.HalfWidth) - 2.5f;
+            if (Mathf.Abs(lateral) > edge && path * Mathf.Sign(lateral) > -0.05f)
+            {
+                float inward = Mathf.Lerp(0.4f, 1f, Mathf.Clamp01((Mathf.Abs(lateral) - edge) / 1.5f));
+                if (-steer * Mathf.Sign(lateral) < inward) steer = -Mathf.Sign(lateral) * inward;
+            }
+            return steer;
+        }
+
+        /// <summary>The fastest a craft can go now and still make every corner within braking
+        /// distance: corner is the share of the craft's turn limit used, decel the braking
+        /// counted on, lag the seconds before the brakes come on.</summary>
+        internal static float SafeSpeed(HoverCraft craft, TrackSpline track, int index,
+                                        float corner, float decel, float lag)
+        {
+            float v = Mathf.Max(craft.ForwardSpeed, 0f);
+            float look = v * v / (2f * decel) + v * lag + 30f;
+            float target = float.MaxValue;
+            for (int i = 1, n = Mathf.CeilToInt(look / track.Spacing); i <= n; i++)
+            {
+                if (!track.Loop && index + i >= track.Count) break;
+                TrackFrame a = track[index + i];
+                float k = Mathf.Abs(a.Curvature);
+                if (a.Gap || k < 1e-4f) continue;
+                float vCorner = CornerSpeed(craft, k) * 0.92f * corner
+                                * Mathf.Lerp(0.7f, 1f, TrackSurface.For(a.Zone).Grip);
+                float room = Mathf.Max(0f, i * track.Spacing - v * lag);
+                target = Mathf.Min(target, Mathf.Sqrt(vCorner * vCorner + 2f * decel * room));
+            }
+            return target;
+        }
+
+        // The share of each step's yaw the body actually turns through: HoverCraft eases the body
+        // towards the turned heading at 18 a second (36 on the decks) rather than setting it.
+        static float Follow(HoverCraft craft)
+            => 1f - Mathf.Exp(-(craft.DeckHold ? 36f : 18f) * Time.fixedDeltaTime);
+
         // The highest yaw rate the craft can hold at a speed (HoverCraft: TurnRate × 1.25 at rest,
-        // × 0.85 at top speed).
+        // × 0.85 at top speed, of which the body follows its share).
         static float TurnAt(HoverCraft craft, float v)
-            => craft.TurnRate * Mathf.Lerp(1.25f, 0.85f, Mathf.Clamp01(v / craft.MaxSpeed));
+            => craft.TurnRate * Mathf.Lerp(1.25f, 0.85f, Mathf.Clamp01(v / craft.MaxSpeed)) * Follow(craft);
 
         // The speed at which a bend of curvature k takes exactly the craft's whole turn rate:
-        // v·k = TurnRate·(1.25 − 0.4·v/MaxSpeed).
+        // v·k = F·TurnRate·(1.25 − 0.4·v/MaxSpeed).
         static float CornerSpeed(HoverCraft craft, float k)
-            => craft.TurnRate * 1.25f / (k + craft.TurnRate * 0.4f / craft.MaxSpeed);
+        {
+            float turn = craft.TurnRate * Follow(craft);
+            return turn * 1.25f / (k + turn * 0.4f / craft.MaxSpeed);
+        }
 
         // Ahead of the players: below zero, down to -Rubber. Behind them: above zero.
         float Push()
@@ -208,7 +257,7 @@ namespace ZalveZo
                 if (track.Loop && ahead < 0f) ahead += track.Length;
                 if (ahead < 2f || ahead > range || ahead >= best) continue;
                 // Too far across for the distance left
-                if (Mathf.Abs(p.Lateral - lateral) > p.HalfWidth + ahead * 0.3f) continue;
+                if (Mathf.Abs(p.Lateral - lateral) > p.HalfWidth + ahead * 0.08f) continue;
                 best = ahead;
                 padLateral = p.Lateral;
             }

@@ -121,7 +121,7 @@ namespace ZalveZo
                         if (who >= 100) unreliable++;
                         else if (who >= clients.Count) stray++;
                         else if (n != hostNext[who]) garbled++;
-                        else hostNext[who]++;
+                        else { hostNext[who]++; hostSawPeers[who] = e.Peer; }
                     }
                 host.Events.Clear();
                 for (var i = 0; i < clients.Count; i++)

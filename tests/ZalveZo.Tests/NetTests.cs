@@ -1,0 +1,92 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace ZalveZo.Tests
+{
+    /// <summary>Online play by IP address: the transport's own test, and two copies of the game on loopback.</summary>
+    public class NetTests
+    {
+        [Fact]
+        public void TheTransportPassesItsOwnTestUnderLoss()
+        {
+            var game = new Game();
+            string folder = Path.Combine(game.Home, "net");
+            // -neonTestNet hosts on the session port + 7 and expects no answer on the one after.
+            game.Run($"-neonTestNet {folder} -neonNetPort {FreeUdpPort() - 7}", 90);
+            string[] lines = File.ReadAllLines(Path.Combine(folder, "net_test.txt"));
+            Assert.True(lines.Length == 12 && lines.Take(11).All(l => l.StartsWith("PASS: ")), string.Join("\n", lines));
+            Assert.Equal("ALL PASSED", lines[11]);
+        }
+
+        [Fact]
+        public void AClientSeesTheHostsTrackInTheLobbyAndTheHostSeesItLeave()
+        {
+            var (host, client) = Pair("-neonTestLobby", 60);
+            Passes(host, "host: someone joined", "host: track stepped from ", "host: the other racer left");
+            Passes(client, "client: in the lobby", "client: saw the host's change to ", "client: left");
+
+            string track = Regex.Match(host.Output, @"track stepped from .+ to (.+), \d+ laps").Groups[1].Value;
+            string seen = File.ReadAllText(Path.Combine(client.Home, "out", "client_2_changed.png.txt"));
+            Assert.Contains("CONNECTED TO 127.0.0.1:", seen);
+            Assert.Contains(track, seen);
+            Assert.DoesNotContain("RACER-2", File.ReadAllText(Path.Combine(host.Home, "out", "host_3_alone.png.txt")));
+        }
+
+        [Fact]
+        public void HostAndClientRaceToTheSameResults()
+        {
+            // The first race of the driver's rematch scenario; both quit once its results are shown.
+            var (host, client) = Pair("-neonTestNetRace", 150, "wait 95", "quit");
+            foreach (var (game, me) in new[] { (host, "host"), (client, "client") })
+                Passes(game, me + ": lobby with 2 racers", me + ": countdown began",
+                    me + ": remote craft were carried on", me + ": results in at ");
+
+            string hostResults = Standings(host, "host"), clientResults = Standings(client, "client");
+            Assert.Contains("RACER-1", hostResults);
+            Assert.Contains("RACER-2", hostResults);
+            Assert.Equal(hostResults, clientResults);
+        }
+
+        // A client and a host on a free port of 127.0.0.1, both paced in real time as a user's copies are. The
+        // client goes first: the drivers expect it in the lobby before the host acts, and it calls for ten seconds.
+        static (Game host, Game client) Pair(string driver, int seconds, params string[] commands)
+        {
+            int port = FreeUdpPort();
+            var host = new Game { Paced = true };
+            var client = new Game { Paced = true };
+            var joining = Task.Run(() => client.Run($"-neonNetJoin 127.0.0.1:{port} {driver} {Path.Combine(client.Home, "out")}", seconds, commands));
+            Thread.Sleep(2000);
+            var hosting = Task.Run(() => host.Run($"-neonNetHost -neonNetPort {port} {driver} {Path.Combine(host.Home, "out")}", seconds, commands));
+            Task.WhenAll(joining, hosting).GetAwaiter().GetResult();
+            return (host, client);
+        }
+
+        static void Passes(Game game, params string[] steps)
+        {
+            Assert.DoesNotContain("TEST FAIL:", game.Output);
+            foreach (string step in steps) Assert.True(game.Output.Contains("TEST PASS: " + step), step + " in:\n" + game);
+        }
+
+        // The standings on the first results screen, without the lines that differ by copy (records, options).
+        static string Standings(Game game, string me)
+        {
+            string file = Directory.GetFiles(Path.Combine(game.Home, "out"), me + "_*_results.png.txt")
+                .OrderBy(f => int.Parse(Path.GetFileName(f).Split('_')[1])).First();
+            var lines = File.ReadAllLines(file).TakeWhile(l => !l.StartsWith("★") && !l.StartsWith("FL ="));
+            return string.Join("\n", lines);
+        }
+
+        static int FreeUdpPort()
+        {
+            using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)socket.LocalEndPoint).Port;
+        }
+    }
+}
