@@ -95,8 +95,8 @@ namespace Player
     }
 
     /// <summary>
-    /// The game's scene, as the editor would have saved it: the main camera, the boost volume and the
-    /// RaceWorld that builds everything else from code, with its materials.
+    /// The game's scene, as the editor would have saved it: the main camera, the boost volume, the global sky
+    /// volume and the moon, and the RaceWorld that builds everything else from code, with its materials.
     /// </summary>
     public static class Scene
     {
@@ -113,6 +113,23 @@ namespace Player
             boost.isGlobal = true;
             boost.weight = 0f;
             boost.profile = new VolumeProfile();
+
+            // The night's sky, fog and grading, and the moon, which the weather and the space skies take over.
+            var skyObject = new GameObject("Sky and Fog Volume");
+            Volume sky = skyObject.AddComponent<Volume>();
+            sky.isGlobal = true;
+            sky.profile = new VolumeProfile();
+            sky.profile.Add<GradientSky>(true);
+            sky.profile.Add<Fog>(true);
+            sky.profile.Add<Bloom>(true);
+            sky.profile.Add<WhiteBalance>(true);
+            sky.profile.Add<ChromaticAberration>(true);
+            sky.profile.Add<MotionBlur>(true);
+            var moonObject = new GameObject("Directional Light");
+            moonObject.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            Light moon = moonObject.AddComponent<Light>();
+            moon.type = LightType.Directional;
+            moonObject.AddComponent<HDAdditionalLightData>();
 
             // Serialized fields are in place before Awake, as a scene load leaves them.
             var worldObject = new GameObject("RaceWorld");
