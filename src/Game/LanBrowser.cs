@@ -43,7 +43,7 @@ namespace ZalveZo
                 var ask = new byte[] { (byte)'N', (byte)'R', 1, 8 };
                 // Once a second, to the broadcast address and to this machine,
                 // so a game hosted here is found too.
-                foreach (var to in new[] { IPAddress.Broadcast, IPAddress.Loopback })
+                foreach (var to in new[] { DevArgs.Value("-neonLanBroadcast") is string b ? IPAddress.Parse(b) : IPAddress.Broadcast, IPAddress.Loopback })
                     try { socket.SendTo(ask, new IPEndPoint(to, port)); }
                     catch (SocketException) { }
             }

@@ -79,7 +79,7 @@ namespace ZalveZo
             {
                 // bounded by how many frames there are to take — not by the flag, which a capture that was
                 // told to stop may never set
-                while (written <= upToSlot && last != null)
+                while (written <= upToSlot && (last != null || (pending.Count > 0 && (all || pending.Peek().IsCompleted))))
                 {
                     while (pending.Count > 0 && (all || pending.Peek().IsCompleted))
                     {

@@ -16,10 +16,12 @@ namespace ZalveZo.Tests
         public string Home { get; } = Directory.CreateTempSubdirectory("zalvezo-home-").FullName;
         /// <summary>Environment variables set for the game's process, beside HOME.</summary>
         public System.Collections.Generic.Dictionary<string, string> Env { get; } = new System.Collections.Generic.Dictionary<string, string>();
+        /// <summary>The LAN search's flag: it asks this machine rather than the network's broadcast address.</summary>
+        public const string LanHere = "-neonLanBroadcast 127.0.0.1";
         /// <summary>Frames paced at 60 a second (no -batchmode), for copies of the game that talk to each other in real time.</summary>
         public bool Paced { get; set; }
 
-        /// <summary>Runs the game to its end: the typed commands in order, then quit unless they end the game.</summary>
+        /// <summary>Runs the game to its end: the typed commands in order (the last a quit, unless the game ends itself).</summary>
         public Game Run(string args, params string[] commands) => Run(args, 120, commands);
 
         public Game Run(string args, int timeoutSeconds, params string[] commands)

@@ -18,7 +18,7 @@ namespace ZalveZo.Tests
             var game = new Game();
             string folder = Path.Combine(game.Home, "net");
             // -neonTestNet hosts on the session port + 7 and expects no answer on the one after.
-            game.Run($"-neonTestNet {folder} -neonNetPort {FreeUdpPort() - 7}", 90);
+            game.Run($"{Game.LanHere} -neonTestNet {folder} -neonNetPort {FreeUdpPort() - 7}", 90);
             string[] lines = File.ReadAllLines(Path.Combine(folder, "net_test.txt"));
             Assert.True(lines.Length == 12 && lines.Take(11).All(l => l.StartsWith("PASS: ")), string.Join("\n", lines));
             Assert.Equal("ALL PASSED", lines[11]);
@@ -60,9 +60,9 @@ namespace ZalveZo.Tests
             int port = FreeUdpPort();
             var host = new Game { Paced = true };
             var client = new Game { Paced = true };
-            var joining = Task.Run(() => client.Run($"-neonNetJoin 127.0.0.1:{port} {driver} {Path.Combine(client.Home, "out")}", seconds, commands));
+            var joining = Task.Run(() => client.Run($"{Game.LanHere} -neonNetJoin 127.0.0.1:{port} {driver} {Path.Combine(client.Home, "out")}", seconds, commands));
             Thread.Sleep(2000);
-            var hosting = Task.Run(() => host.Run($"-neonNetHost -neonNetPort {port} {driver} {Path.Combine(host.Home, "out")}", seconds, commands));
+            var hosting = Task.Run(() => host.Run($"{Game.LanHere} -neonNetHost -neonNetPort {port} {driver} {Path.Combine(host.Home, "out")}", seconds, commands));
             Task.WhenAll(joining, hosting).GetAwaiter().GetResult();
             return (host, client);
         }

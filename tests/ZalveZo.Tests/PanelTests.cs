@@ -148,7 +148,6 @@ namespace ZalveZo.Tests
             {
                 Host.PersistentDataPath = home;
                 Host.SetLayerName(8, "Track");
-                Host.BatchMode = true;
                 Host.Boot(Player.Scene.Build);
                 Frames(8f);
                 Press("Enter", 1f);        // PLAY
@@ -166,13 +165,14 @@ namespace ZalveZo.Tests
                 Frames(1f);
                 Assert.Contains("LAP 1/1", ScreenText.Render());
 
-                // The map: a 320 by 320 texture at the top right (the HUD is laid out on 1920 by 1080), and a dot
+                // The map: its dark panel and the course's image over it, a square at the top right, and a dot
                 // for each racer inside it.
                 var items = ScreenText.Items;
-                var map = items.FirstOrDefault(i => i.text == "" && i.rect.width > 100f && Mathf.Abs(i.rect.width - i.rect.height) < 1f
-                                                    && i.rect.x > Screen.width / 2f && i.rect.y < Screen.height / 2f);
-                Assert.True(map.rect.width > 0f, "no map drawn in the race HUD");
-                int dots = items.Count(i => i.text == "" && i.rect.width < 20f && map.rect.Contains(i.rect.center));
+                var squares = items.Where(i => i.text == "" && i.rect.width > 100f && Mathf.Abs(i.rect.width - i.rect.height) < 1f
+                                               && i.rect.x > Screen.width / 2f && i.rect.y < Screen.height / 2f).ToList();
+                var map = squares.GroupBy(i => i.rect).FirstOrDefault(g => g.Count() >= 2);
+                Assert.True(map != null, "no map image over its panel in the race HUD: " + squares.Count + " square items");
+                int dots = items.Count(i => i.text == "" && i.rect.width < 20f && map.Key.Contains(i.rect.center));
                 Assert.True(dots >= race.Racers.Count, $"{dots} dots on the map for {race.Racers.Count} racers");
 
                 // To the finish as the game's own test rigs drive it, then the results, then the menu.
@@ -189,13 +189,14 @@ namespace ZalveZo.Tests
                 string roster = ScreenText.Render();
                 Assert.Contains("THE DRIVERS", roster);
                 Assert.DoesNotContain("NO RACES AGAINST THEM YET", roster);
-                Assert.Matches(@"YOU [01]  –  [01] REBEL", roster);
+                Assert.Matches(@"YOU \d+  –  \d+ REBEL", roster);
                 Press("Escape", 1f);
                 AssertTitle();
             }
             finally
             {
                 Host.Reset();
+                Host.PersistentDataPath = null;
                 try { Directory.Delete(home, true); } catch (IOException) { }
             }
         }

@@ -51,7 +51,7 @@ namespace ZalveZo.Tests
         [Fact]
         public void ARaceHostedOnSteamFromTheOnlineMenuStarts()
         {
-            var game = SteamGame().Run("-neonOnline", "wait 8", "press Enter", "wait 1",
+            var game = SteamGame().Run(Game.LanHere + " -neonOnline", "wait 8", "press Enter", "wait 1",
                 "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2",
                 "press Enter", "wait 1", "press Enter", "wait 1", "screen",
                 "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2",

@@ -15,7 +15,7 @@ namespace ZalveZo
 
         RaceManager race;
         Camera view;
-        GUIStyle tag;
+        GUIStyle tagStyle;
 
         public void Init(RaceManager race, Camera camera)
         {
@@ -31,7 +31,7 @@ namespace ZalveZo
             var me = race.Player;
             if (me == null || me.Craft == null) return;
 
-            tag ??= NeonGui.WithDisplayFont(new GUIStyle { fontSize = 22, alignment = TextAnchor.LowerCenter });
+            tagStyle ??= NeonGui.WithDisplayFont(new GUIStyle { fontSize = 22, alignment = TextAnchor.LowerCenter });
             GUI.depth = 1; // under the HUD
             float k = Screen.height / 1080f;
             GUI.matrix = Matrix4x4.Scale(new Vector3(k, k, 1f));
@@ -49,7 +49,7 @@ namespace ZalveZo
 
                 float alpha = 1f - Mathf.Clamp01((far - FadeFrom) / (Range - FadeFrom));
                 int size = Mathf.RoundToInt(Mathf.Lerp(24f, 14f, Mathf.Clamp01(far / Range)));
-                var style = NeonGui.Derive(tag, size);
+                var style = NeonGui.Derive(tagStyle, size);
                 string text = $"P{racer.Position}  {racer.Craft.DisplayName.ToUpperInvariant()}";
                 var at = new Vector2(sp.x / k, (Screen.height - sp.y) / k);
                 float w = style.CalcSize(new GUIContent(text)).x + 8f;

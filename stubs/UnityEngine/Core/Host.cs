@@ -65,9 +65,9 @@ namespace UnityEngine.StandIn
         public static void Frame()
         {
             if (QuitRequested) return;
+            Time.BeginFrame(FrameSeconds);
             InputSystem.InputSystem.StandInBeginFrame();
             Debug.DispatchQueued();
-            Time.BeginFrame(FrameSeconds);
             Engine.RunStarts();
             while (Time.NextFixedStep())
             {
