@@ -9,7 +9,12 @@ using Xunit;
 
 namespace ZalveZo.Tests
 {
+    /// <summary>The copies race in real time, so they run alone, after the rest, with the machine to themselves.</summary>
+    [CollectionDefinition("RealTime", DisableParallelization = true)]
+    public class RealTimeCollection { }
+
     /// <summary>Online play by IP address: the transport's own test, and two copies of the game on loopback.</summary>
+    [Collection("RealTime")]
     public class NetTests
     {
         [Fact]

@@ -95,13 +95,14 @@ namespace ZalveZo.Tests
             }
             finally
             {
+                TitleScreen.SetLaps(3);   // the game's statics outlive Host.Reset: the picker as a fresh start has it
                 Host.Reset();
                 if (Directory.Exists(data)) Directory.Delete(data, true);
             }
         }
     }
 
-    public class PaceRunTests
+    public class RaceRunTests
     {
         [Fact]
         public void ThePaceRunRacesTheBenchmarkAgainstTheFieldAndWritesItsReport()
@@ -126,6 +127,67 @@ namespace ZalveZo.Tests
             float time = float.Parse(first[4], System.Globalization.CultureInfo.InvariantCulture);
             float best = float.Parse(first[6].Substring(5), System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(best, time * 0.9f, time);
+        }
+
+        [Fact]
+        public void TheResultsRunListsEveryFinisherInOrderAndRacesAgain()
+        {
+            var game = new Game();
+            game.Run("-neonTestResults " + Path.Combine(game.Home, "shots"));
+
+            var line = System.Text.RegularExpressions.Regex.Match(game.Output, @"TEST results:((?: \[\d\. [^\]]+\])+);");
+            Assert.True(line.Success, game.ToString());
+            var rows = System.Text.RegularExpressions.Regex.Matches(line.Groups[1].Value, @"\[(\d)\. (\w+) (\d+\.\d+)\]");
+            Assert.Equal(6, rows.Count);   // all six in on their own: no one still running, no estimate
+            Assert.Equal("You", rows[0].Groups[2].Value);
+            for (int i = 0; i < rows.Count; i++)
+            {
+                Assert.Equal((i + 1).ToString(), rows[i].Groups[1].Value);
+                if (i > 0) Assert.True(double.Parse(rows[i].Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture)
+                                       >= double.Parse(rows[i - 1].Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            Assert.Contains("TEST after race again: phase Title, laps", game.Output);
+            Assert.Contains("flyover playing", game.Output);
+        }
+
+        [Fact]
+        public void ARaceSavedFromThePauseMenuContinuesWhereItStopped()
+        {
+            var game = new Game();
+            game.Run("-neonTestSave " + Path.Combine(game.Home, "shots"));
+
+            Assert.Contains("TEST save file exists: True", game.Output);
+            Assert.Contains("TEST continued: True; restored: phase Countdown", game.Output);
+            Assert.Contains("TEST restore matches save: True; save consumed: True", game.Output);
+            Assert.Contains("TEST countdown capture keeps speed: True", game.Output);
+            Assert.Contains("TEST after resume: phase Racing", game.Output);
+        }
+
+        [Fact]
+        public void ARaceRunAgainShowsTheLastRunAsAGhost()
+        {
+            var game = new Game();
+            game.Run("-neonTestGhost " + Path.Combine(game.Home, "shots"));
+
+            Assert.Matches(@"TEST first run finished in [1-9]\d+\.\d+", game.Output);
+            Assert.Contains("Ghost saved for LIBERTY LOOP", game.Output);
+            foreach (string at in new[] { "3s", "5s", "8s", "16s", "26s" })
+                Assert.Matches(@"TEST ghost at " + at + @": shown, \d+ m from the player", game.Output);
+        }
+
+        [Fact]
+        public void ATwoPlayerRaceGivesEachItsViewAndFinishesBoth()
+        {
+            var game = new Game();
+            game.Run("-neonTestSplit " + Path.Combine(game.Home, "shots"));
+
+            Assert.Contains("TEST countdown: split True", game.Output);
+            Assert.Contains("TEST countdown: camera Player2Camera rect (x:0.00, y:0.00, width:1.00, height:0.50)", game.Output);
+            Assert.Contains("(PASS: cockpit)", game.Output);
+            Assert.DoesNotContain("(FAIL:", game.Output);
+            // The first home wins; the stalled second is given a place on the estimate when the clock runs out.
+            Assert.Matches(@"TEST race over at [\d.]+ s: P1 1 [\d.]+, P2 \d est [\d.]+", game.Output);
+            Assert.Contains("TEST results: split False", game.Output);
         }
     }
 }
