@@ -36,46 +36,93 @@ namespace ZalveZo.Tests
                 }
                 Assert.Equal(RacePhase.Countdown, race?.Phase);
                 HoverCraft craft = race.Player.Craft;
-                Keys.Hold("UpArrow", 12f);
+                // The throttle is held on the keyboard; the game's own race driver steers, and brakes for the corners
+                craft.Input = new Steered(craft.Input, new AIDriver(race.Track, 1f, 0f, 99) { Self = race.Player });
+                Keys.Hold("UpArrow", 60f);
                 for (int i = 0; i < 600 && race.Phase == RacePhase.Countdown; i++) Host.Frame();
                 Assert.Equal(RacePhase.Racing, race.Phase);
 
-                // Five and a half seconds of racing down the opening avenue, measured every frame
+                // Down the opening avenue, then up over the skyway (about 1100 m to 2250 m) and back down,
+                // measured every frame
                 int track = LayerMask.GetMask("Track");
-                float startProgress = race.Player.Progress;
-                float lowest = float.MaxValue, highest = float.MinValue, deckLow = float.MaxValue, deckHigh = float.MinValue, tilt = 0f;
+                float avenueLow = float.MaxValue, avenueHigh = float.MinValue, avenueDeckLow = float.MaxValue, avenueDeckHigh = float.MinValue;
+                float skyLow = float.MaxValue, skyHigh = float.MinValue, deckLow = float.MaxValue, deckHigh = float.MinValue;
+                float craftLow = float.MaxValue, craftHigh = float.MinValue, tilt = 0f, bank = 0f;
                 var clock = Stopwatch.StartNew();
-                const int frames = 330;
-                for (int i = 0; i < frames; i++)
+                int frames = 0;
+                for (; frames < 60 * 60 && race.Player.Progress < 2300f; frames++)
                 {
                     Host.Frame();
-                    Assert.True(craft.Grounded, $"not grounded {i} frames into the race at {craft.transform.position}");
+                    float along = race.Player.Progress;
                     Vector3 at = craft.transform.position;
-                    Assert.True(Physics.Raycast(at, -craft.transform.up, out RaycastHit deck, 10f, track), $"no deck under the craft at {at}");
-                    lowest = Mathf.Min(lowest, deck.distance);
-                    highest = Mathf.Max(highest, deck.distance);
-                    deckLow = Mathf.Min(deckLow, deck.point.y);
-                    deckHigh = Mathf.Max(deckHigh, deck.point.y);
+                    Assert.True(craft.Grounded, $"not grounded {frames} frames into the race, {along:F0} m along, at {at}");
+                    Assert.True(Physics.Raycast(at, -craft.transform.up, out RaycastHit deck, 10f, track), $"no deck under the craft {along:F0} m along, at {at}");
                     tilt = Mathf.Max(tilt, Vector3.Angle(craft.transform.up, deck.normal));
+                    if (along < 374f)
+                    {
+                        avenueLow = Mathf.Min(avenueLow, deck.distance);
+                        avenueHigh = Mathf.Max(avenueHigh, deck.distance);
+                        avenueDeckLow = Mathf.Min(avenueDeckLow, deck.point.y);
+                        avenueDeckHigh = Mathf.Max(avenueDeckHigh, deck.point.y);
+                    }
+                    else if (along > 1050f)
+                    {
+                        skyLow = Mathf.Min(skyLow, deck.distance);
+                        skyHigh = Mathf.Max(skyHigh, deck.distance);
+                        deckLow = Mathf.Min(deckLow, deck.point.y);
+                        deckHigh = Mathf.Max(deckHigh, deck.point.y);
+                        craftLow = Mathf.Min(craftLow, at.y);
+                        craftHigh = Mathf.Max(craftHigh, at.y);
+                        bank = Mathf.Max(bank, Mathf.Abs(Mathf.Asin(Vector3.Dot(deck.normal, Vector3.Cross(Vector3.up, craft.transform.forward).normalized)) * Mathf.Rad2Deg));
+                    }
                 }
                 double fps = frames / clock.Elapsed.TotalSeconds;
-                float travelled = race.Player.Progress - startProgress;
-                output.WriteLine($"height {lowest:F2}..{highest:F2} m (HoverHeight {craft.HoverHeight}), deck y {deckLow:F2}..{deckHigh:F2} m, " +
-                                 $"tilt off the deck up to {tilt:F1} deg, {travelled:F0} m in 5.5 s, {craft.ForwardSpeed:F0} m/s, " +
-                                 $"{race.Racers.Count} craft at {fps:F0} frames a second");
+                output.WriteLine($"avenue: height {avenueLow:F2}..{avenueHigh:F2} m (HoverHeight {craft.HoverHeight}), deck y {avenueDeckLow:F2}..{avenueDeckHigh:F2} m; " +
+                                 $"skyway: height {skyLow:F2}..{skyHigh:F2} m, deck y {deckLow:F2}..{deckHigh:F2} m, craft y {craftLow:F2}..{craftHigh:F2} m, " +
+                                 $"banked up to {bank:F1} deg; tilt off the deck up to {tilt:F1} deg; " +
+                                 $"{race.Player.Progress:F0} m in {frames / 60f:F1} s, {race.Racers.Count} craft at {fps:F0} frames a second");
 
-                Assert.InRange(lowest, craft.HoverHeight - 0.5f, craft.HoverHeight + 0.5f);
-                Assert.InRange(highest, craft.HoverHeight - 0.5f, craft.HoverHeight + 0.5f);
-                Assert.True(deckHigh - deckLow > 0.25f, $"the deck under the craft only varied {deckHigh - deckLow:F2} m");
-                Assert.True(highest - lowest < 0.1f, $"the craft's height varied {highest - lowest:F2} m over the deck");
+                // On the flat: the spring holds one height
+                Assert.InRange(avenueLow, craft.HoverHeight - 0.5f, craft.HoverHeight + 0.5f);
+                Assert.InRange(avenueHigh, craft.HoverHeight - 0.5f, craft.HoverHeight + 0.5f);
+                Assert.True(avenueDeckHigh - avenueDeckLow > 0.25f, $"the avenue under the craft only varied {avenueDeckHigh - avenueDeckLow:F2} m");
+                Assert.True(avenueHigh - avenueLow < 0.1f, $"the craft's height varied {avenueHigh - avenueLow:F2} m over the avenue");
+                // Over the hills and banks: close to that height, rising and falling with the deck
+                float held = (avenueLow + avenueHigh) / 2f;
+                Assert.InRange(skyLow, held - 0.25f, held + 0.25f);
+                Assert.InRange(skyHigh, held - 0.25f, held + 0.25f);
+                Assert.True(skyHigh - skyLow < 0.2f, $"the craft's height varied {skyHigh - skyLow:F2} m over the skyway");
+                Assert.True(deckHigh - deckLow > 30f, $"the deck under the craft only rose {deckHigh - deckLow:F1} m");
+                Assert.InRange(craftHigh - craftLow, deckHigh - deckLow - 0.5f, deckHigh - deckLow + 0.5f);
+                Assert.True(bank > 3f, $"the deck under the craft banked only {bank:F1} degrees");
                 Assert.True(tilt < 5f, $"the craft tilted {tilt:F1} degrees off the deck");
-                Assert.True(travelled > 250f, $"the craft went only {travelled:F0} m along the track");
+                Assert.True(race.Player.Progress >= 2300f, $"the craft went only {race.Player.Progress:F0} m along the track in {frames / 60f:F0} s");
                 Assert.True(fps > 30, $"a race of {race.Racers.Count} ran at {fps:F0} frames a second");
             }
             finally
             {
                 Host.Reset();
                 if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
+        }
+
+        // The keys held as they are; only the steering, the airbrakes and the brake are the driver's,
+        // and the throttle is off while it brakes (a held throttle cancels most of the brake)
+        sealed class Steered : ICraftInput
+        {
+            readonly ICraftInput keys, driver;
+
+            public Steered(ICraftInput keys, ICraftInput driver) => (this.keys, this.driver) = (keys, driver);
+
+            public CraftControls Read(HoverCraft craft)
+            {
+                CraftControls held = keys.Read(craft), ai = driver.Read(craft);
+                held.Steer = ai.Steer;
+                held.AirbrakeLeft = ai.AirbrakeLeft;
+                held.AirbrakeRight = ai.AirbrakeRight;
+                held.Brake = ai.Brake;
+                if (ai.Brake > 0f) held.Throttle = 0f;
+                return held;
             }
         }
     }
