@@ -40,7 +40,6 @@ namespace Steamworks
     {
         k_EResultNone = 0,
         k_EResultOK = 1,
-        k_EResultFail = 2,
         k_EResultNoConnection = 3,
         k_EResultInvalidParam = 8,
         k_EResultInvalidState = 11,

@@ -9,7 +9,6 @@ namespace Steamworks
     {
         k_EFriendFlagNone = 0x00,
         k_EFriendFlagImmediate = 0x04,
-        k_EFriendFlagAll = 0xFFFF,
     }
 
     public partial struct FriendGameInfo_t

@@ -27,7 +27,6 @@ namespace Steamworks
 
     public partial struct AppId_t : IEquatable<AppId_t>
     {
-        public static readonly AppId_t Invalid = new AppId_t(0);
         public uint m_AppId;
 
         public AppId_t(uint value) { m_AppId = value; }
@@ -74,8 +73,6 @@ namespace Steamworks
         public override bool Equals(object other) { return other is SteamLeaderboard_t b && Equals(b); }
         public override int GetHashCode() { return m_SteamLeaderboard.GetHashCode(); }
         public override string ToString() { return m_SteamLeaderboard.ToString(); }
-        public static bool operator ==(SteamLeaderboard_t x, SteamLeaderboard_t y) { return x.m_SteamLeaderboard == y.m_SteamLeaderboard; }
-        public static bool operator !=(SteamLeaderboard_t x, SteamLeaderboard_t y) { return x.m_SteamLeaderboard != y.m_SteamLeaderboard; }
     }
 
     public partial struct HSteamNetConnection : IEquatable<HSteamNetConnection>

@@ -7,8 +7,6 @@ namespace Steamworks
     {
         k_ELobbyTypePrivate = 0,
         k_ELobbyTypeFriendsOnly = 1,
-        k_ELobbyTypePublic = 2,
-        k_ELobbyTypeInvisible = 3,
     }
 
     public enum EChatRoomEnterResponse
@@ -17,7 +15,6 @@ namespace Steamworks
         k_EChatRoomEnterResponseDoesntExist = 2,
         k_EChatRoomEnterResponseNotAllowed = 3,
         k_EChatRoomEnterResponseFull = 4,
-        k_EChatRoomEnterResponseError = 5,
     }
 
     public static partial class SteamMatchmaking

@@ -9,14 +9,8 @@ namespace Steamworks
 {
     public enum ESteamNetworkingAvailability
     {
-        k_ESteamNetworkingAvailability_CannotTry = -102,
-        k_ESteamNetworkingAvailability_Failed = -101,
-        k_ESteamNetworkingAvailability_Previously = -100,
-        k_ESteamNetworkingAvailability_Retrying = -10,
         k_ESteamNetworkingAvailability_Unknown = 0,
         k_ESteamNetworkingAvailability_NeverTried = 1,
-        k_ESteamNetworkingAvailability_Waiting = 2,
-        k_ESteamNetworkingAvailability_Attempting = 3,
         k_ESteamNetworkingAvailability_Current = 100,
     }
 
@@ -24,7 +18,6 @@ namespace Steamworks
     {
         k_ESteamNetworkingConnectionState_None = 0,
         k_ESteamNetworkingConnectionState_Connecting = 1,
-        k_ESteamNetworkingConnectionState_FindingRoute = 2,
         k_ESteamNetworkingConnectionState_Connected = 3,
         k_ESteamNetworkingConnectionState_ClosedByPeer = 4,
         k_ESteamNetworkingConnectionState_ProblemDetectedLocally = 5,

@@ -7,14 +7,11 @@ namespace Steamworks
     {
         k_ELeaderboardSortMethodNone = 0,
         k_ELeaderboardSortMethodAscending = 1,
-        k_ELeaderboardSortMethodDescending = 2,
     }
 
     public enum ELeaderboardDisplayType
     {
         k_ELeaderboardDisplayTypeNone = 0,
-        k_ELeaderboardDisplayTypeNumeric = 1,
-        k_ELeaderboardDisplayTypeTimeSeconds = 2,
         k_ELeaderboardDisplayTypeTimeMilliSeconds = 3,
     }
 

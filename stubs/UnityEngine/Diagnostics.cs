@@ -5,7 +5,7 @@ using System.Text;
 
 namespace UnityEngine.Diagnostics
 {
-    public enum ForcedCrashCategory { AccessViolation = 0, FatalError = 1, Abort = 2, PureVirtualFunction = 3, MonoAbort = 4 }
+    public enum ForcedCrashCategory { AccessViolation = 0, FatalError = 1, Abort = 2, PureVirtualFunction = 3 }
 
     public static partial class Utils
     {

@@ -28,8 +28,6 @@ namespace UnityEngine
         public float length => frames / (float)rate;
         /// <summary>Length in sample frames.</summary>
         public int samples => frames;
-        public int channels => channelCount;
-        public int frequency => rate;
 
         /// <summary>Reads data.Length interleaved values from sample frame offsetSamples on, wrapping past the end.</summary>
         public bool GetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, false);

@@ -1,9 +1,9 @@
 // Stand-in for Unity's AudioSettings, AudioConfiguration and audio enums; no audio device.
 namespace UnityEngine
 {
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
+    public enum AudioSpeakerMode { Mono = 1, Stereo = 2 }
 
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public partial struct AudioConfiguration
     {

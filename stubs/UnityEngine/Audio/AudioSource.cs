@@ -16,15 +16,11 @@ namespace UnityEngine
         int priorityValue = 128;
 
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public bool ignoreListenerVolume { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
 
         public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
         public float spatialBlend { get => blend; set => blend = Mathf.Clamp01(value); }
@@ -91,17 +87,7 @@ namespace UnityEngine
             }
         }
 
-        public int timeSamples
-        {
-            get => source == null ? 0 : (int)(time * (double)source.frequency);
-            set { if (source != null) time = (float)(value / (double)source.frequency); }
-        }
-
         public void Play() => Start(0);
-
-        public void PlayDelayed(float delay) => Start(Math.Max(0f, delay));
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -119,13 +105,6 @@ namespace UnityEngine
             held = false;
             pending = 0;
             oneShotEnd = double.NegativeInfinity;
-        }
-
-        public void Pause()
-        {
-            if (held) return;
-            heldAt = Now;
-            held = true;
         }
 
         public void UnPause()

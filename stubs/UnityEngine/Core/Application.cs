@@ -6,12 +6,12 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, PS4 = 25, XboxOne = 27, Switch = 32, PS5 = 44, LinuxServer = 45
+        OSXEditor = 0, WindowsPlayer = 2,
+        LinuxPlayer = 13
     }
 
     public partial class Application
@@ -29,7 +29,6 @@ namespace UnityEngine
             get { var p = Host.PersistentDataPath; try { Directory.CreateDirectory(p); } catch (Exception) { } return p; }
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory.TrimEnd('/'), Host.ProductName + "_Data").Replace('\\', '/');
-        public static string temporaryCachePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", Host.CompanyName, Host.ProductName);
         public static string consoleLogPath => Path.Combine(Host.PersistentDataPath, "Player.log");
         public static string version => Host.Version;
         public static string unityVersion => "6000.0.0f1";
@@ -37,14 +36,11 @@ namespace UnityEngine
         public static string companyName => Host.CompanyName;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
-        public static bool isBatchMode => Host.BatchMode;
         public static bool isFocused => true;
-        public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
         public static void Quit() => quitAsked = true;
-        public static void Quit(int exitCode) => quitAsked = true;
         public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
 
         internal static void Reset() { quitAsked = false; targetFrameRate = -1; runInBackground = false; }
@@ -84,20 +80,14 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
             var e = exception is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : exception;
             Emit(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
         }
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
 
         static void Write(LogType type, object message)
         {

@@ -16,10 +16,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
         internal GameObject(string name, bool active)
         {
             m_Name = name ?? "";
@@ -29,7 +25,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public bool activeSelf => m_ActiveSelf;
@@ -46,7 +41,6 @@ namespace UnityEngine
                 m_Tag = value;
             }
         }
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         public void SetActive(bool value)
         {
@@ -111,32 +105,16 @@ namespace UnityEngine
             return null;
         }
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public bool TryGetComponent(Type type, out Component component) => (component = GetComponent(type)) != null;
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
             foreach (var c in m_Components) if (c is T t) results.Add(t);
         }
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (var c in m_Components) if (type.IsInstanceOfType(c)) l.Add(c);
-            return l.ToArray();
-        }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => FirstInChildren<T>(this, includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>(); Children(this, type, includeInactive, l, true); return l.Count > 0 ? l[0] : null;
-        }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Children(this, includeInactive, results); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>(); Children(this, type, includeInactive, l, false); return l.ToArray();
-        }
 
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
@@ -144,21 +122,6 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.m_ActiveInHierarchy)
                     foreach (var c in t.gameObject.m_Components) if (c is T r) return r;
             return default;
-        }
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.gameObject.m_ActiveInHierarchy)
-                    foreach (var c in t.gameObject.m_Components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.gameObject.m_ActiveInHierarchy)
-                    foreach (var c in t.gameObject.m_Components) if (c is T r) l.Add(r);
-            return l.ToArray();
         }
 
         static T FirstInChildren<T>(GameObject go, bool includeInactive)
@@ -179,42 +142,6 @@ namespace UnityEngine
             foreach (var c in go.m_Components) if (c is T t) into.Add(t);
             var tr = go.m_Transform;
             for (int i = 0; i < tr.childCount; i++) Children(tr.GetChild(i).gameObject, includeInactive, into);
-        }
-        static void Children(GameObject go, Type type, bool includeInactive, List<Component> into, bool first)
-        {
-            if (first && into.Count > 0) return;
-            if (!includeInactive && !go.m_ActiveInHierarchy) return;
-            foreach (var c in go.m_Components) if (type.IsInstanceOfType(c)) into.Add(c);
-            var tr = go.m_Transform;
-            for (int i = 0; i < tr.childCount; i++) Children(tr.GetChild(i).gameObject, type, includeInactive, into, first);
-        }
-
-        // ---- finding ----
-        public static GameObject Find(string name)
-        {
-            if (name == null) return null;
-            string[] parts = name.TrimStart('/').Split('/');
-            foreach (var go in Engine.allObjects)
-            {
-                if (!go.m_ActiveInHierarchy || go.m_Destroyed || go.m_Name != parts[0]) continue;
-                if (name.StartsWith("/") && go.m_Transform.m_Parent != null) continue;
-                if (parts.Length == 1) return go;
-                var t = go.m_Transform.Find(string.Join("/", parts, 1, parts.Length - 1));
-                if (t != null && t.gameObject.m_ActiveInHierarchy) return t.gameObject;
-            }
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in Engine.Tagged(tag)) if (go.m_ActiveInHierarchy) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var go in Engine.Tagged(tag)) if (go.m_ActiveInHierarchy) l.Add(go);
-            return l.ToArray();
         }
     }
 

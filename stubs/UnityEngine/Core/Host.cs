@@ -215,7 +215,6 @@ namespace UnityEngine
             if (!byTag.TryGetValue(to, out l)) byTag[to] = l = new List<GameObject>();
             l.Add(go);
         }
-        internal static IEnumerable<GameObject> Tagged(string tag) => byTag.TryGetValue(tag, out var l) ? l.ToArray() : Array.Empty<GameObject>();
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {

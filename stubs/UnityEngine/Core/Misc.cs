@@ -12,10 +12,7 @@ namespace UnityEngine
 
     public partial class Resources
     {
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
         public static T Load<T>(string path) where T : Object => null;
-        public static Object[] LoadAll(string path) => Array.Empty<Object>();
         public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
         public static void UnloadAsset(Object assetToUnload) { }
     }
@@ -26,13 +23,7 @@ namespace UnityEngine
         internal static readonly string[] builtIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI",
             null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null };
-        int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < builtIn.Length ? builtIn[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(builtIn, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -45,25 +36,7 @@ namespace UnityEngine
     public partial class AsyncOperation : YieldInstruction
     {
         bool m_Done;
-        Action<AsyncOperation> m_Completed;
 
         public virtual bool isDone => m_Done;
-        public virtual float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
-
-        /// <summary>Marks the operation done and raises completed.</summary>
-        protected internal void StandInFinish()
-        {
-            if (m_Done) return;
-            m_Done = true;
-            var c = m_Completed; m_Completed = null;
-            c?.Invoke(this);
-        }
     }
 }

@@ -44,18 +44,11 @@ namespace UnityEngine
         }
         static void Set(string key, object value) { lock (gate) Prefs[key] = value; }
 
-        public static int GetInt(string key) => Get(key, 0);
         public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
         public static void SetInt(string key, int value) => Set(key, value);
-        public static float GetFloat(string key) => Get(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-        public static void SetFloat(string key, float value) => Set(key, value);
-        public static string GetString(string key) => Get(key, "");
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
         public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static bool HasKey(string key) { lock (gate) return key != null && Prefs.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) Prefs.Remove(key); }
-        public static void DeleteAll() { lock (gate) Prefs.Clear(); }
 
         public static void Save()
         {

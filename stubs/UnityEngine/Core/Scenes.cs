@@ -8,7 +8,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public partial struct Scene
     {
@@ -16,11 +16,7 @@ namespace UnityEngine.SceneManagement
         internal int m_Handle;
         public string name => m_Name;
         public int buildIndex => IsValid() ? 0 : -1;
-        public int handle => m_Handle;
-        public bool isLoaded => IsValid();
         public bool IsValid() => m_Handle != 0;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
         public override int GetHashCode() => m_Handle;
     }
@@ -33,10 +29,8 @@ namespace UnityEngine.SceneManagement
         static int handles;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => active;
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
             if (mode != LoadSceneMode.Single) { Debug.LogError("Only single scene loads are supported."); return; }

@@ -12,14 +12,10 @@ namespace UnityEngine
         public static float deltaTime => inFixed ? fixedDelta : delta;
         public static float unscaledTime => (float)unscaledD;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float fixedTime => (float)fixedD;
         public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = Mathf.Max(value, 0.0001f); }
         public static float timeScale { get => scale; set => scale = Mathf.Max(0f, value); }
-        public static float maximumDeltaTime { get => maxDelta; set => maxDelta = value; }
         public static int frameCount => frames;
         public static float realtimeSinceStartup => (float)unscaledD;
-        public static float timeSinceLevelLoad => (float)(timeD - levelLoadD);
-        public static bool inFixedTimeStep => inFixed;
         /// <summary>When above 0, every frame advances time by exactly this much.</summary>
         public static float captureDeltaTime { get; set; }
         public static int captureFramerate

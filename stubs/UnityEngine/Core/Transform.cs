@@ -14,8 +14,8 @@ namespace UnityEngine
         Vector3 m_LocalPosition, m_LocalScale = Vector3.one;
         Quaternion m_LocalRotation = Quaternion.identity;
         int m_Stamp = ++s_Stamp;
-        int m_CacheVersion = -1, m_ChangedMark = -1;
-        bool m_ChangedForced = true, m_InverseValid;
+        int m_CacheVersion = -1;
+        bool m_InverseValid;
         Matrix4x4 m_L2W, m_W2L;
         Quaternion m_Rot;
         Vector3 m_Lossy;
@@ -66,7 +66,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; Touch(); } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; Touch(); } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; Touch(); } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -78,7 +77,6 @@ namespace UnityEngine
             get { Ensure(); return m_Rot; }
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale { get { Ensure(); return m_Lossy; } }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -86,63 +84,26 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Matrix4x4 localToWorldMatrix { get { Ensure(); return m_L2W; } }
-        public Matrix4x4 worldToLocalMatrix => W2L;
-
-        public bool hasChanged
-        {
-            get => m_ChangedForced || StandInVersion != m_ChangedMark;
-            set { m_ChangedForced = value; m_ChangedMark = StandInVersion; }
-        }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
         {
             m_LocalPosition = localPosition; m_LocalRotation = localRotation; Touch();
         }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
         internal void SetLocalRaw(Vector3 p, Quaternion r, Vector3 s) { m_LocalPosition = p; m_LocalRotation = r; m_LocalScale = s; Touch(); }
 
         // ---- conversions ----
         public Vector3 TransformPoint(Vector3 position) { Ensure(); return m_L2W.MultiplyPoint3x4(position); }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 vector) { Ensure(); return m_L2W.MultiplyVector(vector); }
         public Vector3 InverseTransformPoint(Vector3 position) => W2L.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 InverseTransformVector(Vector3 vector) => W2L.MultiplyVector(vector);
 
         // ---- motion ----
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-            => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo)
-            => position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             var q = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
         }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -152,7 +113,6 @@ namespace UnityEngine
 
         // ---- hierarchy ----
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
         public int childCount => m_Children == null ? 0 : m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
         public bool IsChildOf(Transform parent)
@@ -161,7 +121,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, m_Parent)) return;
@@ -193,21 +152,6 @@ namespace UnityEngine
             if (p != null) (p.m_Children ??= new List<Transform>()).Add(this);
             Touch();
         }
-
-        public void DetachChildren()
-        {
-            while (childCount > 0) m_Children[childCount - 1].SetParent(null, true);
-        }
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (m_Parent == null) return;
-            var list = m_Parent.m_Children;
-            list.Remove(this);
-            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Transform Find(string n)
         {

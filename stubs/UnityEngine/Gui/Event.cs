@@ -5,13 +5,12 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7,
-        Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14,
-        DragExited = 15, ContextClick = 16
+        MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7,
+        Layout = 8, Used = 12,
     }
 
     [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public enum EventModifiers { None = 0 }
 
     public enum KeyCode
     {
@@ -59,12 +58,6 @@ namespace UnityEngine
         internal Event(EventType type, Vector2 screenMouse) { this.type = rawType = type; this.screenMouse = screenMouse; }
 
         public Vector2 mousePosition { get => GUI.ToLocal(screenMouse); set => screenMouse = GUI.ToScreen(value); }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag or EventType.ContextClick;
-        public bool isKey => type is EventType.KeyDown or EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
 
         public void Use()
         {

@@ -147,100 +147,12 @@ namespace UnityEngine
             return id;
         }
 
-        internal static int StandInControlId(FocusType focus) => ControlId(focus);
-
         static bool Inside(Rect r, Event e) => enabled && r.Contains(e.mousePosition);
 
-        static bool ButtonLogic(Rect r, int id)
-        {
-            Event e = Event.current;
-            if (e == null) return false;
-            if (e.type == EventType.MouseDown && Inside(r, e)) { GUIUtility.hotControl = id; e.Use(); }
-            else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
-            {
-                GUIUtility.hotControl = 0;
-                e.Use();
-                return r.Contains(e.mousePosition);
-            }
-            return false;
-        }
-
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(position, content.text, style, "label");
 
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(position, content.text, style, "box");
-
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
-        {
-            int id = ControlId(FocusType.Passive);
-            Record(position, content.text, style, "button");
-            return ButtonLogic(position, id);
-        }
-
-        public static bool RepeatButton(Rect position, string text) => RepeatButton(position, new GUIContent(text), skin.button);
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => RepeatButton(position, new GUIContent(text), style);
-        public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style)
-        {
-            int id = ControlId(FocusType.Passive);
-            Record(position, content.text, style, "button");
-            Event e = Event.current;
-            bool down = e != null && e.type == EventType.MouseDown && Inside(position, e);
-            ButtonLogic(position, id);
-            return down || (GUIUtility.hotControl == id && e != null && e.type == EventType.Repaint);
-        }
-
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, new GUIContent(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, new GUIContent(text), style);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
-        {
-            int id = ControlId(FocusType.Passive);
-            Record(position, content.text, style, "toggle");
-            if (!ButtonLogic(position, id)) return value;
-            changed = true;
-            return !value;
-        }
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) =>
-            HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
-        {
-            int id = ControlId(FocusType.Passive);
-            Event e = Event.current;
-            if (e == null) return value;
-            if (e.type == EventType.MouseDown && Inside(position, e)) GUIUtility.hotControl = id;
-            else if (GUIUtility.hotControl != id || (e.type != EventType.MouseDrag && e.type != EventType.MouseUp)) return value;
-            if (e.type == EventType.MouseUp) GUIUtility.hotControl = 0;
-            float t = position.width > 0f ? Mathf.Clamp01((e.mousePosition.x - position.x) / position.width) : 0f;
-            float v = leftValue + (rightValue - leftValue) * t;
-            e.Use();
-            if (v != value) changed = true;
-            return v;
-        }
-
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => EditText(position, text, maxLength, style, false, '\0');
-
-        public static string TextArea(Rect position, string text) => TextArea(position, text, -1, skin.textArea);
-        public static string TextArea(Rect position, string text, int maxLength) => TextArea(position, text, maxLength, skin.textArea);
-        public static string TextArea(Rect position, string text, GUIStyle style) => TextArea(position, text, -1, style);
-        public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) => EditText(position, text, maxLength, style, true, '\0');
-
-        public static string PasswordField(Rect position, string password, char maskChar) => PasswordField(position, password, maskChar, -1, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength) => PasswordField(position, password, maskChar, maxLength, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) => PasswordField(position, password, maskChar, -1, style);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style) =>
-            EditText(position, password, maxLength, style, false, maskChar);
 
         /// <summary>A text field at the end of its text: a click focuses it; typed characters and Backspace edit it while focused.</summary>
         static string EditText(Rect position, string text, int maxLength, GUIStyle style, bool multiline, char mask)
@@ -272,24 +184,12 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (image != null) Record(position, "", null, "texture");
             else if (Event.current?.type == EventType.Repaint) Debug.LogWarning("null texture passed to GUI.DrawTexture");
         }
-
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
-        {
-            if (image != null) Record(position, "", null, "texture");
-        }
-
-        public static void BeginGroup(Rect position) => PushClip(position, Vector2.zero);
-        public static void EndGroup() => PopClip();
-        public static void BeginClip(Rect position) => PushClip(position, Vector2.zero);
-        public static void EndClip() => PopClip();
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) =>
             BeginScrollView(position, scrollPosition, viewRect, false, false);
@@ -308,36 +208,7 @@ namespace UnityEngine
             return scrollPosition;
         }
         public static void EndScrollView() => PopClip();
-        public static void EndScrollView(bool handleScrollWheel) => PopClip();
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, new GUIContent(text), skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, new GUIContent(text), style);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
-        {
-            Record(clientRect, content.text, style, "window");
-            BeginGroup(clientRect);
-            try { func(id); }
-            finally { EndGroup(); }
-            return clientRect;
-        }
 
         public static void SetNextControlName(string name) => nextName = name;
-
-        public static string GetNameOfFocusedControl()
-        {
-            int id = GUIUtility.keyboardControl;
-            if (id == 0) return "";
-            foreach (var n in names) if (n.Value == id) return n.Key;
-            foreach (var n in lastNames) if (n.Value == id) return n.Key;
-            return "";
-        }
-
-        public static void FocusControl(string name)
-        {
-            focusWanted = null;
-            if (string.IsNullOrEmpty(name)) GUIUtility.keyboardControl = 0;
-            else if (names.TryGetValue(name, out int id) || lastNames.TryGetValue(name, out id)) GUIUtility.keyboardControl = id;
-            else focusWanted = name;
-        }
     }
 }

@@ -4,20 +4,11 @@ namespace UnityEngine
     public partial class GUIUtility
     {
         public static int keyboardControl { get; set; }
-        public static int hotControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
-
-        public static int GetControlID(FocusType focus) => GUI.StandInControlId(focus);
-        public static int GetControlID(FocusType focus, Rect position) => GUI.StandInControlId(focus);
-        public static int GetControlID(int hint, FocusType focus) => GUI.StandInControlId(focus);
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GUI.StandInControlId(focus);
 
         /// <summary>Rotates what follows about the pivot, given in the current group's coordinates before GUI.matrix.</summary>
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint) =>
             AroundPivot(Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)), pivotPoint);
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) =>
-            AroundPivot(Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)), pivotPoint);
 
         static void AroundPivot(Matrix4x4 m, Vector2 pivotPoint)
         {

@@ -5,10 +5,10 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold, Italic }
     public enum TextClipping { Overflow, Clip }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FocusType { Keyboard = 1, Passive = 2 }
+    public enum FocusType { Keyboard = 1 }
 
     /// <summary>A font asset: only its name is kept (text is measured from the font size).</summary>
     public sealed partial class Font : Object
@@ -24,8 +24,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
@@ -42,14 +40,9 @@ namespace UnityEngine
         public string text;
         public Texture image;
         public string tooltip;
-        public static GUIContent none => new GUIContent("");
         public GUIContent() : this("") { }
         public GUIContent(string text) : this(text, null, "") { }
-        public GUIContent(Texture image) : this("", image, "") { }
-        public GUIContent(string text, Texture image) : this(text, image, "") { }
-        public GUIContent(string text, string tooltip) : this(text, null, tooltip) { }
         public GUIContent(string text, Texture image, string tooltip) { this.text = text; this.image = image; this.tooltip = tooltip; }
-        public GUIContent(GUIContent src) : this(src.text, src.image, src.tooltip) { }
     }
 
     /// <summary>A text style; sizes come from the font size and the text's length:
@@ -71,8 +64,6 @@ namespace UnityEngine
         public TextClipping clipping;
         public Vector2 contentOffset;
         public float fixedWidth, fixedHeight;
-
-        public static GUIStyle none => new GUIStyle();
 
         public GUIStyle() { }
 
@@ -138,8 +129,7 @@ namespace UnityEngine
     /// <summary>The set of styles the GUI controls use by default, each made on first use.</summary>
     public partial class GUISkin : ScriptableObject
     {
-        GUIStyle _label, _box, _button, _toggle, _textField, _textArea, _window, _horizontalSlider, _horizontalSliderThumb, _scrollView;
-        public Font font;
+        GUIStyle _label, _textField;
 
         static GUIStyle Make(string name, TextAnchor align, RectOffset padding, bool wrap = false)
         {
@@ -149,14 +139,6 @@ namespace UnityEngine
         }
 
         public GUIStyle label { get => _label ??= Make("label", TextAnchor.UpperLeft, new RectOffset(2, 2, 1, 2), true); set => _label = value; }
-        public GUIStyle box { get => _box ??= Make("box", TextAnchor.UpperCenter, new RectOffset(4, 4, 4, 4), true); set => _box = value; }
-        public GUIStyle button { get => _button ??= Make("button", TextAnchor.MiddleCenter, new RectOffset(6, 6, 3, 3)); set => _button = value; }
-        public GUIStyle toggle { get => _toggle ??= Make("toggle", TextAnchor.UpperLeft, new RectOffset(15, 0, 3, 0)); set => _toggle = value; }
         public GUIStyle textField { get => _textField ??= Make("textfield", TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3)); set => _textField = value; }
-        public GUIStyle textArea { get => _textArea ??= Make("textarea", TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3), true); set => _textArea = value; }
-        public GUIStyle window { get => _window ??= Make("window", TextAnchor.UpperCenter, new RectOffset(8, 8, 20, 8)); set => _window = value; }
-        public GUIStyle horizontalSlider { get => _horizontalSlider ??= Make("horizontalslider", TextAnchor.UpperLeft, new RectOffset(-1, -1, 0, 0)); set => _horizontalSlider = value; }
-        public GUIStyle horizontalSliderThumb { get => _horizontalSliderThumb ??= Make("horizontalsliderthumb", TextAnchor.UpperLeft, new RectOffset(7, 7, 0, 0)); set => _horizontalSliderThumb = value; }
-        public GUIStyle scrollView { get => _scrollView ??= Make("scrollview", TextAnchor.UpperLeft, new RectOffset()); set => _scrollView = value; }
     }
 }

@@ -8,11 +8,9 @@ namespace UnityEngine.InputSystem
     {
         public string name { get; internal set; }
         public string displayName { get; internal set; }
-        public string shortDisplayName => displayName;
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public virtual object ReadValueAsObject() => null;
         public override string ToString() => $"{GetType().Name}:{path}";
 
         internal T Child<T>(string childName, string display = null) where T : InputControl, new()
@@ -28,8 +26,6 @@ namespace UnityEngine.InputSystem
     public abstract partial class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
-        public override object ReadValueAsObject() => ReadValue();
     }
 }
 
@@ -57,7 +53,6 @@ namespace UnityEngine.InputSystem.Controls
         public float pressPointOrDefault => pressPoint > 0f ? pressPoint : 0.5f;
         public bool isPressed => current >= pressPointOrDefault;
         public bool wasPressedThisFrame => pressedUpdate == InputSystem.StandInUpdate;
-        public bool wasReleasedThisFrame => releasedUpdate == InputSystem.StandInUpdate;
 
         internal override void Set(float v)
         {
@@ -76,7 +71,6 @@ namespace UnityEngine.InputSystem.Controls
     public partial class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public int scanCode => 0;
 
         internal override void Changed(bool down)
         {

@@ -9,7 +9,7 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
+    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected }
 
     public static partial class InputSystem
     {
@@ -34,7 +34,6 @@ namespace UnityEngine.InputSystem
 
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
         public static IObservable<InputControl> onAnyButtonPress => s_presses;
-        public static ReadOnlyArray<InputDevice> devices { get { StandInEnsure(); return new ReadOnlyArray<InputDevice>(s_deviceArray); } }
 
         internal static void StandInEnsure()
         {

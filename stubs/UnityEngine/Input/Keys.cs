@@ -62,9 +62,6 @@ namespace UnityEngine.StandIn
             InputSystem.InputSystem.RemoveDevice(all[n]);
         }
 
-        /// <summary>The rumble motor speeds last set on the pad (zero while its haptics are paused).</summary>
-        public static (float low, float high) Motors(Gamepad pad) => pad.hapticsPaused ? (0f, 0f) : (pad.lowMotor, pad.highMotor);
-
         static ArgumentException Unknown(string name) => new ArgumentException(
             $"Unknown key or button name '{name}'. Use a Key name (Enter, Escape, Space, UpArrow, A ...), or pad.south/east/west/north/" +
             "start/select/up/down/left/right/lb/rb/lt/rt/ls/rs, pad.lstick.up/down/left/right, pad.rstick.*; padN.* for pad N.", nameof(name));

@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem.LowLevel
         DpadUp = 0, DpadDown = 1, DpadLeft = 2, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
         LeftStick = 8, RightStick = 9, LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
         LeftTrigger = 32, RightTrigger = 33,
-        X = West, Y = North, A = South, B = East, Cross = South, Square = West, Triangle = North, Circle = East
     }
 
     /// <summary>A whole gamepad's state: button bits (by GamepadButton), sticks and triggers.</summary>
@@ -21,11 +20,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 rightStick;
         public float leftTrigger;
         public float rightTrigger;
-
-        public GamepadState(params GamepadButton[] buttons) : this()
-        {
-            foreach (var b in buttons) this = WithButton(b);
-        }
 
         public GamepadState WithButton(GamepadButton button, bool value = true)
         {
@@ -63,8 +57,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | 1ul << (i - 64) : high & ~(1ul << (i - 64));
         }
 
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
         public bool Get(Key key) => (int)key < 64 ? (low & 1ul << (int)key) != 0 : (high & 1ul << ((int)key - 64)) != 0;
 
         internal void StandInApply(Keyboard keyboard)

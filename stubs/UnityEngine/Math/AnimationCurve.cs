@@ -41,47 +41,11 @@ namespace UnityEngine
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
 
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-
         int Insert(Keyframe key)
         {
             int i = 0;
             while (i < m_Keys.Count && m_Keys[i].time < key.time) i++;
             m_Keys.Insert(i, key);
-            return i;
-        }
-
-        /// <summary>Adds the key unless one sits at its time already (then -1).</summary>
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            return Insert(key);
-        }
-
-        /// <summary>Adds a key whose tangents run smoothly through its neighbours.</summary>
-        public int AddKey(float time, float value)
-        {
-            int i = AddKey(new Keyframe(time, value));
-            if (i > 0 && i < m_Keys.Count - 1)
-            {
-                Keyframe a = m_Keys[i - 1], b = m_Keys[i + 1];
-                float slope = (b.value - a.value) / (b.time - a.time);
-                m_Keys[i] = new Keyframe(time, value, slope, slope);
-            }
             return i;
         }
 

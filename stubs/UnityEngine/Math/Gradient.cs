@@ -56,37 +56,5 @@ namespace UnityEngine
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
         }
-
-        /// <summary>Blend: linear between keys; Fixed: the value of the first key at or after time.</summary>
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (m_Color.Length > 0)
-            {
-                int i = Segment(m_Color.Length, k => m_Color[k].time, time, out float f);
-                c = f <= 0f ? m_Color[i].color : Color.LerpUnclamped(m_Color[i - 1].color, m_Color[i].color, f);
-            }
-            if (m_Alpha.Length > 0)
-            {
-                int i = Segment(m_Alpha.Length, k => m_Alpha[k].time, time, out float f);
-                c.a = f <= 0f ? m_Alpha[i].alpha : Mathf.LerpUnclamped(m_Alpha[i - 1].alpha, m_Alpha[i].alpha, f);
-            }
-            else c.a = 1f;
-            return c;
-        }
-
-        /// <summary>Index of the first key at or after time (last if none); f is the blend from the key before.</summary>
-        int Segment(int n, Func<int, float> timeOf, float time, out float f)
-        {
-            f = 0f;
-            int i = 0;
-            while (i < n && timeOf(i) < time) i++;
-            if (i == n) return n - 1;
-            if (i == 0 || mode == GradientMode.Fixed) return i;
-            float t0 = timeOf(i - 1), t1 = timeOf(i);
-            f = t1 > t0 ? (time - t0) / (t1 - t0) : 1f;
-            if (f >= 1f) f = 0f;
-            return i;
-        }
     }
 }

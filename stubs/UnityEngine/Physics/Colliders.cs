@@ -21,12 +21,6 @@ namespace UnityEngine
             get { Sync(); return new Bounds((bmin + bmax) * 0.5f, bmax - bmin); }
         }
 
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            Sync();
-            return Closest(position);
-        }
-
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -104,7 +98,6 @@ namespace UnityEngine
         Vector3 center_, size_ = Vector3.one;
         Vector3 c, a0, a1, a2, h;
 
-        public Vector3 center { get => center_; set { center_ = value; Changed(); } }
         public Vector3 size { get => size_; set { size_ = value; Changed(); } }
 
         internal override void Rebuild(Matrix4x4 m)
@@ -166,9 +159,6 @@ namespace UnityEngine
         float radius_ = 0.5f;
         Vector3 c;
         float R;
-
-        public Vector3 center { get => center_; set { center_ = value; Changed(); } }
-        public float radius { get => radius_; set { radius_ = value; Changed(); } }
 
         internal override void Rebuild(Matrix4x4 m)
         {

@@ -39,7 +39,6 @@ namespace UnityEngine
             set { Pull(); rot = Norm(value); }
         }
 
-        public void MovePosition(Vector3 position) { movePos = position; hasMovePos = true; }
         public void MoveRotation(Quaternion rot) { moveRot = Norm(rot); hasMoveRot = true; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)

@@ -5,11 +5,11 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2 }
 
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
 
-    public enum PhysicsMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
+    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Maximum = 3 }
 
     public partial struct RaycastHit
     {
@@ -22,16 +22,6 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         /// <summary>The mesh triangle hit (MeshCollider only), else -1.</summary>
         public int triangleIndex => m_Collider is MeshCollider ? m_Triangle : -1;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform
-        {
-            get
-            {
-                if (m_Collider == null) return null;
-                var rb = m_Collider.attachedRigidbody;
-                return rb != null ? rb.transform : m_Collider.transform;
-            }
-        }
     }
 
     public partial struct ContactPoint
@@ -40,7 +30,6 @@ namespace UnityEngine
         internal float m_Separation;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public float separation => m_Separation;
     }
 
     /// <summary>Contact details; the stand-in never raises OnCollision*, so these are only built, not delivered.</summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1 }
 
     public partial class Camera : Behaviour
     {
@@ -75,10 +75,6 @@ namespace UnityEngine
             set => fixedAspect = value;
         }
 
-        public void ResetAspect() => fixedAspect = null;
-
-        public void Render() { }
-
         /// <summary>Takes the other camera's settings, place and layer.</summary>
         public void CopyFrom(Camera other)
         {
@@ -93,7 +89,6 @@ namespace UnityEngine
 
         // Camera space here: x right, y up, z forward (distance in front of the camera).
         Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
-        Vector3 ToWorld(Vector3 local) => transform.position + transform.rotation * local;
         float HalfHeight => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -104,74 +99,13 @@ namespace UnityEngine
             return new Vector3(0.5f + 0.5f * p.x / (hw * div), 0.5f + 0.5f * p.y / (hh * div), p.z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float hh = HalfHeight, hw = hh * aspect;
-            float mul = orthographic ? 1f : position.z;
-            return ToWorld(new Vector3((position.x - 0.5f) * 2f * hw * mul, (position.y - 0.5f) * 2f * hh * mul, position.z));
-        }
-
         public Vector3 ViewportToScreenPoint(Vector3 position)
         {
             var r = pixelRect;
             return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            var r = pixelRect;
-            return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
-        }
-
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
-        /// <summary>The ray from the near plane through a viewport point.</summary>
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            var origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            var dir = orthographic ? transform.rotation * Vector3.forward : origin - transform.position;
-            return new Ray(origin, dir);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        /// <summary>World to camera space, OpenGL style (the camera looks down -z).</summary>
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get
-            {
-                var r = Quaternion.Inverse(transform.rotation);
-                Vector3 x = r * Vector3.right, y = r * Vector3.up, z = r * Vector3.forward, t = r * -transform.position;
-                var m = Matrix4x4.identity;
-                m.m00 = x.x; m.m01 = y.x; m.m02 = z.x; m.m03 = t.x;
-                m.m10 = x.y; m.m11 = y.y; m.m12 = z.y; m.m13 = t.y;
-                m.m20 = -x.z; m.m21 = -y.z; m.m22 = -z.z; m.m23 = -t.z;
-                return m;
-            }
-        }
-
-        /// <summary>The OpenGL-style projection of this camera's frustum, unless one was set.</summary>
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                if (fixedProjection.HasValue) return fixedProjection.Value;
-                float n = nearClipPlane, f = farClipPlane, hh = HalfHeight, hw = hh * aspect;
-                var m = Matrix4x4.identity;
-                if (orthographic)
-                {
-                    m.m00 = 1f / hw; m.m11 = 1f / hh; m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n);
-                }
-                else
-                {
-                    m.m00 = 1f / hw; m.m11 = 1f / hh; m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n);
-                    m.m32 = -1f; m.m33 = 0f;
-                }
-                return m;
-            }
-            set => fixedProjection = value;
-        }
 
 
         /// <summary>Whether a sphere lies (partly) inside this camera's view frustum.</summary>

@@ -13,8 +13,6 @@ namespace Unity.Collections
     {
         readonly T[] items;
         internal NativeArray(T[] items) { this.items = items; }
-        public int Length => items.Length;
-        public T this[int index] => items[index];
         public T[] ToArray() => (T[])items.Clone();
         public void Dispose() { }
     }
@@ -43,10 +41,7 @@ namespace UnityEngine
 
         public static int width => w;
         public static int height => h;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
-        public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
 
         /// <summary>The display's modes: the common 16:9 sizes up to its own 1920x1080.</summary>
         public static Resolution[] resolutions => new[]
@@ -60,9 +55,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) return;
             w = width; h = height; mode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-            => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     /// <summary>The HDRP template's quality levels, High Fidelity by default.</summary>
@@ -147,7 +139,6 @@ namespace UnityEngine.Rendering
             this.data = data; this.width = width; this.height = height;
         }
 
-        public bool done => true;
         public bool hasError => data == null;
         public int width { get; }
         public int height { get; }

@@ -10,8 +10,8 @@ namespace UnityEngine.Rendering
 
     public enum BlendMode
     {
-        Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5,
-        OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10
+        Zero = 0,
+        OneMinusSrcAlpha = 10
     }
 
     public partial class Volume : MonoBehaviour
@@ -47,7 +47,6 @@ namespace UnityEngine.Rendering
             return c;
         }
 
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) => components.Exists(c => c.GetType() == type);
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
@@ -118,14 +117,6 @@ namespace UnityEngine.Rendering
         public VolumeParameter(T value = default, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
-
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     }
 
     public partial class BoolParameter : VolumeParameter<bool>
@@ -238,13 +229,12 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         BitArray128 bitDatas;
 
-        public bool IsEnabled(FrameSettingsField field) => bitDatas[(uint)field];
         public void SetEnabled(FrameSettingsField field, bool value) => bitDatas[(uint)field] = value;
     }
 
     public partial class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky = 0, Color = 1, None = 2 }
+        public enum ClearColorMode { Sky = 0, Color = 1 }
 
         public ClearColorMode clearColorMode = ClearColorMode.Sky;
         public Color backgroundColorHDR = new Color(0.025f, 0.07f, 0.19f, 0f);
@@ -281,9 +271,9 @@ namespace UnityEngine.Rendering.HighDefinition
         public float fadeScale { get; set; } = 0.9f;
     }
 
-    public enum LocalVolumetricFogBlendingMode { Overwrite = 0, Additive = 1, Multiply = 2, Min = 3, Max = 4 }
+    public enum LocalVolumetricFogBlendingMode { Overwrite = 0, Additive = 1 }
     public enum LocalVolumetricFogFalloffMode { Linear = 0, Exponential = 1 }
-    public enum LocalVolumetricFogMaskMode { Texture = 0, Material = 1 }
+    public enum LocalVolumetricFogMaskMode { Texture = 0 }
 
     public partial struct LocalVolumetricFogArtistParameters
     {

@@ -48,11 +48,6 @@ namespace UnityEngine
             set => queue = value;
         }
 
-        bool Hdrp => shader != null && shader.name.StartsWith("HDRP");
-        string MainColor => Hdrp ? "_BaseColor" : "_Color";
-
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-
         T Get<T>(string name, T fallback) => props.TryGetValue(name, out var v) && v is T t ? t : fallback;
         void Set(string name, object value) => props[name] = value;
 
@@ -60,17 +55,12 @@ namespace UnityEngine
         public Color GetColor(string name) => Get(name, new Color(0f, 0f, 0f, 0f));
         public void SetFloat(string name, float value) => Set(name, value);
         public float GetFloat(string name) => Get(name, 0f);
-        public void SetInt(string name, int value) => Set(name, (float)value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTextureOffset(string name, Vector2 value) => Set(name + "_ST.offset", value);
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureScale(string name, Vector2 value) => Set(name + "_ST.scale", value);
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 }

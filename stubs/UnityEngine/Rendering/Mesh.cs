@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed partial class Mesh : Object
     {
@@ -38,18 +38,11 @@ namespace UnityEngine
         static T[] Copy<T>(List<T> a) => a == null ? new T[0] : a.ToArray();
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public int vertexCount => verts.Length;
         public Bounds bounds { get => box; set { box = value; StandInVersion++; } }
 
         public Vector3[] vertices { get => Copy(verts); set { verts = value == null ? new Vector3[0] : Copy(value); Changed(); } }
         public Vector3[] normals { get => Copy(norms); set { norms = value == null ? new Vector3[0] : Copy(value); Changed(); } }
-        public Vector4[] tangents => Copy(tans);
         public Color[] colors { get => Copy(cols); set { cols = value == null ? new Color[0] : Copy(value); Changed(); } }
-        public Color32[] colors32
-        {
-            get { var r = new Color32[cols.Length]; for (int i = 0; i < r.Length; i++) r[i] = cols[i]; return r; }
-            set { SetColors(value); }
-        }
         public Vector2[] uv { get => Copy(uvSets[0]); set => SetUVs(0, value); }
 
         public int[] triangles
@@ -72,17 +65,9 @@ namespace UnityEngine
 
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetVertices(List<Vector3> v) { verts = Copy(v); Changed(); }
-        public void SetNormals(Vector3[] v) => normals = v;
         public void SetNormals(List<Vector3> v) { norms = Copy(v); Changed(); }
         public void SetColors(Color[] c) => colors = c;
         public void SetColors(List<Color> c) { cols = Copy(c); Changed(); }
-        public void SetColors(List<Color32> c) => SetColors(c?.ToArray());
-        public void SetColors(Color32[] c)
-        {
-            cols = new Color[c == null ? 0 : c.Length];
-            for (int i = 0; i < cols.Length; i++) cols[i] = c[i];
-            Changed();
-        }
         public void SetUVs(int channel, Vector2[] uvs) { uvSets[channel] = uvs == null ? new Vector2[0] : Copy(uvs); Changed(); }
         public void SetUVs(int channel, List<Vector2> uvs) { uvSets[channel] = Copy(uvs); Changed(); }
 
@@ -101,8 +86,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
-
         public void Clear(bool keepVertexLayout = true)
         {
             verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0];
@@ -113,7 +96,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -174,15 +156,6 @@ namespace UnityEngine
             }
             Changed();
         }
-
-        internal Mesh StandInCopy()
-        {
-            var m = new Mesh { name = name, verts = verts, norms = norms, tans = tans, cols = cols, box = box, indexFormat = indexFormat };
-            for (int i = 0; i < uvSets.Length; i++) m.uvSets[i] = uvSets[i];
-            m.subs.Clear();
-            m.subs.AddRange(subs);
-            return m;
-        }
     }
 
     public sealed partial class MeshFilter : Component
@@ -191,17 +164,6 @@ namespace UnityEngine
         bool owned;
 
         public Mesh sharedMesh { get => shared; set { shared = value; owned = false; } }
-
-        /// <summary>This filter's own mesh: the shared one copied on first use, as Unity does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared != null && !owned) { shared = shared.StandInCopy(); shared.name = shared.name + " Instance"; owned = true; }
-                return shared;
-            }
-            set { shared = value; owned = value != null; }
-        }
     }
 
     public partial class GameObject

@@ -4,13 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemCullingMode { Automatic = 0, Pause = 2, AlwaysSimulate = 3 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, RandomColor = 4 }
+    public enum ParticleSystemCollisionType { Planes = 0 }
 
     public sealed partial class ParticleSystem : Component
     {
@@ -94,8 +94,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Playing, or stopped emitting with particles still alive.</summary>
-        public bool isPlaying => playing || particleCount > 0;
         public bool isEmitting => playing;
 
         void Each(bool withChildren, Action<ParticleSystem> act)
@@ -105,7 +103,6 @@ namespace UnityEngine
         }
 
         public void Play(bool withChildren = true) => Each(withChildren, ps => ps.playing = true);
-        public void Clear(bool withChildren = true) => Each(withChildren, ps => ps.deaths.Clear());
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
             => Each(withChildren, ps =>
@@ -154,21 +151,15 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            {
-                mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max;
-            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
@@ -191,17 +182,13 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-            public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -312,7 +299,6 @@ namespace UnityEngine
                 while (d.planes.Count <= index) d.planes.Add(null);
                 d.planes[index] = transform;
             }
-            public Transform GetPlane(int index) => index < d.planes.Count ? d.planes[index] : null;
         }
     }
 }

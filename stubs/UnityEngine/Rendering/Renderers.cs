@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -28,21 +28,6 @@ namespace UnityEngine
         {
             get => (Material[])mats.Clone();
             set { mats = value == null ? new Material[0] : (Material[])value.Clone(); ownMaterials = false; }
-        }
-
-        /// <summary>This renderer's own material: the shared one copied on first use, as Unity does.</summary>
-        public Material material
-        {
-            get { Own(); return sharedMaterial; }
-            set { sharedMaterial = value; ownMaterials = true; }
-        }
-
-        void Own()
-        {
-            if (ownMaterials) return;
-            for (int i = 0; i < mats.Length; i++)
-                if (mats[i] != null) mats[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" };
-            ownMaterials = true;
         }
 
         /// <summary>The world-space box around what this renderer shows.</summary>
@@ -104,8 +89,8 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3, Depth = 4 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2 }
+    public enum ParticleSystemSortMode { None = 0, Distance = 1 }
 
     public partial class ParticleSystemRenderer : Renderer
     {

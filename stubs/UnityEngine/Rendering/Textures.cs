@@ -3,17 +3,17 @@ using System;
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8_SRGB = 6, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 57, B8G8R8A8_UNorm = 59, R16G16B16A16_SFloat = 48, R32G32B32A32_SFloat = 52 }
+    public enum GraphicsFormat { None = 0, R8G8B8_SRGB = 6, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 57, B8G8R8A8_UNorm = 59 }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Experimental.Rendering;
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, DefaultHDR = 9 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public partial class Texture : Object
     {
@@ -25,25 +25,8 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
         public TextureWrapMode wrapMode { get => u; set => u = v = w = value; }
         public TextureWrapMode wrapModeU { get => u; set => u = value; }
-        public TextureWrapMode wrapModeV { get => v; set => v = value; }
-        public TextureWrapMode wrapModeW { get => w; set => w = value; }
-        public virtual int mipmapCount => 1;
 
         internal static int StandInMips(bool mipChain, int size) => mipChain ? (int)Math.Floor(Math.Log(Math.Max(1, size), 2)) + 1 : 1;
-
-        /// <summary>A pixel index for (x, y) under a wrap mode.</summary>
-        internal static int StandInWrap(int x, int size, TextureWrapMode mode)
-        {
-            switch (mode)
-            {
-                case TextureWrapMode.Repeat: return ((x % size) + size) % size;
-                case TextureWrapMode.Mirror:
-                    int p = ((x % (2 * size)) + 2 * size) % (2 * size);
-                    return p < size ? p : 2 * size - 1 - p;
-                case TextureWrapMode.MirrorOnce: return Math.Min(Math.Abs(x < 0 ? x + 1 : x), size - 1);
-                default: return Math.Clamp(x, 0, size - 1);
-            }
-        }
 
         /// <summary>A colour as a texture of this format keeps it (8-bit channels, no alpha in RGB24).</summary>
         internal static Color StandInStore(Color c, TextureFormat f)
@@ -57,15 +40,13 @@ namespace UnityEngine
 
     public sealed partial class Texture2D : Texture
     {
-        static Texture2D white, black;
+        static Texture2D white;
         Color[] px;
         int mips;
 
         public TextureFormat format { get; private set; }
-        public override int mipmapCount => mips;
         public bool isReadable => true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -77,7 +58,6 @@ namespace UnityEngine
         public override int height { get => base.height; set => throw new NotSupportedException("Texture2D.height is read-only; use Reinitialize"); }
 
         public static Texture2D whiteTexture => white ??= Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black ??= Filled("UnityBlack", new Color(0f, 0f, 0f, 0f));
 
         static Texture2D Filled(string name, Color c)
         {
@@ -86,7 +66,6 @@ namespace UnityEngine
             return t;
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mips > 1);
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D size must be positive");
@@ -99,32 +78,7 @@ namespace UnityEngine
             return true;
         }
 
-        public Color GetPixel(int x, int y) => px[StandInWrap(y, height, wrapModeV) * width + StandInWrap(x, width, wrapModeU)];
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * width - 0.5f, fy = v * height - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            var bottom = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            var top = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(bottom, top, ty);
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            px[y * width + x] = StandInStore(color, format);
-        }
-
         public Color[] GetPixels() => (Color[])px.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                Array.Copy(px, (y + j) * width + x, r, j * blockWidth, blockWidth);
-            return r;
-        }
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -134,19 +88,6 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++)
                 for (int i = 0; i < blockWidth; i++)
                     px[(y + j) * width + x + i] = StandInStore(colors[j * blockWidth + i], format);
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var r = new Color32[px.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = px[i];
-            return r;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length < px.Length) throw new ArgumentException("Texture2D.SetPixels32: array is too small");
-            for (int i = 0; i < px.Length; i++) px[i] = StandInStore(colors[i], format);
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
@@ -187,9 +128,6 @@ namespace UnityEngine
             px = new Color[width * height * depth];
         }
 
-        public Color GetPixel(int x, int y, int z) => px[(z * height + y) * width + x];
-        public void SetPixel(int x, int y, int z, Color color) => px[(z * height + y) * width + x] = StandInStore(color, format);
-        public Color[] GetPixels() => (Color[])px.Clone();
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < px.Length) throw new ArgumentException("Texture3D.SetPixels: array is too small");
@@ -208,7 +146,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public GraphicsFormat graphicsFormat { get; set; }
-        public int antiAliasing { get; set; } = 1;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
@@ -221,8 +158,6 @@ namespace UnityEngine
             this.width = width; this.height = height; this.depth = depth; graphicsFormat = format;
         }
 
-        public bool Create() => created = true;
-        public bool IsCreated() => created;
         public void Release() { created = false; }
     }
 }

@@ -9,10 +9,7 @@ namespace UnityEngine.Networking
         internal byte[] StandInData;
         internal bool StandInDone;
 
-        public byte[] data => StandInData ?? Array.Empty<byte>();
         public string text => StandInData == null ? "" : Encoding.UTF8.GetString(StandInData);
-        public bool isDone => StandInDone;
-        public string error { get; internal set; }
         public virtual void Dispose() { }
     }
 
@@ -25,7 +22,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] StandInData;
 
-        public byte[] data => StandInData;
         public string contentType { get; set; } = "application/octet-stream";
         public float progress { get; internal set; }
         public virtual void Dispose() { }

@@ -12,7 +12,7 @@ namespace UnityEngine.Networking
 {
     public partial class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient Client = new HttpClient(new HttpClientHandler { MaxAutomaticRedirections = 32 })
         {
@@ -59,19 +59,11 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
 
-        public float downloadProgress => done ? 1f : expected > 0 ? Interlocked.Read(ref received) / (float)expected : 0f;
-        public float uploadProgress => done ? 1f : uploadHandler != null ? uploadHandler.progress : 0f;
-
         public void SetRequestHeader(string name, string value)
         {
             requestHeaders.RemoveAll(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase));
             requestHeaders.Add(new KeyValuePair<string, string>(name, value));
         }
-
-        public string GetResponseHeader(string name) =>
-            responseHeaders != null && responseHeaders.TryGetValue(name, out string v) ? v : null;
-
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
