@@ -1,5 +1,6 @@
 // Stand-in for Unity's colliders: world-space shapes for the physics queries, a triangle grid per MeshCollider.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -402,6 +403,26 @@ namespace UnityEngine
         bool Overlaps(Vector3 lo, Vector3 hi)
             => lo.x <= gmax.x && hi.x >= gmin.x && lo.y <= gmax.y && hi.y >= gmin.y && lo.z <= gmax.z && hi.z >= gmin.z;
 
+        /// <summary>Each triangle in the grid cells that the box lo..hi meets, once.</summary>
+        IEnumerable<int> TrianglesIn(Vector3 lo, Vector3 hi)
+        {
+            Range(lo, hi, out int x0, out int x1, out int y0, out int y1, out int z0, out int z1);
+            int id = NextStamp();
+            for (int z = z0; z <= z1; z++)
+                for (int y = y0; y <= y1; y++)
+                    for (int x = x0; x <= x1; x++)
+                    {
+                        int ci = (z * ny + y) * nx + x;
+                        for (int k = cellStart[ci], e = cellStart[ci + 1]; k < e; k++)
+                        {
+                            int t = items[k];
+                            if (stamp[t] == id) continue;
+                            stamp[t] = id;
+                            yield return t;
+                        }
+                    }
+        }
+
         int NextStamp()
         {
             if (++stampId == int.MaxValue) { Array.Clear(stamp); stampId = 1; }
@@ -462,25 +483,14 @@ namespace UnityEngine
             Vector3 g = new Vector3(r, r, r);
             if (triCount == 0 || !Geo.ClipBox(o, d, gmin - g, gmax + g, maxT, out float t0, out float t1)) return false;
             Vector3 s0 = o + d * t0, s1 = o + d * t1;
-            Range(Vector3.Min(s0, s1) - g, Vector3.Max(s0, s1) + g, out int x0, out int x1, out int y0, out int y1, out int z0, out int z1);
-            int id = NextStamp();
             float best = float.PositiveInfinity;
             int bestTri = -1;
-            for (int z = z0; z <= z1; z++)
-                for (int y = y0; y <= y1; y++)
-                    for (int x = x0; x <= x1; x++)
-                    {
-                        int ci = (z * ny + y) * nx + x;
-                        for (int k = cellStart[ci], e = cellStart[ci + 1]; k < e; k++)
-                        {
-                            int t = items[k];
-                            if (stamp[t] == id) continue;
-                            stamp[t] = id;
-                            Tri(t, out var a, out var b, out var c);
-                            if ((Geo.ClosestTriangle(o, a, b, c) - o).sqrMagnitude <= r * r) return Overlapping(ref hit, d);
-                            if (Geo.SweepTriangle(o, d, r, a, b, c, out float th) && th < best) { best = th; bestTri = t; }
-                        }
-                    }
+            foreach (int t in TrianglesIn(Vector3.Min(s0, s1) - g, Vector3.Max(s0, s1) + g))
+            {
+                Tri(t, out var a, out var b, out var c);
+                if ((Geo.ClosestTriangle(o, a, b, c) - o).sqrMagnitude <= r * r) return Overlapping(ref hit, d);
+                if (Geo.SweepTriangle(o, d, r, a, b, c, out float th) && th < best) { best = th; bestTri = t; }
+            }
             if (bestTri < 0 || best > maxT) return false;
             Tri(bestTri, out var va, out var vb, out var vc);
             Vector3 at = o + d * best, p = Geo.ClosestTriangle(at, va, vb, vc);
@@ -507,22 +517,11 @@ namespace UnityEngine
             Ensure();
             Vector3 g = new Vector3(r, r, r);
             if (triCount == 0 || !Overlaps(p - g, p + g)) return false;
-            Range(p - g, p + g, out int x0, out int x1, out int y0, out int y1, out int z0, out int z1);
-            int id = NextStamp();
-            for (int z = z0; z <= z1; z++)
-                for (int y = y0; y <= y1; y++)
-                    for (int x = x0; x <= x1; x++)
-                    {
-                        int ci = (z * ny + y) * nx + x;
-                        for (int k = cellStart[ci], e = cellStart[ci + 1]; k < e; k++)
-                        {
-                            int t = items[k];
-                            if (stamp[t] == id) continue;
-                            stamp[t] = id;
-                            Tri(t, out var a, out var b, out var c);
-                            if ((Geo.ClosestTriangle(p, a, b, c) - p).sqrMagnitude <= r * r) return true;
-                        }
-                    }
+            foreach (int t in TrianglesIn(p - g, p + g))
+            {
+                Tri(t, out var a, out var b, out var c);
+                if ((Geo.ClosestTriangle(p, a, b, c) - p).sqrMagnitude <= r * r) return true;
+            }
             return false;
         }
 
@@ -531,22 +530,11 @@ namespace UnityEngine
             Ensure();
             Vector3 e = Geo.ObbExtent(q0, q1, q2, qh);
             if (triCount == 0 || !Overlaps(qc - e, qc + e)) return false;
-            Range(qc - e, qc + e, out int x0, out int x1, out int y0, out int y1, out int z0, out int z1);
-            int id = NextStamp();
-            for (int z = z0; z <= z1; z++)
-                for (int y = y0; y <= y1; y++)
-                    for (int x = x0; x <= x1; x++)
-                    {
-                        int ci = (z * ny + y) * nx + x;
-                        for (int k = cellStart[ci], en = cellStart[ci + 1]; k < en; k++)
-                        {
-                            int t = items[k];
-                            if (stamp[t] == id) continue;
-                            stamp[t] = id;
-                            Tri(t, out var a, out var b, out var c);
-                            if (Geo.TriangleObb(a, b, c, qc, q0, q1, q2, qh)) return true;
-                        }
-                    }
+            foreach (int t in TrianglesIn(qc - e, qc + e))
+            {
+                Tri(t, out var a, out var b, out var c);
+                if (Geo.TriangleObb(a, b, c, qc, q0, q1, q2, qh)) return true;
+            }
             return false;
         }
     }
