@@ -94,6 +94,7 @@ namespace ZalveZo
         bool starting;
         bool netStart;                   // online join: begin the moment the rig is built
         bool builtTimeTrial, builtSplit; // how the track in the world was built
+        Chassis builtChassis;
         TrackDef def;
         int browse;     // index into Tracks.All, chosen before any race starts
         TrackDef switchTo;
@@ -177,6 +178,7 @@ namespace ZalveZo
 
             builtTimeTrial = RaceManager.TimeTrial;
             builtSplit = RaceManager.SplitScreen;
+            builtChassis = Garage.CurrentChassis;
 
             // Backing out of a track card returns to that card rather than to
             // the front list, so its picker stays where it was left.
@@ -228,7 +230,7 @@ namespace ZalveZo
         }
 
         bool WorldMismatch => builtTimeTrial != RaceManager.TimeTrial
-            || builtSplit != RaceManager.SplitScreen;
+            || builtSplit != RaceManager.SplitScreen || builtChassis != Garage.CurrentChassis;
 
         void BuildItems()
         {

@@ -78,8 +78,12 @@ namespace ZalveZo.Tests
             var game = new Game().Run("", Open(1, "screen", "press RightArrow", "wait 0.3", "press DownArrow",
                 "wait 0.3", "press RightArrow", "wait 0.3", "press DownArrow", "wait 0.3", "press RightArrow",
                 "wait 0.3", "press DownArrow", "wait 0.3", "press RightArrow", "wait 0.3", "screen",
-                "press Escape", "wait 1", "screen"));
+                "press Escape", "wait 1", "screen",
+                // PLAY, SINGLE PLAYER, the first track, START RACE: the race runs the chassis just picked
+                "press UpArrow", "wait 0.3", "press Enter", "wait 1", "press Enter", "wait 1", "press Enter", "wait 0.5",
+                "press Enter", "wait 2"));
             string before = game.Screen(0), changed = game.Screen(1);
+            Assert.StartsWith("Player chassis INTERCEPTOR", game.Output.Split("[ZalveZo] ").Last(l => l.StartsWith("Player chassis")));
             Assert.Contains("GARAGE", before);
             Assert.Contains("<  BALANCED  >", before);
             Assert.Contains("<  MIDNIGHT  >", before);
