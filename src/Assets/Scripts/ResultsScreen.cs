@@ -422,7 +422,7 @@ namespace ZalveZo
             }
 
             // Track record banner
-            bool newRecord = rival == null && me.BestLap < float.MaxValue
+            bool newRecord = rival == null && race.Counts && me.BestLap < float.MaxValue
                              && (recordAtStart <= 0f || me.BestLap < recordAtStart - 0.0005f);
             string recordWord = race.Track.Loop ? "TRACK RECORD" : race.Def.Drag ? "BEST TIME" : "BEST RUN";
             string recordLine = newRecord
