@@ -13,9 +13,11 @@ namespace ZalveZo
     {
         // A rival passing closer than this, this much faster than the listener, is heard going by
         const float PassDistance = 14f, PassSpeed = 18f;
+        // A player's craft is under a gantry this far either side of it, or under whatever solid is this far above
+        const float GantryReach = 4f, Overhead = 40f;
 
         static AudioClip beep, launch, jumpStart, chime, whoosh, impact, boostKick, landing, respawn,
-                         passBy, scrape;
+                         passBy, scrape, underpass;
 
         RaceManager race;
         Transform listener;
@@ -34,7 +36,7 @@ namespace ZalveZo
         // What was last heard of one player
         class Seat
         {
-            public bool Boosting, JumpStart, Finished;
+            public bool Boosting, JumpStart, Finished, Under;
             public float Air;
             public int Lap;
         }
@@ -60,6 +62,7 @@ namespace ZalveZo
             respawn = ProceduralAudio.Respawn();
             passBy = ProceduralAudio.PassBy();
             scrape = ProceduralAudio.ScrapeLoop();
+            underpass = ProceduralAudio.Underpass();
 
             cues = Flat(0);
             effects = Flat(16);
@@ -191,6 +194,13 @@ namespace ZalveZo
             s.Lap = r.Lap;
             if (r.Finished && !s.Finished) Cue(whoosh, 0.8f);
             s.Finished = r.Finished;
+            // Going under: the start gantry (and a sprint's finish one) or anything solid overhead, once each time
+            float along = r.Index >= 0 ? race.Track[r.Index].Distance : float.MaxValue;
+            bool under = Mathf.Min(Mathf.Abs(along), Mathf.Abs(race.Track.Length - along)) < GantryReach
+                || Physics.Raycast(craft.transform.position + craft.transform.up * 2f, craft.transform.up, out _, Overhead,
+                                   Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            if (under && !s.Under && race.Phase == RacePhase.Racing) Effect(underpass, 0.7f);
+            s.Under = under;
             return race.Phase == RacePhase.Racing && craft.LastScrape >= 0f && Time.time - craft.LastScrape < 0.15f
                    && craft.Speed > 5f;
         }
