@@ -21,11 +21,18 @@ namespace ZalveZo
         {
             position = angles = Vector3.zero;
             file = DevArgs.Value("-neonViewShot");
-            if (file == null || !Triple(DevArgs.Value("-neonViewAt"), out position)) return false;
-            string a = DevArgs.Value("-neonViewAngles");
+            if (file == null || !Triple(Arg("-neonViewAt"), out position)) return false;
+            string a = Arg("-neonViewAngles");
             if (a != null && !Triple(a, out angles))
                 Debug.LogWarning("[ZalveZo] -neonViewAngles wants pitch,yaw,roll; looking straight ahead");
             return true;
+        }
+
+        // The word after the flag, which may start with a minus (DevArgs.Value takes that for a flag)
+        private static string Arg(string name)
+        {
+            int i = System.Array.IndexOf(DevArgs.All, name);
+            return i >= 0 && i + 1 < DevArgs.All.Length ? DevArgs.All[i + 1] : null;
         }
 
         // "x,y,z" in invariant numbers
