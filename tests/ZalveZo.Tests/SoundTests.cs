@@ -26,5 +26,19 @@ namespace ZalveZo.Tests
                 Assert.True(peak > 3000, name + " is silent (peak " + peak + ")");
             }
         }
+
+        /// <summary>-neonRecordStartup writes what reaches the listener: the title's ten seconds of sound, not silence.</summary>
+        [Fact]
+        public void TheStartupRecordingHoldsTheTitlesSound()
+        {
+            var game = new Game();
+            string file = Path.Combine(game.Home, "startup.wav");
+            game.Run("-neonRecordStartup " + file);
+            byte[] wav = File.ReadAllBytes(file);
+            int samples = BitConverter.ToInt32(wav, 40) / 2, channels = BitConverter.ToInt16(wav, 22), rate = BitConverter.ToInt32(wav, 24);
+            Assert.Equal(10.0, samples / (double)(channels * rate), 2);
+            int peak = Enumerable.Range(0, samples).Max(i => Math.Abs((int)BitConverter.ToInt16(wav, 44 + i * 2)));
+            Assert.True(peak > 1000, "the startup recording is silent (peak " + peak + "):\n" + game);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's AudioClip: real sample storage, no sound output.
+// Stand-in for Unity's AudioClip: real sample storage, read by the stand-in's mix (AudioListener).
 using System;
 
 namespace UnityEngine
@@ -34,6 +34,10 @@ namespace UnityEngine
 
         /// <summary>Writes data (interleaved) from sample frame offsetSamples on, wrapping past the end.</summary>
         public bool SetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, true);
+
+        /// <summary>The value at seconds into the clip for output channel (0 left, 1 right; a mono clip gives both).</summary>
+        internal float StandInSample(double seconds, int channel) =>
+            data[Math.Min((long)(seconds * rate), frames - 1) * channelCount + Math.Min(channel, channelCount - 1)];
 
         bool Copy(float[] values, int offsetSamples, bool write)
         {

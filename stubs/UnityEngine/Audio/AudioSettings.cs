@@ -1,4 +1,4 @@
-// Stand-in for Unity's AudioSettings, AudioConfiguration and audio enums; no audio device.
+// Stand-in for Unity's AudioSettings, AudioConfiguration and audio enums; no audio device (the mix is made at outputSampleRate).
 namespace UnityEngine
 {
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2 }

@@ -1,5 +1,6 @@
-// Stand-in for Unity's AudioSource: play state and position follow the audio clock; no sound output.
+// Stand-in for Unity's AudioSource: play state and position follow the audio clock; gives the mix its clip's samples.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -12,6 +13,7 @@ namespace UnityEngine
         double shift, heldAt;
         // Position of the clip (seconds) at source-clock anchorClock; pending is the start for the next Play.
         double anchorPos, anchorClock, pending, oneShotEnd = double.NegativeInfinity;
+        readonly List<(AudioClip clip, float scale, double at)> shots = new List<(AudioClip, float, double)>();
         float volumeValue = 1f, pitchValue = 1f, blend, doppler = 1f, spreadValue;
         int priorityValue = 128;
 
@@ -96,6 +98,7 @@ namespace UnityEngine
             Refresh();
             double end = Now + clip.length / Math.Max(Math.Abs(pitchValue), 1e-6);
             oneShotEnd = Math.Max(oneShotEnd, end);
+            shots.Add((clip, volumeScale, Now));
             generation = AudioSettings.StandInGeneration;
         }
 
@@ -105,6 +108,7 @@ namespace UnityEngine
             held = false;
             pending = 0;
             oneShotEnd = double.NegativeInfinity;
+            shots.Clear();
         }
 
         public void UnPause()
@@ -167,10 +171,43 @@ namespace UnityEngine
             anchorClock = Now;
         }
 
+        /// <summary>
+        /// Adds to block (stereo) what this source plays over its length in samples at rate, ending now: the clip from its
+        /// play position and the one-shots, times the volume (and the listener's). False when it has a clip and plays nothing.
+        /// </summary>
+        internal bool StandInRead(float[] block, int rate)
+        {
+            if (generation != AudioSettings.StandInGeneration) Refresh();
+            if (held || (AudioListener.pause && !ignorePause)) return false;
+            bool sounding = playing || shots.Count > 0 || source == null;
+            float gain = volumeValue * (ignoreListenerVolume ? 1f : AudioListener.volume);
+            double now = Now;
+            if (playing) Add(block, source, anchorClock, anchorPos, loop, gain, now, rate);
+            foreach (var (clip, scale, at) in shots) Add(block, clip, at, 0, false, gain * scale, now, rate);
+            if (shots.Count > 0) shots.RemoveAll(s => (now - s.at) * Math.Abs(pitchValue) >= s.clip.length);
+            Refresh();
+            return sounding;
+        }
+
+        void Add(float[] block, AudioClip clip, double from, double at, bool wrap, float gain, double now, int rate)
+        {
+            int n = block.Length / 2;
+            for (int i = 0; i < n; i++)
+            {
+                double t = now - (double)(n - i) / rate;
+                if (t < from) continue;
+                double pos = at + (t - from) * pitchValue;
+                if (wrap) pos = Wrap(pos);
+                else if (pos < 0 || pos >= clip.length) continue;
+                block[2 * i] += clip.StandInSample(pos, 0) * gain;
+                block[2 * i + 1] += clip.StandInSample(pos, 1) * gain;
+            }
+        }
+
         // Ends playback that has run past the clip's end, or that an audio restart (AudioSettings.Reset) stopped.
         void Refresh()
         {
-            if (generation != AudioSettings.StandInGeneration) { playing = false; held = false; oneShotEnd = double.NegativeInfinity; return; }
+            if (generation != AudioSettings.StandInGeneration) { playing = false; held = false; oneShotEnd = double.NegativeInfinity; shots.Clear(); return; }
             if (!playing || loop || source == null) return;
             double at = Position;
             if (at >= source.length || at < 0) { playing = false; pending = 0; }

@@ -1,7 +1,8 @@
-// Stand-in for Unity: Component, Behaviour and MonoBehaviour (messages found once per type).
+// Stand-in for Unity: Component, Behaviour and MonoBehaviour (messages found once per type, OnAudioFilterRead among them).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -79,6 +80,7 @@ namespace UnityEngine
         internal int order;
         internal Action<MonoBehaviour> awake, onEnable, start, update, lateUpdate, fixedUpdate, onGUI, onDisable, onDestroy, onQuit;
         internal Func<MonoBehaviour, IEnumerator> startRoutine;
+        internal Action<MonoBehaviour, float[], int> onAudioFilterRead;
 
         internal static BehaviourInfo Get(Type t)
         {
@@ -96,15 +98,19 @@ namespace UnityEngine
                 var m = Find(t, "Start");
                 if (m != null && typeof(IEnumerator).IsAssignableFrom(m.ReturnType))
                     info.startRoutine = Compile<Func<MonoBehaviour, IEnumerator>>(m);
+                m = Find(t, "OnAudioFilterRead", typeof(float[]), typeof(int));
+                if (m != null)
+                    info.onAudioFilterRead = Compile<Action<MonoBehaviour, float[], int>>(m,
+                        Expression.Parameter(typeof(float[])), Expression.Parameter(typeof(int)));
                 return cache[t] = info;
             }
         }
 
-        static MethodInfo Find(Type t, string name)
+        static MethodInfo Find(Type t, string name, params Type[] args)
         {
             for (var k = t; k != null && k != typeof(MonoBehaviour); k = k.BaseType)
             {
-                var m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                var m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
                 if (m != null) return m;
             }
             return null;
@@ -117,12 +123,12 @@ namespace UnityEngine
             return Compile<Action<MonoBehaviour>>(m);
         }
 
-        static D Compile<D>(MethodInfo m)
+        static D Compile<D>(MethodInfo m, params ParameterExpression[] args)
         {
             var p = Expression.Parameter(typeof(MonoBehaviour));
-            Expression call = Expression.Call(Expression.Convert(p, m.DeclaringType), m);
+            Expression call = Expression.Call(Expression.Convert(p, m.DeclaringType), m, args);
             if (typeof(D) == typeof(Func<MonoBehaviour, IEnumerator>)) call = Expression.Convert(call, typeof(IEnumerator));
-            return Expression.Lambda<D>(call, p).Compile();
+            return Expression.Lambda<D>(call, args.Prepend(p)).Compile();
         }
     }
 }

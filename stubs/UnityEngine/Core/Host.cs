@@ -67,6 +67,7 @@ namespace UnityEngine.StandIn
             if (QuitRequested) return;
             Time.BeginFrame(FrameSeconds);
             InputSystem.InputSystem.StandInBeginFrame();
+            AudioListener.StandInMix();
             Debug.DispatchQueued();
             Engine.RunStarts();
             while (Time.NextFixedStep())
