@@ -1,6 +1,11 @@
-// Stand-in for Steam: Steamworks.NET's SteamAPI, callback dispatch and callback structs, working in-process.
+// Stand-in for Steam: Steamworks.NET's SteamAPI, callback dispatch and callback structs, and the Steam backend
+// shared by the copies running on this machine: a folder under the temp directory with a file per signed-in user
+// and per lobby.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 
 namespace Steamworks
 {
@@ -9,12 +14,116 @@ namespace Steamworks
         /// <summary>True when the Steam client started the game (it sets SteamAppId) or a steam_appid.txt
         /// stands in the working folder, as Steam's own Init answers; otherwise the game runs without Steam.</summary>
         public static bool Init()
-            => System.Environment.GetEnvironmentVariable("SteamAppId") != null || System.IO.File.Exists("steam_appid.txt");
+        {
+            if (System.Environment.GetEnvironmentVariable("SteamAppId") == null && !System.IO.File.Exists("steam_appid.txt")) return false;
+            Backend.SignIn();
+            return true;
+        }
 
-        public static void Shutdown() { Dispatch.Clear(); }
+        public static void Shutdown()
+        {
+            Dispatch.Clear();
+            Backend.SignOut();
+        }
 
-        /// <summary>Delivers the callbacks and call results posted before this call.</summary>
-        public static void RunCallbacks() { Dispatch.Run(); }
+        /// <summary>Takes in what the P2P connections brought, then delivers the callbacks and call results posted before this call.</summary>
+        public static void RunCallbacks()
+        {
+            SteamNetworkingSockets.Pump();
+            Dispatch.Run();
+        }
+    }
+
+    /// <summary>The Steam backend of this machine: under the temp directory, users/ID holds a signed-in user's
+    /// entry and lobbies/ID a lobby's, as key=value lines. A user counts while its process runs.</summary>
+    internal static class Backend
+    {
+        static readonly string folder = Path.Combine(Path.GetTempPath(), "steam-stand-in");
+
+        /// <summary>This user's entry: persona name, app, P2P port, process start, lobby and rich presence (rp.KEY).</summary>
+        internal static readonly Dictionary<string, string> Me = new Dictionary<string, string>();
+
+        internal static string PathOf(string kind, ulong id)
+        {
+            string dir = Path.Combine(folder, kind);
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, id.ToString());
+        }
+
+        internal static IEnumerable<ulong> Users()
+        {
+            foreach (string f in Directory.GetFiles(Path.GetDirectoryName(PathOf("users", 0))))
+                if (ulong.TryParse(Path.GetFileName(f), out var id)) yield return id;
+        }
+
+        static long Started(Process p) { return p.StartTime.ToUniversalTime().Ticks; }
+
+        internal static void SignIn()
+        {
+            // Each copy is its own user, numbered (SteamUser) and named by its process.
+            Me["name"] = Environment.UserName + "-" + Environment.ProcessId;
+            Me["app"] = SteamUtils.GetAppID().m_AppId.ToString();
+            Me["port"] = SteamNetworkingSockets.Open().ToString();
+            using (var p = Process.GetCurrentProcess()) Me["started"] = Started(p).ToString();
+            Publish();
+        }
+
+        internal static void Publish()
+        {
+            if (Me.ContainsKey("started")) Edit(PathOf("users", SteamUser.GetSteamID().m_SteamID), d =>
+            {
+                d.Clear();
+                foreach (var kv in Me) d[kv.Key] = kv.Value;
+            });
+        }
+
+        internal static void SignOut()
+        {
+            if (Me.Count > 0) File.Delete(PathOf("users", SteamUser.GetSteamID().m_SteamID));
+            Me.Clear();
+        }
+
+        /// <summary>A user's entry while its copy runs (the process its id numbers, started when the entry says); else null.</summary>
+        internal static Dictionary<string, string> User(CSteamID id)
+        {
+            var d = Edit(PathOf("users", id.m_SteamID), null);
+            try
+            {
+                using var p = Process.GetProcessById((int)(uint)id.m_SteamID);
+                return d != null && long.TryParse(d.GetValueOrDefault("started"), out var t)
+                    && Math.Abs(Started(p) - t) < TimeSpan.TicksPerSecond ? d : null;
+            }
+            catch (ArgumentException) { return null; }
+            catch (InvalidOperationException) { return null; }
+        }
+
+        /// <summary>Reads a file's lines under an exclusive lock shared with the other copies, and writes back what
+        /// change leaves; a file left empty is removed. Without a change, only reads (null when there is no file).</summary>
+        internal static Dictionary<string, string> Edit(string path, Action<Dictionary<string, string>> change)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using var f = new FileStream(path, change == null ? FileMode.Open : FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    var d = new Dictionary<string, string>();
+                    var reader = new StreamReader(f);
+                    for (string line; (line = reader.ReadLine()) != null;)
+                        if (line.IndexOf('=') is int eq && eq > 0) d[line.Substring(0, eq)] = line.Substring(eq + 1);
+                    if (change == null) return d;
+                    change(d);
+                    if (d.Count == 0) File.Delete(path);
+                    f.SetLength(0);
+                    f.Position = 0;
+                    var writer = new StreamWriter(f);
+                    foreach (var kv in d) writer.WriteLine(kv.Key + "=" + kv.Value.Replace('\n', ' '));
+                    writer.Flush();
+                    return d;
+                }
+                catch (FileNotFoundException) { return null; }
+                catch (IOException) when (tries < 2000) { Thread.Sleep(1); } // another copy holds the lock
+            }
+        }
     }
 
     public static partial class Packsize

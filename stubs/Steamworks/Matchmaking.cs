@@ -1,4 +1,5 @@
-// Stand-in for Steam: SteamMatchmaking, with the lobbies in a registry inside this process.
+// Stand-in for Steam: SteamMatchmaking, with the lobbies in the backend the copies on this machine share (Api.cs).
+using System;
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -19,28 +20,52 @@ namespace Steamworks
 
     public static partial class SteamMatchmaking
     {
-        sealed class Lobby
+        const ulong LobbyIdBase = 0x0186000000000000UL; // public universe, chat account, lobby instance
+        static uint lastLobby;
+
+        static ulong Me => SteamUser.GetSteamID().m_SteamID;
+
+        /// <summary>Lets use read or change a lobby's entry (key=value: owner, max, joinable, data.KEY) and its members,
+        /// those whose copies have exited left out. A lobby without members is gone; when its owner goes, the first
+        /// member left owns it.</summary>
+        static void Lobby(CSteamID steamIDLobby, Action<Dictionary<string, string>, List<ulong>> use)
         {
-            public int Max;
-            public bool Joinable = true;
-            public CSteamID Owner;
-            public readonly List<CSteamID> Members = new List<CSteamID>();
-            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            Backend.Edit(Backend.PathOf("lobbies", steamIDLobby.m_SteamID), d =>
+            {
+                var members = new List<ulong>();
+                foreach (string m in d.GetValueOrDefault("members", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    if (ulong.TryParse(m, out var id) && Backend.User(new CSteamID(id)) != null) members.Add(id);
+                if (members.Count > 0 && !members.Contains(Owner(d))) d["owner"] = members[0].ToString();
+                use(d, members);
+                if (members.Count == 0) d.Clear();
+                else if (!members.Contains(Owner(d))) d["owner"] = members[0].ToString();
+                if (members.Count > 0) d["members"] = string.Join(",", members);
+            });
         }
 
-        const ulong LobbyIdBase = 0x0186000000000000UL; // public universe, chat account, lobby instance
-        static readonly Dictionary<ulong, Lobby> lobbies = new Dictionary<ulong, Lobby>();
-        static uint lastLobby;
+        static ulong Owner(Dictionary<string, string> d) { return ulong.TryParse(d.GetValueOrDefault("owner"), out var id) ? id : 0; }
+
+        /// <summary>The lobby friends see this user in (SteamFriends.GetFriendGamePlayed).</summary>
+        static void InLobby(ulong id)
+        {
+            if (id == 0) Backend.Me.Remove("lobby");
+            else Backend.Me["lobby"] = id.ToString();
+            Backend.Publish();
+        }
 
         public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
         {
             if (cMaxMembers < 1 || cMaxMembers > 250)
                 return Dispatch.Call(new LobbyCreated_t { m_eResult = EResult.k_EResultInvalidParam });
-            var me = SteamUser.GetSteamID();
-            ulong id = LobbyIdBase | ++lastLobby;
-            var lobby = new Lobby { Max = cMaxMembers, Owner = me };
-            lobby.Members.Add(me);
-            lobbies[id] = lobby;
+            ulong id = LobbyIdBase | (uint)Environment.ProcessId << 8 | (++lastLobby & 0xFF);
+            Backend.Edit(Backend.PathOf("lobbies", id), d =>
+            {
+                d.Clear();
+                d["owner"] = d["members"] = Me.ToString();
+                d["max"] = cMaxMembers.ToString();
+                d["joinable"] = "1";
+            });
+            InLobby(id);
             var call = Dispatch.Call(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
             Dispatch.Post(new LobbyEnter_t { m_ulSteamIDLobby = id,
                 m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
@@ -49,16 +74,18 @@ namespace Steamworks
 
         public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
         {
-            var me = SteamUser.GetSteamID();
             var response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-            if (!lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby))
-                response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
-            else if (!lobby.Members.Contains(me))
+            Lobby(steamIDLobby, (d, members) =>
             {
-                if (!lobby.Joinable) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
-                else if (lobby.Members.Count >= lobby.Max) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
-                else lobby.Members.Add(me);
-            }
+                if (members.Count == 0) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
+                else if (!members.Contains(Me))
+                {
+                    if (d.GetValueOrDefault("joinable") != "1") response = EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
+                    else if (members.Count >= int.Parse(d.GetValueOrDefault("max", "0"))) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
+                    else members.Add(Me);
+                }
+            });
+            if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) InLobby(steamIDLobby.m_SteamID);
             var entered = new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response };
             var call = Dispatch.Call(entered);
             Dispatch.Post(entered);
@@ -67,48 +94,60 @@ namespace Steamworks
 
         public static void LeaveLobby(CSteamID steamIDLobby)
         {
-            if (!lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby)) return;
-            var me = SteamUser.GetSteamID();
-            lobby.Members.Remove(me);
-            if (lobby.Members.Count == 0) lobbies.Remove(steamIDLobby.m_SteamID);
-            else if (lobby.Owner == me) lobby.Owner = lobby.Members[0];
+            Lobby(steamIDLobby, (d, members) => members.Remove(Me));
+            if (Backend.Me.GetValueOrDefault("lobby") == steamIDLobby.m_SteamID.ToString()) InLobby(0);
         }
 
         public static CSteamID GetLobbyOwner(CSteamID steamIDLobby)
         {
-            return lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby) ? lobby.Owner : CSteamID.Nil;
+            var owner = CSteamID.Nil;
+            Lobby(steamIDLobby, (d, members) => { if (members.Count > 0) owner = new CSteamID(Owner(d)); });
+            return owner;
         }
 
         public static string GetLobbyData(CSteamID steamIDLobby, string pchKey)
         {
-            return lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby) && pchKey != null
-                && lobby.Data.TryGetValue(pchKey, out var value) ? value : "";
+            string value = "";
+            Lobby(steamIDLobby, (d, members) => { if (members.Count > 0 && pchKey != null) value = d.GetValueOrDefault("data." + pchKey, ""); });
+            return value;
         }
 
-        /// <summary>Only the owner sets lobby data; members hear of it through LobbyDataUpdate_t.</summary>
+        /// <summary>Only the owner sets lobby data; it hears of it through LobbyDataUpdate_t.</summary>
         public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue)
         {
-            if (!lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby) || lobby.Owner != SteamUser.GetSteamID()
-                || string.IsNullOrEmpty(pchKey)) return false;
-            lobby.Data[pchKey] = pchValue ?? "";
-            Dispatch.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID,
+            bool set = false;
+            if (!string.IsNullOrEmpty(pchKey))
+                Lobby(steamIDLobby, (d, members) =>
+                {
+                    if (members.Count == 0 || Owner(d) != Me) return;
+                    d["data." + pchKey] = pchValue ?? "";
+                    set = true;
+                });
+            if (set) Dispatch.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID,
                 m_ulSteamIDMember = steamIDLobby.m_SteamID, m_bSuccess = 1 });
-            return true;
+            return set;
         }
 
         public static bool SetLobbyJoinable(CSteamID steamIDLobby, bool bLobbyJoinable)
         {
-            if (!lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby) || lobby.Owner != SteamUser.GetSteamID()) return false;
-            lobby.Joinable = bLobbyJoinable;
-            return true;
+            bool set = false;
+            Lobby(steamIDLobby, (d, members) =>
+            {
+                if (members.Count == 0 || Owner(d) != Me) return;
+                d["joinable"] = bLobbyJoinable ? "1" : "0";
+                set = true;
+            });
+            return set;
         }
 
         /// <summary>Answers with LobbyDataUpdate_t: m_bSuccess 0 when the lobby no longer exists.</summary>
         public static bool RequestLobbyData(CSteamID steamIDLobby)
         {
             if (!steamIDLobby.IsValid()) return false;
+            bool exists = false;
+            Lobby(steamIDLobby, (d, members) => exists = members.Count > 0);
             Dispatch.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID,
-                m_ulSteamIDMember = steamIDLobby.m_SteamID, m_bSuccess = (byte)(lobbies.ContainsKey(steamIDLobby.m_SteamID) ? 1 : 0) });
+                m_ulSteamIDMember = steamIDLobby.m_SteamID, m_bSuccess = (byte)(exists ? 1 : 0) });
             return true;
         }
     }

@@ -1,9 +1,13 @@
-// Stand-in for Steam: SteamNetworkingSockets and SteamNetworkingUtils, with connections, listen sockets,
-// poll groups and message queues inside this process.
+// Stand-in for Steam: SteamNetworkingSockets and SteamNetworkingUtils. A P2P connection is a TCP connection on
+// 127.0.0.1 to the port the other user (another copy on this machine, or this one) gives in the backend (Api.cs),
+// carrying the hello, the acceptance, the messages (reliable and unreliable alike, in order) and the close.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Steamworks
 {
@@ -100,23 +104,38 @@ namespace Steamworks
         sealed class Conn
         {
             public HSteamNetConnection Handle;
-            public Conn Peer;
+            public Socket Socket;
+            public readonly List<byte> Received = new List<byte>(); // bytes not yet making a whole frame
             public ESteamNetworkingConnectionState State;
             public HSteamListenSocket Listen;
             public HSteamNetPollGroup Group;
             public SteamNetworkingIdentity Remote;
             public int EndReason;
             public string EndDebug = "";
-            public long LastMessage;
+            public long LastSent, LastReceived;
             public readonly Queue<(long Seq, SteamNetworkingMessage_t Msg, byte[] Data)> Inbox = new Queue<(long, SteamNetworkingMessage_t, byte[])>();
         }
 
+        // A frame: its length (int), its kind (byte), then: Hello = the caller's id (ulong) and virtual port (int);
+        // Accepted = nothing; Message = send flags (int) and the bytes; Close = reason (int) and debug text.
+        const byte Hello = 1, Accepted = 2, Message = 3, Close = 4;
         const int EndMiscTimeout = 5003; // k_ESteamNetConnectionEnd_Misc_Timeout
         static readonly Dictionary<HSteamNetConnection, Conn> conns = new Dictionary<HSteamNetConnection, Conn>();
         static readonly Dictionary<HSteamListenSocket, int> listens = new Dictionary<HSteamListenSocket, int>();
         static readonly HashSet<HSteamNetPollGroup> groups = new HashSet<HSteamNetPollGroup>();
+        static readonly List<Conn> arriving = new List<Conn>(); // accepted, no hello yet
+        static readonly List<Conn> closing = new List<Conn>();  // closed here, read until the other end closes too
+        static TcpListener door;
         static uint lastHandle;
         static long lastSeq;
+
+        /// <summary>Opens the port the other users reach this one at.</summary>
+        internal static int Open()
+        {
+            door ??= new TcpListener(IPAddress.Loopback, 0);
+            door.Start();
+            return ((IPEndPoint)door.LocalEndpoint).Port;
+        }
 
         static void SetState(Conn c, ESteamNetworkingConnectionState state)
         {
@@ -130,11 +149,111 @@ namespace Steamworks
             });
         }
 
-        static Conn NewConn(SteamNetworkingIdentity remote, HSteamListenSocket listen)
+        static void Add(Conn c)
         {
-            var c = new Conn { Handle = new HSteamNetConnection(++lastHandle), Remote = remote, Listen = listen };
+            c.Handle = new HSteamNetConnection(++lastHandle);
             conns[c.Handle] = c;
-            return c;
+        }
+
+        static bool Live(Conn c)
+        {
+            return c.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting
+                || c.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected;
+        }
+
+        static void Send(Conn c, byte kind, byte[] body)
+        {
+            var frame = new byte[5 + body.Length];
+            BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), 1 + body.Length);
+            frame[4] = kind;
+            body.CopyTo(frame, 5);
+            try { c.Socket?.Send(frame); }
+            catch (SocketException) { } // the reading side finds the connection gone
+        }
+
+        static byte[] Join(int number, byte[] rest)
+        {
+            var body = new byte[4 + rest.Length];
+            BitConverter.TryWriteBytes(new Span<byte>(body, 0, 4), number);
+            rest.CopyTo(body, 4);
+            return body;
+        }
+
+        /// <summary>The connection's end, seen here: the other end closed it (a Close frame) or went without one.</summary>
+        static void Ended(Conn c, bool byPeer, int reason, string debug)
+        {
+            c.Socket?.Close();
+            c.Socket = null;
+            arriving.Remove(c);
+            if (!conns.ContainsKey(c.Handle) || !Live(c)) return;
+            c.EndReason = reason;
+            c.EndDebug = debug;
+            SetState(c, byPeer ? ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer
+                : ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ProblemDetectedLocally);
+        }
+
+        /// <summary>Takes the connections arriving at this user's port and the frames come in on every connection.</summary>
+        internal static void Pump()
+        {
+            while (door != null && door.Pending()) arriving.Add(new Conn { Socket = door.AcceptSocket() });
+            foreach (var c in arriving.ToArray()) Read(c);
+            foreach (var c in new List<Conn>(conns.Values)) Read(c);
+            foreach (var c in closing.ToArray()) Read(c);
+        }
+
+        static void Read(Conn c)
+        {
+            if (c.Socket == null) return;
+            bool gone;
+            try
+            {
+                var buffer = new byte[8192];
+                while (c.Socket.Available > 0) c.Received.AddRange(new ArraySegment<byte>(buffer, 0, c.Socket.Receive(buffer)));
+                gone = c.Socket.Poll(0, SelectMode.SelectRead) && c.Socket.Available == 0;
+            }
+            catch (SocketException) { gone = true; }
+            catch (ObjectDisposedException) { gone = true; }
+            if (closing.Contains(c))
+            {
+                c.Received.Clear();
+                if (gone) { c.Socket.Close(); closing.Remove(c); }
+                return;
+            }
+            while (c.Socket != null && c.Received.Count >= 4)
+            {
+                int length = BitConverter.ToInt32(c.Received.GetRange(0, 4).ToArray());
+                if (c.Received.Count < 4 + length) break;
+                byte[] frame = c.Received.GetRange(5, length - 1).ToArray();
+                byte kind = c.Received[4];
+                c.Received.RemoveRange(0, 4 + length);
+                Take(c, kind, frame);
+            }
+            if (gone && c.Socket != null)
+                Ended(c, false, EndMiscTimeout, c.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected
+                    ? "Connection dropped" : "Timed out attempting to connect");
+        }
+
+        static void Take(Conn c, byte kind, byte[] body)
+        {
+            if (kind == Hello && arriving.Contains(c))
+            {
+                int port = BitConverter.ToInt32(body, 8);
+                c.Remote.SetSteamID(new CSteamID(BitConverter.ToUInt64(body, 0)));
+                foreach (var kv in listens) if (kv.Value == port) c.Listen = kv.Key;
+                if (c.Listen == HSteamListenSocket.Invalid) { Ended(c, false, 0, ""); return; } // nobody listens there
+                arriving.Remove(c);
+                Add(c);
+                SetState(c, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting);
+            }
+            else if (kind == Accepted && c.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting)
+                SetState(c, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
+            else if (kind == Message && conns.ContainsKey(c.Handle))
+                c.Inbox.Enqueue((++lastSeq, new SteamNetworkingMessage_t
+                {
+                    m_conn = c.Handle, m_identityPeer = c.Remote, m_nMessageNumber = ++c.LastReceived, m_nFlags = BitConverter.ToInt32(body, 0),
+                }, body[4..]));
+            else if (kind == Close)
+                Ended(c, true, BitConverter.ToInt32(body, 0), Encoding.UTF8.GetString(body, 4, body.Length - 4));
         }
 
         public static HSteamListenSocket CreateListenSocketP2P(int nLocalVirtualPort, int nOptions, SteamNetworkingConfigValue_t[] pOptions)
@@ -145,38 +264,35 @@ namespace Steamworks
             return s;
         }
 
-        /// <summary>Reaches a listen socket of this process when the identity is this user; otherwise times out.</summary>
+        /// <summary>Reaches the user's port (this user's own too) and says hello to its virtual port; times out when
+        /// the user isn't running or nothing listens there.</summary>
         public static HSteamNetConnection ConnectP2P(ref SteamNetworkingIdentity identityRemote, int nRemoteVirtualPort,
             int nOptions, SteamNetworkingConfigValue_t[] pOptions)
         {
-            var client = NewConn(identityRemote, HSteamListenSocket.Invalid);
-            SetState(client, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting);
-            var listen = HSteamListenSocket.Invalid;
-            if (identityRemote.GetSteamID() == SteamUser.GetSteamID())
-                foreach (var kv in listens) if (kv.Value == nRemoteVirtualPort) listen = kv.Key;
-            if (listen == HSteamListenSocket.Invalid)
+            var c = new Conn { Remote = identityRemote };
+            Add(c);
+            SetState(c, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting);
+            try
             {
-                client.EndReason = EndMiscTimeout;
-                client.EndDebug = "Timed out attempting to connect";
-                SetState(client, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ProblemDetectedLocally);
-                return client.Handle;
+                if (!int.TryParse(Backend.User(identityRemote.GetSteamID())?.GetValueOrDefault("port"), out var port))
+                    throw new SocketException((int)SocketError.HostNotFound);
+                c.Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                c.Socket.Connect(IPAddress.Loopback, port);
+                var hello = new byte[12];
+                BitConverter.TryWriteBytes(new Span<byte>(hello, 0, 8), SteamUser.GetSteamID().m_SteamID);
+                BitConverter.TryWriteBytes(new Span<byte>(hello, 8, 4), nRemoteVirtualPort);
+                Send(c, Hello, hello);
             }
-            var me = new SteamNetworkingIdentity();
-            me.SetSteamID(SteamUser.GetSteamID());
-            var server = NewConn(me, listen);
-            server.Peer = client;
-            client.Peer = server;
-            SetState(server, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting);
-            return client.Handle;
+            catch (SocketException) { Ended(c, false, EndMiscTimeout, "Timed out attempting to connect"); }
+            return c.Handle;
         }
 
         public static EResult AcceptConnection(HSteamNetConnection hConn)
         {
             if (!conns.TryGetValue(hConn, out var c) || c.Listen == HSteamListenSocket.Invalid) return EResult.k_EResultInvalidParam;
             if (c.State != ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting) return EResult.k_EResultInvalidState;
+            Send(c, Accepted, Array.Empty<byte>());
             SetState(c, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
-            if (c.Peer != null && c.Peer.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting)
-                SetState(c.Peer, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
             return EResult.k_EResultOK;
         }
 
@@ -184,18 +300,11 @@ namespace Steamworks
         public static bool CloseConnection(HSteamNetConnection hPeer, int nReason, string pszDebug, bool bEnableLinger)
         {
             if (!conns.Remove(hPeer, out var c)) return false;
-            var peer = c.Peer;
-            if (peer != null)
-            {
-                peer.Peer = null;
-                if (peer.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting
-                    || peer.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected)
-                {
-                    peer.EndReason = nReason;
-                    peer.EndDebug = pszDebug ?? "";
-                    SetState(peer, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer);
-                }
-            }
+            if (c.Socket == null) return true;
+            Send(c, Close, Join(nReason, Encoding.UTF8.GetBytes(pszDebug ?? "")));
+            try { c.Socket.Shutdown(SocketShutdown.Send); }
+            catch (SocketException) { }
+            closing.Add(c);
             return true;
         }
 
@@ -228,27 +337,22 @@ namespace Steamworks
             return true;
         }
 
-        /// <summary>Queues a copy of the bytes for the other end; reliable and unreliable both arrive, in order.</summary>
+        /// <summary>Sends a copy of the bytes to the other end; reliable and unreliable both arrive, in order.</summary>
         public static EResult SendMessageToConnection(HSteamNetConnection hConn, IntPtr pData, uint cbData, int nSendFlags, out long pOutMessageNumber)
         {
             pOutMessageNumber = 0;
             if (!conns.TryGetValue(hConn, out var c)) return EResult.k_EResultInvalidParam;
-            if (c.Peer == null || (c.State != ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected
-                && c.State != ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting))
-                return EResult.k_EResultNoConnection;
+            if (c.Socket == null || !Live(c)) return EResult.k_EResultNoConnection;
             var data = new byte[cbData];
             if (cbData > 0) Marshal.Copy(pData, data, 0, (int)cbData);
-            pOutMessageNumber = ++c.LastMessage;
-            var peer = c.Peer;
-            peer.Inbox.Enqueue((++lastSeq, new SteamNetworkingMessage_t
-            {
-                m_conn = peer.Handle, m_identityPeer = peer.Remote, m_nMessageNumber = pOutMessageNumber, m_nFlags = nSendFlags,
-            }, data));
+            pOutMessageNumber = ++c.LastSent;
+            Send(c, Message, Join(nSendFlags, data));
             return EResult.k_EResultOK;
         }
 
         public static int ReceiveMessagesOnConnection(HSteamNetConnection hConn, IntPtr[] ppOutMessages, int nMaxMessages)
         {
+            Pump();
             if (!conns.TryGetValue(hConn, out var c)) return -1;
             int n = 0, max = Math.Min(nMaxMessages, ppOutMessages.Length);
             while (n < max && c.Inbox.Count > 0) ppOutMessages[n++] = Deliver(c);
@@ -258,6 +362,7 @@ namespace Steamworks
         /// <summary>The messages of the group's connections, in the order they arrived.</summary>
         public static int ReceiveMessagesOnPollGroup(HSteamNetPollGroup hPollGroup, IntPtr[] ppOutMessages, int nMaxMessages)
         {
+            Pump();
             if (!groups.Contains(hPollGroup)) return -1;
             int n = 0, max = Math.Min(nMaxMessages, ppOutMessages.Length);
             while (n < max)
