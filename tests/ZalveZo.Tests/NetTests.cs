@@ -13,7 +13,7 @@ namespace ZalveZo.Tests
     [CollectionDefinition("RealTime", DisableParallelization = true)]
     public class RealTimeCollection { }
 
-    /// <summary>Online play by IP address: the transport's own test, and two copies of the game on loopback.</summary>
+    /// <summary>Online play by IP address (the transport's own test, and two copies of the game on loopback), and a race on Steam between two copies.</summary>
     [Collection("RealTime")]
     public class NetTests
     {
@@ -56,6 +56,26 @@ namespace ZalveZo.Tests
             Assert.Contains("RACER-1", hostResults);
             Assert.Contains("RACER-2", hostResults);
             Assert.Equal(hostResults, clientResults);
+        }
+
+        [Fact]
+        public async Task AFriendJoinsARaceHostedOnSteamFromTheFriendsListAndBothRaceToTheSameResults()
+        {
+            // Two copies started as Steam starts them, each its own user; the joiner picks the host's race from its
+            // FRIENDS RACING ON STEAM (the fifth row) and both quit once the first race's results are shown.
+            var host = new Game { Paced = true };
+            var client = new Game { Paced = true };
+            host.Env["SteamAppId"] = client.Env["SteamAppId"] = "480";
+            var hosting = Task.Run(() => host.Run($"-neonNetSteamHost -neonTestNetRace {Path.Combine(host.Home, "out")}", 150, "wait 82", "quit"));
+            await Task.Delay(3000);
+            client.Run($"-neonNetSteamJoin -neonTestNetRace {Path.Combine(client.Home, "out")}", 150, "wait 6",
+                "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2", "press DownArrow", "wait 0.2",
+                "press Enter", "wait 72", "quit");
+            await hosting;
+            Assert.Contains("client: scenario rematch, over Steam", client.Output);
+            foreach (var (game, me) in new[] { (host, "host"), (client, "client") })
+                Passes(game, me + ": lobby with 2 racers", me + ": results in at ");
+            Assert.Equal(Standings(host, "host"), Standings(client, "client"));
         }
 
         // A client and a host on a free port of 127.0.0.1, both paced in real time as a user's copies are. The
