@@ -106,6 +106,21 @@ namespace ZalveZo.Tests
             }
         }
 
+        /// <summary>Issue 13: with the throttle held and no steering the craft meets the wall at the first bend
+        /// and runs on along it, not off the road.</summary>
+        [Fact]
+        public void AHeldThrottleMeetsTheWallAtTheFirstBendAndRunsOnAlongIt()
+        {
+            var game = new Game().Run("-neonLogHits", "wait 8", "press Enter", "wait 1", "press Enter", "wait 1", "press Enter",
+                "wait 1", "press Enter", "wait 3", "hold W 12", "wait 12", "screen", "quit");
+
+            Assert.Matches(@"Hit You: Wall(Left|Right) at", game.Output);
+            Assert.DoesNotContain("Lost You", game.Output);
+            Assert.DoesNotContain("Respawn You", game.Output);
+            var speed = System.Text.RegularExpressions.Regex.Match(game.Screen(0), @"(\d+)\s+MPH");
+            Assert.True(speed.Success && int.Parse(speed.Groups[1].Value) > 60, game.Screen(0));
+        }
+
         // The keys held as they are; only the steering, the airbrakes and the brake are the driver's,
         // and the throttle is off while it brakes (a held throttle cancels most of the brake)
         sealed class Steered : ICraftInput

@@ -1,4 +1,4 @@
-// Stand-in for Unity: Component, Behaviour and MonoBehaviour (messages found once per type, OnAudioFilterRead among them).
+// Stand-in for Unity: Component, Behaviour and MonoBehaviour (messages found once per type, OnAudioFilterRead and OnCollision* among them).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -81,6 +81,7 @@ namespace UnityEngine
         internal Action<MonoBehaviour> awake, onEnable, start, update, lateUpdate, fixedUpdate, onGUI, onDisable, onDestroy, onQuit;
         internal Func<MonoBehaviour, IEnumerator> startRoutine;
         internal Action<MonoBehaviour, float[], int> onAudioFilterRead;
+        internal Action<MonoBehaviour, Collision> onCollisionEnter, onCollisionStay, onCollisionExit;
 
         internal static BehaviourInfo Get(Type t)
         {
@@ -102,6 +103,9 @@ namespace UnityEngine
                 if (m != null)
                     info.onAudioFilterRead = Compile<Action<MonoBehaviour, float[], int>>(m,
                         Expression.Parameter(typeof(float[])), Expression.Parameter(typeof(int)));
+                info.onCollisionEnter = OnCollision(t, "OnCollisionEnter");
+                info.onCollisionStay = OnCollision(t, "OnCollisionStay");
+                info.onCollisionExit = OnCollision(t, "OnCollisionExit");
                 return cache[t] = info;
             }
         }
@@ -121,6 +125,12 @@ namespace UnityEngine
             var m = Find(t, name);
             if (m == null || (name == "Start" && m.ReturnType != typeof(void))) return null;
             return Compile<Action<MonoBehaviour>>(m);
+        }
+
+        static Action<MonoBehaviour, Collision> OnCollision(Type t, string name)
+        {
+            var m = Find(t, name, typeof(Collision));
+            return m == null ? null : Compile<Action<MonoBehaviour, Collision>>(m, Expression.Parameter(typeof(Collision)));
         }
 
         static D Compile<D>(MethodInfo m, params ParameterExpression[] args)

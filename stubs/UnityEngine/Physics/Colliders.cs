@@ -1,4 +1,4 @@
-// Stand-in for Unity's colliders: world-space shapes for the physics queries, a triangle grid per MeshCollider.
+// Stand-in for Unity's colliders: world-space shapes for the physics queries and the contacts, a triangle grid per MeshCollider.
 using System;
 using System.Collections.Generic;
 
@@ -78,6 +78,21 @@ namespace UnityEngine
         internal virtual bool OverlapSphere(Vector3 p, float r) => (Closest(p) - p).sqrMagnitude <= r * r;
         internal virtual bool OverlapBox(Vector3 c, Vector3 a0, Vector3 a1, Vector3 a2, Vector3 h) => false;
 
+        /// <summary>The separation between the segment s0..s1 and the collider (below zero inside a box), if less than
+        /// reach: the nearest point on the collider and the normal from it towards the segment (against the move when they cross).</summary>
+        internal virtual float Nearest(Vector3 s0, Vector3 s1, float reach, Vector3 move, out Vector3 point, out Vector3 normal)
+        {
+            point = normal = Vector3.zero;
+            return float.PositiveInfinity;
+        }
+
+        /// <summary>The separation of two points and the unit normal from the second to the first.</summary>
+        internal static float Apart(Vector3 from, Vector3 onShape, Vector3 move, out Vector3 normal)
+        {
+            normal = Unit(from - onShape, Unit(-move, Vector3.up, out _), out float d);
+            return d;
+        }
+
         /// <summary>The origin and the three scaled axes of a world matrix.</summary>
         internal static void Axes(Matrix4x4 m, out Vector3 o, out Vector3 x, out Vector3 y, out Vector3 z)
         {
@@ -150,6 +165,25 @@ namespace UnityEngine
 
         internal override Vector3 Closest(Vector3 p) => Geo.ClosestObb(p, c, a0, a1, a2, h);
 
+        internal override float Nearest(Vector3 s0, Vector3 s1, float reach, Vector3 move, out Vector3 point, out Vector3 normal)
+        {
+            Vector3 s = Geo.SegmentObbNearest(s0, s1, c, a0, a1, a2, h);
+            point = Closest(s);
+            if ((s - point).sqrMagnitude > 1e-12f) return Apart(s, point, move, out normal);
+            // Inside: out through the nearest face.
+            Vector3 rel = s - c;
+            float best = float.PositiveInfinity;
+            normal = Vector3.up;
+            for (int i = 0; i < 3; i++)
+            {
+                Vector3 a = i == 0 ? a0 : i == 1 ? a1 : a2;
+                float e = Geo.Dot(rel, a), pen = (i == 0 ? h.x : i == 1 ? h.y : h.z) - MathF.Abs(e);
+                if (pen < best) { best = pen; normal = e >= 0f ? a : -a; }
+            }
+            point = s + normal * best;
+            return -best;
+        }
+
         internal override bool OverlapBox(Vector3 qc, Vector3 q0, Vector3 q1, Vector3 q2, Vector3 qh)
             => Geo.ObbObb(c, a0, a1, a2, h, qc, q0, q1, q2, qh);
     }
@@ -195,6 +229,13 @@ namespace UnityEngine
 
         internal override bool OverlapBox(Vector3 qc, Vector3 q0, Vector3 q1, Vector3 q2, Vector3 qh)
             => (Geo.ClosestObb(c, qc, q0, q1, q2, qh) - c).sqrMagnitude <= R * R;
+
+        internal override float Nearest(Vector3 s0, Vector3 s1, float reach, Vector3 move, out Vector3 point, out Vector3 normal)
+        {
+            float d = Apart(Geo.ClosestSegment(c, s0, s1), c, move, out normal);
+            point = c + normal * R;
+            return d - R;
+        }
     }
 
     public partial class CapsuleCollider : Collider
@@ -202,8 +243,8 @@ namespace UnityEngine
         Vector3 center_;
         float radius_ = 0.5f, height_ = 2f;
         int direction_ = 1;
-        Vector3 p0, p1;
-        float R;
+        internal Vector3 p0, p1;
+        internal float R;
 
         public Vector3 center { get => center_; set { center_ = value; Changed(); } }
         public float radius { get => radius_; set { radius_ = value; Changed(); } }
@@ -254,6 +295,14 @@ namespace UnityEngine
 
         internal override bool OverlapBox(Vector3 qc, Vector3 q0, Vector3 q1, Vector3 q2, Vector3 qh)
             => Geo.SegmentObbDistSq(p0, p1, qc, q0, q1, q2, qh) <= R * R;
+
+        internal override float Nearest(Vector3 s0, Vector3 s1, float reach, Vector3 move, out Vector3 point, out Vector3 normal)
+        {
+            Geo.ClosestSegments(s0, s1, p0, p1, out Vector3 s, out Vector3 q);
+            float d = Apart(s, q, move, out normal);
+            point = q + normal * R;
+            return d - R;
+        }
     }
 
     /// <summary>A mesh's triangles in world space (rebuilt when the mesh or the transform changes),
@@ -523,6 +572,29 @@ namespace UnityEngine
                 if ((Geo.ClosestTriangle(p, a, b, c) - p).sqrMagnitude <= r * r) return true;
             }
             return false;
+        }
+
+        internal override float Nearest(Vector3 s0, Vector3 s1, float reach, Vector3 move, out Vector3 point, out Vector3 normal)
+        {
+            Ensure();
+            point = normal = Vector3.zero;
+            float best = float.PositiveInfinity;
+            Vector3 g = new Vector3(reach, reach, reach), lo = Vector3.Min(s0, s1) - g, hi = Vector3.Max(s0, s1) + g;
+            if (triCount == 0 || !Overlaps(lo, hi)) return best;
+            foreach (int t in TrianglesIn(lo, hi))
+            {
+                Tri(t, out var a, out var b, out var c);
+                Vector3 n = Unit(Geo.Cross(b - a, c - a), Vector3.zero, out _);
+                float d0 = Geo.Dot(s0 - a, n), d1 = Geo.Dot(s1 - a, n);
+                if ((d0 > reach && d1 > reach) || (d0 < -reach && d1 < -reach)) continue;
+                float d = Geo.SegmentTriangle(s0, s1, a, b, c, out Vector3 s, out Vector3 q);
+                if (d >= best) continue;
+                best = d;
+                point = q;
+                if (d > 1e-6f) normal = (s - q) / d;
+                else normal = Geo.Dot(n, move) > 0f ? -n : n;
+            }
+            return best;
         }
 
         internal override bool OverlapBox(Vector3 qc, Vector3 q0, Vector3 q1, Vector3 q2, Vector3 qh)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Physics: the fixed step for rigidbodies and the queries over the colliders
+// Stand-in for Unity's Physics: the fixed step for rigidbodies (their contacts in Contacts.cs) and the queries over the colliders
 // (a bounding-volume tree over the colliders' world boxes, plus a list of the ones moved since it was built).
 using System;
 using System.Collections.Generic;
@@ -29,6 +29,7 @@ namespace UnityEngine
         /// <summary>Called by the player loop after each round of FixedUpdate.</summary>
         internal static void StandInStep(float dt)
         {
+            Refresh();
             for (int i = bodies.Count - 1; i >= 0; i--)
             {
                 var b = bodies[i];
@@ -36,6 +37,7 @@ namespace UnityEngine
                 if (b.gameObject.activeInHierarchy) b.Step(dt);
             }
             Refresh();
+            DeliverContacts();
         }
 
         /// <summary>Brings the colliders up to their transforms, as the step does.</summary>
@@ -507,8 +509,15 @@ namespace UnityEngine
                 + a2 * Math.Clamp(Dot(rel, a2), -h.z, h.z);
         }
 
-        /// <summary>Squared distance between a segment and an oriented box (the distance is convex along the segment).</summary>
+        /// <summary>Squared distance between a segment and an oriented box.</summary>
         internal static float SegmentObbDistSq(Vector3 p0, Vector3 p1, Vector3 c, Vector3 a0, Vector3 a1, Vector3 a2, Vector3 h)
+        {
+            Vector3 p = SegmentObbNearest(p0, p1, c, a0, a1, a2, h);
+            return (ClosestObb(p, c, a0, a1, a2, h) - p).sqrMagnitude;
+        }
+
+        /// <summary>The point of a segment nearest an oriented box (the distance is convex along the segment).</summary>
+        internal static Vector3 SegmentObbNearest(Vector3 p0, Vector3 p1, Vector3 c, Vector3 a0, Vector3 a1, Vector3 a2, Vector3 h)
         {
             float lo = 0f, hi = 1f;
             for (int i = 0; i < 40; i++)
@@ -517,9 +526,67 @@ namespace UnityEngine
                 if (DistSq(p0 + (p1 - p0) * m1) <= DistSq(p0 + (p1 - p0) * m2)) hi = m2;
                 else lo = m1;
             }
-            return DistSq(p0 + (p1 - p0) * ((lo + hi) * 0.5f));
+            return p0 + (p1 - p0) * ((lo + hi) * 0.5f);
 
             float DistSq(Vector3 p) => (ClosestObb(p, c, a0, a1, a2, h) - p).sqrMagnitude;
+        }
+
+        /// <summary>The closest points of two segments.</summary>
+        internal static void ClosestSegments(Vector3 p1, Vector3 q1, Vector3 p2, Vector3 q2, out Vector3 c1, out Vector3 c2)
+        {
+            Vector3 d1 = q1 - p1, d2 = q2 - p2, r = p1 - p2;
+            float a = Dot(d1, d1), e = Dot(d2, d2), f = Dot(d2, r), s, t;
+            if (a <= 1e-12f && e <= 1e-12f) { c1 = p1; c2 = p2; return; }
+            if (a <= 1e-12f) { s = 0f; t = Math.Clamp(f / e, 0f, 1f); }
+            else
+            {
+                float c = Dot(d1, r);
+                if (e <= 1e-12f) { t = 0f; s = Math.Clamp(-c / a, 0f, 1f); }
+                else
+                {
+                    float b = Dot(d1, d2), den = a * e - b * b;
+                    s = den > 1e-12f ? Math.Clamp((b * f - c * e) / den, 0f, 1f) : 0f;
+                    t = (b * s + f) / e;
+                    if (t < 0f) { t = 0f; s = Math.Clamp(-c / a, 0f, 1f); }
+                    else if (t > 1f) { t = 1f; s = Math.Clamp((b - c) / a, 0f, 1f); }
+                }
+            }
+            c1 = p1 + d1 * s;
+            c2 = p2 + d2 * t;
+        }
+
+        /// <summary>The distance between a segment and a triangle, and the closest points on each.</summary>
+        internal static float SegmentTriangle(Vector3 p, Vector3 q, Vector3 a, Vector3 b, Vector3 c, out Vector3 onSegment, out Vector3 onTriangle)
+        {
+            Vector3 n = Cross(b - a, c - a);
+            float dp = Dot(p - a, n), dq = Dot(q - a, n);
+            if ((dp <= 0f) != (dq <= 0f))
+            {
+                Vector3 x = p + (q - p) * (dp / (dp - dq));
+                if (Dot(Cross(b - a, x - a), n) >= 0f && Dot(Cross(c - b, x - b), n) >= 0f && Dot(Cross(a - c, x - c), n) >= 0f)
+                {
+                    onSegment = onTriangle = x;
+                    return 0f;
+                }
+            }
+            // Apart, the closest pair has an end of the segment or an edge of the triangle in it.
+            float best = float.PositiveInfinity;
+            onSegment = onTriangle = p;
+            Keep(p, ClosestTriangle(p, a, b, c), ref best, ref onSegment, ref onTriangle);
+            Keep(q, ClosestTriangle(q, a, b, c), ref best, ref onSegment, ref onTriangle);
+            ClosestSegments(p, q, a, b, out var s, out var t);
+            Keep(s, t, ref best, ref onSegment, ref onTriangle);
+            ClosestSegments(p, q, b, c, out s, out t);
+            Keep(s, t, ref best, ref onSegment, ref onTriangle);
+            ClosestSegments(p, q, c, a, out s, out t);
+            Keep(s, t, ref best, ref onSegment, ref onTriangle);
+            return MathF.Sqrt(best);
+        }
+
+        static void Keep(Vector3 s, Vector3 t, ref float best, ref Vector3 onSegment, ref Vector3 onTriangle)
+        {
+            float d = (s - t).sqrMagnitude;
+            if (d < best) { best = d; onSegment = s; onTriangle = t; }
         }
 
         static float Radius(Vector3 axis, Vector3 a0, Vector3 a1, Vector3 a2, Vector3 h)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Rigidbody: integrates velocity and pose in fixed steps, no contact solving.
+// Stand-in for Unity's Rigidbody: integrates velocity and pose in fixed steps; its capsules meet the other colliders (Contacts.cs).
 namespace UnityEngine
 {
     public partial class Rigidbody : Component
@@ -77,6 +77,7 @@ namespace UnityEngine
         internal void Step(float dt)
         {
             Pull();
+            Vector3 from = pos;
             if (!isKinematic)
             {
                 Vector3 a = accel;
@@ -95,12 +96,14 @@ namespace UnityEngine
             if (hasMoveRot) rot = moveRot;
             hasMovePos = hasMoveRot = false;
             accel = deltaV = Vector3.zero;
+            if (!isKinematic) Physics.Collide(this, from, ref pos, ref rot, ref vel, ref angVel, dt);
             if (pos.x == tPos.x && pos.y == tPos.y && pos.z == tPos.z && rot.x == tRot.x && rot.y == tRot.y && rot.z == tRot.z && rot.w == tRot.w) return;
             var t = transform;
             t.SetPositionAndRotation(pos, rot);
             seenVersion = t.StandInVersion;
             tPos = pos;
             tRot = rot;
+            Physics.SyncShapes();
         }
 
         static Quaternion Norm(Quaternion q)

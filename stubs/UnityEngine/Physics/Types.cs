@@ -32,16 +32,18 @@ namespace UnityEngine
         public Vector3 normal => m_Normal;
     }
 
-    /// <summary>Contact details; the stand-in never raises OnCollision*, so these are only built, not delivered.</summary>
+    /// <summary>What OnCollisionEnter/Stay/Exit are given: the other collider, the velocity relative to it
+    /// and the contacts of the last substep that touched, each normal pointing away from the other collider.</summary>
     public partial class Collision
     {
         internal Collider m_Collider;
         internal Vector3 m_RelativeVelocity;
-        internal ContactPoint[] m_Contacts = new ContactPoint[0];
+        internal readonly System.Collections.Generic.List<ContactPoint> m_Contacts = new System.Collections.Generic.List<ContactPoint>();
+        internal int m_Substep;
 
         public Collider collider => m_Collider;
         public Vector3 relativeVelocity => m_RelativeVelocity;
-        public int contactCount => m_Contacts.Length;
+        public int contactCount => m_Contacts.Count;
         public ContactPoint GetContact(int index) => m_Contacts[index];
     }
 
