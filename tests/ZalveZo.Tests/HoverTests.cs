@@ -38,6 +38,11 @@ namespace ZalveZo.Tests
                 HoverCraft craft = race.Player.Craft;
                 // The throttle is held on the keyboard; the game's own race driver steers, and brakes for the corners
                 craft.Input = new Steered(craft.Input, new AIDriver(race.Track, 1f, 0f, 99) { Self = race.Player });
+                // The hover alone is measured: the rivals pass through the craft, as a finished racer's do (RaceManager.Park)
+                foreach (var rival in race.Racers)
+                    if (rival != race.Player)
+                        foreach (var a in craft.GetComponents<Collider>())
+                            foreach (var b in rival.Craft.GetComponents<Collider>()) Physics.IgnoreCollision(a, b, true);
                 Keys.Hold("UpArrow", 60f);
                 for (int i = 0; i < 600 && race.Phase == RacePhase.Countdown; i++) Host.Frame();
                 Assert.Equal(RacePhase.Racing, race.Phase);
