@@ -33,7 +33,7 @@ namespace UnityEngine
             Quaternion inv = Quaternion.Inverse(t.rotation);
             if (ends.Length < shapes.Count * 2) ends = new Vector3[shapes.Count * 2];
             float thinnest = float.PositiveInfinity, reach = 0f;
-            Vector3 lo = pos, hi = pos, llo = ends[0], lhi = ends[0];
+            Vector3 lo = pos, hi = pos, llo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), lhi = -llo;
             for (int i = 0; i < shapes.Count; i++)
             {
                 var c = shapes[i];
@@ -43,11 +43,9 @@ namespace UnityEngine
                 lhi = Vector3.Max(lhi, Vector3.Max(ends[i * 2], ends[i * 2 + 1]) + new Vector3(c.R, c.R, c.R));
                 thinnest = MathF.Min(thinnest, c.R);
                 reach = MathF.Max(reach, c.R + ContactOffset);
-                foreach (var e in new[] { from + rot * ends[i * 2], from + rot * ends[i * 2 + 1], pos + rot * ends[i * 2], pos + rot * ends[i * 2 + 1] })
-                {
-                    lo = Vector3.Min(lo, e);
-                    hi = Vector3.Max(hi, e);
-                }
+                Vector3 e0 = rot * ends[i * 2], e1 = rot * ends[i * 2 + 1], near = Vector3.Min(e0, e1), far = Vector3.Max(e0, e1);
+                lo = Vector3.Min(lo, Vector3.Min(from, pos) + near);
+                hi = Vector3.Max(hi, Vector3.Max(from, pos) + far);
             }
             Vector3 g = new Vector3(reach, reach, reach);
             GatherBox(lo - g, hi + g);
