@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,13 +99,21 @@ namespace ZalveZo.Tests
             foreach (string step in steps) Assert.True(game.Output.Contains("TEST PASS: " + step), step + " in:\n" + game);
         }
 
-        // The standings on the first results screen, without the lines that differ by copy (records, options).
+        // The standings on the first results screen, without the lines that differ by copy (records, options). A
+        // dead heat (two racers over the line in the same step) may stand in either order, so each racer's row is
+        // kept without its place and the rows go by time, then by name.
         static string Standings(Game game, string me)
         {
             string file = Directory.GetFiles(Path.Combine(game.Home, "out"), me + "_*_results.png.txt")
                 .OrderBy(f => int.Parse(Path.GetFileName(f).Split('_')[1])).First();
             var lines = File.ReadAllLines(file).TakeWhile(l => !l.StartsWith("★") && !l.StartsWith("FL ="));
-            return string.Join("\n", lines);
+            var head = lines.TakeWhile(l => !Regex.IsMatch(l, @"^\d+(ST|ND|RD|TH)$"));
+            var rows = new List<List<string>>();
+            foreach (string line in lines.Skip(head.Count()))
+                if (Regex.IsMatch(line, @"^\d+(ST|ND|RD|TH)$")) rows.Add(new List<string>());
+                else rows[^1].Add(line);
+            var racers = rows.OrderBy(r => r.ElementAtOrDefault(1)).ThenBy(r => r[0]).Select(r => string.Join(" ", r));
+            return string.Join("\n", head.Concat(racers));
         }
 
         static int FreeUdpPort()
