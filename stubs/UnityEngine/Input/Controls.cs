@@ -113,8 +113,8 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    /// <summary>A stick; its up/down/left/right read as buttons from the stick's value.</summary>
-    public partial class StickControl : Vector2Control
+    /// <summary>A vector with up/down/left/right buttons beside it: a stick's or a dpad's.</summary>
+    public abstract class DirectionsControl : Vector2Control
     {
         public ButtonControl up { get; private set; }
         public ButtonControl down { get; private set; }
@@ -126,6 +126,15 @@ namespace UnityEngine.InputSystem.Controls
             base.Made();
             up = Child<ButtonControl>("up", "Up"); down = Child<ButtonControl>("down", "Down");
             left = Child<ButtonControl>("left", "Left"); right = Child<ButtonControl>("right", "Right");
+        }
+    }
+
+    /// <summary>A stick; its up/down/left/right read as buttons from the stick's value.</summary>
+    public partial class StickControl : DirectionsControl
+    {
+        internal override void Made()
+        {
+            base.Made();
             up.synthetic = down.synthetic = left.synthetic = right.synthetic = true;
         }
 
@@ -138,20 +147,8 @@ namespace UnityEngine.InputSystem.Controls
     }
 
     /// <summary>A dpad: four buttons, read together as a vector.</summary>
-    public partial class DpadControl : Vector2Control
+    public partial class DpadControl : DirectionsControl
     {
-        public ButtonControl up { get; private set; }
-        public ButtonControl down { get; private set; }
-        public ButtonControl left { get; private set; }
-        public ButtonControl right { get; private set; }
-
-        internal override void Made()
-        {
-            base.Made();
-            up = Child<ButtonControl>("up", "Up"); down = Child<ButtonControl>("down", "Down");
-            left = Child<ButtonControl>("left", "Left"); right = Child<ButtonControl>("right", "Right");
-        }
-
         public override Vector2 ReadValue() => new Vector2(right.current - left.current, up.current - down.current);
 
         internal override void Set(Vector2 v)
