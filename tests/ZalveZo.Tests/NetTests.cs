@@ -107,11 +107,11 @@ namespace ZalveZo.Tests
             string file = Directory.GetFiles(Path.Combine(game.Home, "out"), me + "_*_results.png.txt")
                 .OrderBy(f => int.Parse(Path.GetFileName(f).Split('_')[1])).First();
             var lines = File.ReadAllLines(file).TakeWhile(l => !l.StartsWith("★") && !l.StartsWith("FL ="));
-            var head = lines.TakeWhile(l => !Regex.IsMatch(l, @"^\d+(ST|ND|RD|TH)$"));
+            var head = new List<string>();
             var rows = new List<List<string>>();
-            foreach (string line in lines.Skip(head.Count()))
+            foreach (string line in lines)
                 if (Regex.IsMatch(line, @"^\d+(ST|ND|RD|TH)$")) rows.Add(new List<string>());
-                else rows[^1].Add(line);
+                else (rows.Count == 0 ? head : rows[^1]).Add(line);
             var racers = rows.OrderBy(r => r.ElementAtOrDefault(1)).ThenBy(r => r[0]).Select(r => string.Join(" ", r));
             return string.Join("\n", head.Concat(racers));
         }
