@@ -89,13 +89,14 @@ namespace ZalveZo.Tests
             Assert.Contains("<  MIDNIGHT  >", before);
             Assert.Contains("<  CYAN  >", before);
             Assert.Contains("<  PLAIN  >", before);
-            foreach (string pick in new[] { "<  INTERCEPTOR  >", "<  GUNMETAL  >", "<  HOT PINK  >", "<  RACING STRIPE  >" })
+            string[] picks = { "<  INTERCEPTOR  >", "<  GUNMETAL  >", "<  HOT PINK  >", "<  RACING STRIPE  >" };
+            foreach (string pick in picks)
                 Assert.Contains(pick, changed);
             Assert.DoesNotContain("CHASSIS", game.Screen(2));
             AssertTitle(game.Screen(2));
 
             string again = game.Run("", Open(1, "screen")).Screen(0);
-            foreach (string pick in new[] { "<  INTERCEPTOR  >", "<  GUNMETAL  >", "<  HOT PINK  >", "<  RACING STRIPE  >" })
+            foreach (string pick in picks)
                 Assert.Contains(pick, again);
         }
 
