@@ -259,7 +259,7 @@ namespace ZalveZo
             CityBuilder.AddText(unlitBatches.For(neon), blade0 + normal * 0.1f + Vector3.up * (h * 0.55f), normal, Vector3.up, name, nameH, true);
 
             // marquee head at the kerb end
-            var mqPos = pos + normal * 12f + fwd * (Range(-0.25f, 0.25f) * frontage) + Vector3.up * 8f;
+            var mqPos = pos + normal * (35f + 10f) + fwd * (Range(-0.25f, 0.25f) * frontage) + Vector3.up * 8f;
             batches.For(mats.Metal).AddBox(mqPos, rot, new Vector3(34f, 1.2f, 20f), 2f, true);
             Strip(neon, mqPos + normal * 10.05f, normal, Vector3.up, 34f, 0.5f);
             RequestLight(mqPos - Vector3.up * 2f, WorldMaterials.GoldPalette[3], 22000f, 45f, true, true);
