@@ -191,7 +191,7 @@ namespace ZalveZo
                     int i = y * W + x;
                     var surface = albedoPx[i].linear + atm * (NightGlow + 1.6f * rim * rim * rim);
                     var lightsPx2 = (Color)lightsPx[i].linear * (1 - Smooth(-0.15f, 0.08f, ndl));
-                    var lin = surface * daylight + lightsPx2 * NightGlow;
+                    var lin = surface * daylight + lightsPx2 * LitBrightness;
                     px[y * W + x] = new Color(lin.r, lin.g, lin.b, 1).gamma;
                 }
             }
