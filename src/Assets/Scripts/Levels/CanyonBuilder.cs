@@ -777,7 +777,7 @@ namespace ZalveZo
             }
             // a few stones fallen around them
             for (int i = 0; i < 6; i++)
-                AddBoulder(sandstone, c + along * Range(-7f, 7f) + Vector3.up * Range(4.8f, 6f) - toRiver * Range(0.5f, 3f), Range(3.5f, 6f));
+                AddBoulder(sandstone, c + along * Range(-7f, 7f) + Vector3.up * Range(0.48f, 0.6f) - toRiver * Range(0.5f, 3f), Range(0.35f, 0.6f));
 
             // a warm little point in front of the rooms
             Vector3 board = c + toRiver * 1.6f + Vector3.up * 1.2f;
