@@ -666,7 +666,7 @@ namespace ZalveZo
             TrackFrame mid = track.FrameAt(RailCrossingMid);
             Vector3 right = TracksideBuilder.Flat(mid.Right);
             Vector3 fwd = TracksideBuilder.Flat(mid.Forward);
-            Quaternion sleeperRot = Quaternion.LookRotation(right, Vector3.up);
+            Quaternion sleeperRot = Quaternion.LookRotation(fwd, Vector3.up);
             float top = 2.5f;
             MeshBuilder bank = new MeshBuilder();
             MeshBuilder steel = batches.For(mats.Metal);
