@@ -49,6 +49,7 @@ namespace ZalveZo
                 Show($"{InputPrompts.NameOf(pad)} CONNECTED", true);
                 if (GameSettings.Current.Vibration > 0f)
                 {
+                    if (pulsing != null && pulsing != pad && pulsing.added) pulsing.SetMotorSpeeds(0f, 0f);
                     pad.SetMotorSpeeds(0.45f, 0.45f);
                     pulsing = pad;
                     pulseUntil = Time.unscaledTime + PulseFor;
