@@ -268,7 +268,7 @@ namespace ZalveZo
                 // the rock, partly under the water
                 float foot = Range(12f, 22f);
                 for (int i = 0; i < 4; i++)
-                    AddBoulder(iceRock, p + new Vector3(Range(-1f, 1f), -foot * 0.35f, Range(-1f, 1f)) * foot * Shoulder,
+                    AddBoulder(iceRock, p + new Vector3(Range(-1f, 1f), 0f, Range(-1f, 1f)) * foot * Shoulder - Vector3.up * (foot * 0.35f),
                         foot * Range(Shoulder, 1f));
                 // a pole out of it with a blinking beacon on top
                 var bottom = p + Vector3.up * (foot * 0.3f);
