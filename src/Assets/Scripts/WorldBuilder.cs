@@ -175,7 +175,7 @@ namespace ZalveZo
             }
             body.Emit(root, "RailBody", mats.Metal, shadows: true);
             magenta.Emit(root, "RailLeft", mats.RailMagenta);
-            cyan.Emit(root, "RailMagenta", mats.RailMagenta);
+            cyan.Emit(root, "RailRight", mats.RailCyan);
         }
 
         /// <summary>
