@@ -1295,7 +1295,7 @@ namespace ZalveZo
                     var firstMid = feet[0] + rots[0] * new Vector3(width * 0.5f, height * 0.5f, 0f);
                     var lastMid = feet[last] + rots[last] * new Vector3(width * 0.5f, height * 0.5f, 0f);
                     float middle = first + run * length * 0.5f / 500.6f;
-                    title.Centre = feet[text.Length / 2];
+                    title.Centre = feet[text[text.Length / 2] == ' ' ? text.Length / 2 + 1 : text.Length / 2];
                     title.PassUp = RingBuilder.UpAt(middle);
                     title.LookFrom = firstMid;
                     title.LookTo = lastMid;
