@@ -80,6 +80,9 @@ namespace ZalveZo
                     continue;
                 game.Info = info;
                 game.SeenAt = now;
+                if (!IPAddress.IsLoopback(ep.Address))
+                    Games.RemoveAll(g => g != game && IPAddress.IsLoopback(g.EndPoint.Address)
+                        && g.EndPoint.Port == ep.Port && g.Info.AsSpan().SequenceEqual(info));
             }
 
             Games.RemoveAll(g => now - g.SeenAt > 4f);
