@@ -227,7 +227,7 @@ public class ChaseCamera : MonoBehaviour
 
         if (cam.rect.height > 0.99f) return fov;
 
-        var wider = Mathf.Min(1f, Mathf.Sqrt(widest / Mathf.Max(cam.aspect, 0.1f)));
+        var wider = Mathf.Max(1f, Mathf.Sqrt(widest / Mathf.Max(cam.aspect, 0.1f)));
 
         return 2f * Mathf.Atan(Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad) * wider) * Mathf.Rad2Deg;
 
