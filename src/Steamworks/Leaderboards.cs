@@ -36,7 +36,7 @@ namespace ZalveZo
                 || !RaceManager.CurrentRaceCounts || Progression.DevUnlocked) return;
 
             int ms = Mathf.RoundToInt(seconds * 1000f);
-            if (boards.TryGetValue(track.Id, out var cached)) { Upload(track, cached, ms); return; }
+            if (boards.TryGetValue(BoardName(track), out var cached)) { Upload(track, cached, ms); return; }
 
             var find = CallResult<LeaderboardFindResult_t>.Create();
             pending.Add(find);
@@ -47,7 +47,7 @@ namespace ZalveZo
                 pending.Remove(find);
                 if (failed || r.m_bLeaderboardFound == 0)
                 { Debug.LogWarning($"[ZalveZo] No leaderboard for {track.Name}"); return; }
-                boards[track.Id] = r.m_hSteamLeaderboard;
+                boards[BoardName(track)] = r.m_hSteamLeaderboard;
                 Upload(track, r.m_hSteamLeaderboard, ms);
             });
         }
