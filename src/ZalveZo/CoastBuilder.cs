@@ -807,7 +807,7 @@ namespace ZalveZo
                 drift.Roll = 5f;
                 drift.Facing = Quaternion.Euler(0f, Range(0f, 360f), 0f);
 
-                CityBuilder.CreatePointLight(boat.transform, spot.Value + Vector3.up * 5f, new Color(0.75f, 0.88f, 1f), 9000f, 25f, true);
+                CityBuilder.CreatePointLight(boat.transform, Vector3.up * 5f, new Color(0.75f, 0.88f, 1f), 9000f, 25f, true);
                 boats++;
             }
             Debug.Log(string.Format("[ZalveZo] Coast: {0} fishing boats.", boats));
@@ -890,6 +890,7 @@ namespace ZalveZo
                 ParticleSystem.EmissionModule emission = ps.emission;
                 emission.rateOverTime = 0f;
                 float interval = Range(14f, 26f);
+                main.duration = interval;
                 emission.SetBursts(new[] { new ParticleSystem.Burst(Range(0f, interval), 90, 90, 1, interval) });
 
                 ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = ps.sizeOverLifetime;
