@@ -87,6 +87,7 @@ namespace ZalveZo
                         var done = finished.IsCompleted ? finished.Result : null;
                         if (done != null) last = done;
                     }
+                    if (last == null) break;
                     
                     lock (tap.Samples) { audio.AddRange(tap.Samples); tap.Samples.Clear(); }
                     var perChannel = Math.Max(1, tap.Channels);
