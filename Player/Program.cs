@@ -69,7 +69,13 @@ namespace Player
                     case "pad":
                         if (words[1] == "add") Keys.AddPad();
                         else if (words[1] == "remove") Keys.RemovePad(int.Parse(words[2], CultureInfo.InvariantCulture));
-                        else throw new ArgumentException("pad add | pad remove N");
+                        else if (words[1] == "motors")
+                            for (int i = 0; i < UnityEngine.InputSystem.Gamepad.all.Count; i++)
+                            {
+                                var (low, high) = Keys.Motors(UnityEngine.InputSystem.Gamepad.all[i]);
+                                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "pad {0} motors {1:F2} {2:F2}", i, low, high));
+                            }
+                        else throw new ArgumentException("pad add | pad remove N | pad motors");
                         return 0;
                     case "screen":
                         Console.WriteLine("--- screen ---");
@@ -80,7 +86,7 @@ namespace Player
                     case "quit": Application.Quit(); return 0;
                     default:
                         Console.WriteLine("unknown command: " + words[0]
-                            + " (press, hold, type, click, pad add, pad remove, screen, wait, quit)");
+                            + " (press, hold, type, click, pad add, pad remove, pad motors, screen, wait, quit)");
                         return 0;
                 }
             }

@@ -84,5 +84,14 @@ namespace ZalveZo.Tests
             Shots(folder, "1_p2_pad_lost.png", "2_p1_pad_lost.png");
             Assert.Contains("P2'S PAD IS UNPLUGGED", File.ReadAllText(Path.Combine(folder, "1_p2_pad_lost.png.txt")));
         }
+
+        /// <summary>Two pads plugged in within the same quarter second each get the connect rumble, and both stop.</summary>
+        [Fact]
+        public void TwoPadsPluggedInTogetherBothStopRumbling()
+        {
+            var game = new Game().Run("", "wait 8", "pad add", "pad motors", "pad add", "wait 1", "pad motors", "quit");
+            Assert.Contains("pad 0 motors 0.45 0.45", game.Output);
+            Assert.Contains("pad 0 motors 0.00 0.00\npad 1 motors 0.00 0.00", game.Output.Replace("\r", ""));
+        }
     }
 }

@@ -54,6 +54,9 @@ namespace UnityEngine.StandIn
         /// <summary>Plugs in a new pad (it becomes Gamepad.current; onDeviceChange reports Added).</summary>
         public static Gamepad AddPad() => InputSystem.InputSystem.AddDevice<Gamepad>();
 
+        /// <summary>The motor speeds last set on a pad (low, high frequency).</summary>
+        public static (float low, float high) Motors(Gamepad pad) => (pad.lowMotor, pad.highMotor);
+
         /// <summary>Unplugs Gamepad.all[n] (onDeviceChange reports Removed).</summary>
         public static void RemovePad(int n)
         {
