@@ -202,7 +202,7 @@ namespace ZalveZo
                 Take(at, 5f);
                 if (n % 2 == 0)
                 {
-                    AddChimney(at - facing * (size.z * 0.25f), size.y + size.x * 0.35f + 0.3f, Shoulder);
+                    AddChimney(at - facing * (size.z * 0.25f), size.y + size.x * 0.35f + 0.3f, 0.6f);
                 }
 
                 // Fishing hole in front of the shack.
@@ -219,7 +219,7 @@ namespace ZalveZo
                 batches.For(mats.Metal).AddBox(seat + Vector3.up * 0.25f, look, new Vector3(0.4f, 0.5f, 0.4f), 1f, true, default(Vector2));
                 batches.For(parka).AddBox(seat + Vector3.up * 0.85f, look, new Vector3(0.55f, 0.75f, 0.45f), 1f, true, default(Vector2));
                 batches.For(parka).AddBox(seat + Vector3.up * 1.4f, look, new Vector3(0.3f, 0.3f, 0.3f), 1f, true, default(Vector2));
-                batches.For(mats.Metal).AddBeam(seat + Vector3.up * 0.9f + look * Vector3.forward * 0.3f, hole + Vector3.up * Shoulder, 0.02f, Vector3.up);
+                batches.For(mats.Metal).AddBeam(seat + Vector3.up * 0.9f + look * Vector3.forward * 0.3f, hole + Vector3.up * 0.6f, 0.02f, Vector3.up);
             }
         }
 
@@ -237,8 +237,8 @@ namespace ZalveZo
             ParticleSystem.MainModule main = ps.main;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.startLifetime = new ParticleSystem.MinMaxCurve(5f, 8f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(Shoulder, 1.2f);
-            main.startSize = new ParticleSystem.MinMaxCurve(Shoulder, 1.2f);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(0.6f, 1.2f);
+            main.startSize = new ParticleSystem.MinMaxCurve(0.6f, 1.2f);
             main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.2831855f);
             main.startColor = new Color(1f, 1f, 1f, 0.3f);
             main.maxParticles = 40;
@@ -253,7 +253,7 @@ namespace ZalveZo
             ParticleSystem.VelocityOverLifetimeModule velocity = ps.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.World;
-            velocity.x = new ParticleSystem.MinMaxCurve(Shoulder, 1.2f);
+            velocity.x = new ParticleSystem.MinMaxCurve(0.6f, 1.2f);
             velocity.y = new ParticleSystem.MinMaxCurve(0f, 0.3f);
             velocity.z = new ParticleSystem.MinMaxCurve(-0.6f, -0.2f);
 
@@ -262,7 +262,7 @@ namespace ZalveZo
 
             ParticleSystem.SizeOverLifetimeModule sizeOverLife = ps.sizeOverLifetime;
             sizeOverLife.enabled = true;
-            sizeOverLife.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, Shoulder), new Keyframe(1f, 3.5f)));
+            sizeOverLife.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.6f), new Keyframe(1f, 3.5f)));
 
             ParticleSystem.ColorOverLifetimeModule colorOverLife = ps.colorOverLifetime;
             colorOverLife.enabled = true;
@@ -412,16 +412,16 @@ namespace ZalveZo
             MeshBuilder bins = batches.For(mats.Metal);
             foreach (float offset in new[] { -0.8f, 0.8f })
             {
-                bins.AddBox(at + across * offset + Vector3.up * Shoulder, Quaternion.LookRotation(facing), new Vector3(1.4f, 1.2f, 1f), 1f, true, default(Vector2));
+                bins.AddBox(at + across * offset + Vector3.up * 0.6f, Quaternion.LookRotation(facing), new Vector3(1.4f, 1.2f, 1f), 1f, true, default(Vector2));
             }
 
             MeshBuilder bear = batches.For(fur);
-            Vector3 body = at - facing * 1.4f + across * Range(-0.6f, Shoulder);
+            Vector3 body = at - facing * 1.4f + across * Range(-0.6f, 0.6f);
             Quaternion look = Quaternion.LookRotation(facing);
             if (Chance(0.5))
             {
                 // Standing up at the bins.
-                bear.AddBox(body + Vector3.up * 1.05f, look * Quaternion.Euler(-15f, 0f, 0f), new Vector3(0.75f, 1.5f, Shoulder), 1f, true, default(Vector2));
+                bear.AddBox(body + Vector3.up * 1.05f, look * Quaternion.Euler(-15f, 0f, 0f), new Vector3(0.75f, 1.5f, 0.6f), 1f, true, default(Vector2));
                 bear.AddBox(body + Vector3.up * 1.95f + facing * 0.3f, look, new Vector3(0.45f, 0.42f, 0.5f), 1f, true, default(Vector2));
                 bear.AddBeam(body + Vector3.up * 1.5f, body + facing * 0.9f + Vector3.up * 1.25f + across * 0.25f, 0.18f, Vector3.up);
                 bear.AddBeam(body + Vector3.up * 1.5f, body + facing * 0.9f + Vector3.up * 1.25f - across * 0.25f, 0.18f, Vector3.up);
@@ -541,7 +541,7 @@ namespace ZalveZo
                 {
                     Vector3 toLake = (new Vector3(400f, 0f, 400f) - at).normalized;
                     CityBuilder.AddText(unlitBatches.For(mats.Neon[n % mats.Neon.Length]),
-                        at + toLake * (size.z * Shoulder) + Vector3.up * (size.y - 10f),
+                        at + toLake * (size.z * 0.6f) + Vector3.up * (size.y - 10f),
                         toLake, Vector3.up, signs[n], 8f, true);
                 }
             }

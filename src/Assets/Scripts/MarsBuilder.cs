@@ -257,7 +257,7 @@ namespace ZalveZo
                     next.y = GroundAt(next);
                     batches.For(hull).AddBeam(c + Vector3.up * 2f, next + Vector3.up * 2f, 3.2f, Vector3.up);
                 }
-                GlowStrip(mats.LaneLight, c + right * (r * 0.92f) + Vector3.up * 2f, right, Vector3.up, r * 0.8f, Shoulder);
+                GlowStrip(mats.LaneLight, c + right * (r * 0.92f) + Vector3.up * 2f, right, Vector3.up, r * 0.8f, 0.6f);
                 RequestLight(c + right * (r + 3f) + Vector3.up * 3f, WorldMaterials.RedPalette[7], 3500f, 18f, true, true);
                 Take(c, r + 3f);
             }

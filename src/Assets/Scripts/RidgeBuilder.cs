@@ -324,7 +324,7 @@ namespace ZalveZo
         {
             int side = Beside(f, 1, 3f).y >= Beside(f, -1, 3f).y ? 1 : -1;
             Vector3 stand = Beside(f, side, 3f);
-            Vector3 face = -Flat(f.Forward) * Shoulder - Flat(f.Right) * side * 0.8f;
+            Vector3 face = -Flat(f.Forward) * 0.6f - Flat(f.Right) * side * 0.8f;
             Quaternion rot = Quaternion.LookRotation(face.normalized);
             // Raise the stand to just below the track and fill boulders from the
             // ground up to a metre above it.
@@ -472,7 +472,7 @@ namespace ZalveZo
             Vector3 toCourse = Flat(track.FrameAt(1900f).Position - p);
             var facing = Quaternion.LookRotation(Vector3.Cross(Vector3.up, toCourse));
             AddMoose(p, facing, 1f, hide, toCourse);
-            AddMoose(p + Vector3.Cross(Vector3.up, toCourse) * 4f - toCourse * 2f, facing, Shoulder, hide, toCourse);
+            AddMoose(p + Vector3.Cross(Vector3.up, toCourse) * 4f - toCourse * 2f, facing, 0.6f, hide, toCourse);
             RequestLight(p + toCourse * 10f + Vector3.up * 8f, WorldMaterials.SkyBluePalette[7], 8000f, 30f);
         }
 

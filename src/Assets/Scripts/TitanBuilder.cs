@@ -34,7 +34,7 @@ namespace ZalveZo
             methane.SetTextureScale("_BaseColorMap", Vector2.one * 90f);
             methane.SetColor("_EmissiveColor", new Color(0.30f, 0.10f, 0.025f)); // horizon haze
             hull = WorldMaterials.Plain(mats.Metal, new Color(0.35f, 0.32f, 0.30f), 0.5f, "OutpostHull", 0.4f, 0f);
-            ice = WorldMaterials.Plain(mats.Metal, new Color(0.32f, 0.27f, 0.22f), 0.7f, "MethaneIce", 0f, Shoulder);
+            ice = WorldMaterials.Plain(mats.Metal, new Color(0.32f, 0.27f, 0.22f), 0.7f, "MethaneIce", 0f, 0.6f);
             chuteOrange = WorldMaterials.Plain(mats.Metal, new Color(0.9f, 0.3f, 0.05f), 0.3f, "ChuteOrange", 0f, 0f);
             chuteWhite = WorldMaterials.Plain(mats.Metal, new Color(0.9f, 0.86f, 0.8f), 0.3f, "ChuteWhite", 0f, 0f);
             buoyPaint = WorldMaterials.Plain(mats.Metal, new Color(0.5f, 0.04f, 0.03f), 0.5f, "BuoyPaint", 0f, 0.5f);
@@ -268,14 +268,14 @@ namespace ZalveZo
                 // the rock, partly under the water
                 float foot = Range(12f, 22f);
                 for (int i = 0; i < 4; i++)
-                    AddBoulder(iceRock, p + new Vector3(Range(-1f, 1f), 0f, Range(-1f, 1f)) * foot * Shoulder - Vector3.up * (foot * 0.35f),
-                        foot * Range(Shoulder, 1f));
+                    AddBoulder(iceRock, p + new Vector3(Range(-1f, 1f), 0f, Range(-1f, 1f)) * foot * 0.6f - Vector3.up * (foot * 0.35f),
+                        foot * Range(0.6f, 1f));
                 // a pole out of it with a blinking beacon on top
                 var bottom = p + Vector3.up * (foot * 0.3f);
                 var top = bottom + Vector3.up * 12f;
                 batches.For(mats.Metal).AddBeam(bottom, top, 0.35f, Vector3.forward);
                 var cap = new MeshBuilder();
-                cap.AddBox(top + Vector3.up * Shoulder, Quaternion.identity, new Vector3(1.2f, 1.2f, 1.2f));
+                cap.AddBox(top + Vector3.up * 0.6f, Quaternion.identity, new Vector3(1.2f, 1.2f, 1.2f));
                 var lamp = cap.Emit(root, "Beacon", Glow(WorldMaterials.OrangePalette[2] * 40f), false);
                 unlitBatches.For(warning).AddBox(top - Vector3.up * 3f, Quaternion.identity, new Vector3(0.8f, 0.8f, 0.8f));
                 var blink = lamp.AddComponent<Blink>();
@@ -304,7 +304,7 @@ namespace ZalveZo
                 var n = sub.Normals[i];                        // and correct the normals
                 sub.Normals[i] = new Vector3(n.x / 1.3f, n.y / 1.2f, n.z / 5.5f).normalized; // for the stretch
             }
-            sub.AddBox(new Vector3(0, 1.3f, 1f), Quaternion.identity, new Vector3(Shoulder, 1.4f, 2.6f)); // sail
+            sub.AddBox(new Vector3(0, 1.3f, 1f), Quaternion.identity, new Vector3(0.6f, 1.4f, 2.6f)); // sail
             sub.AddBox(new Vector3(0, 0, -5.2f), Quaternion.identity, new Vector3(3.4f, 0.2f, 0.8f)); // tail fins
             sub.AddBeam(new Vector3(0, 2f, 1.2f), new Vector3(0, 4.6f, 1.2f), 0.12f); // periscope
             var go = sub.Emit(root, "TitanSubmarine", hull);
@@ -351,7 +351,7 @@ namespace ZalveZo
                 r.y = GroundAt(r) + 0.15f + 0.25f * Mathf.Abs(Mathf.Sin(k * 1.7f));
                 return r;
             }
-            var peak = chute; peak.y = GroundAt(peak) + Shoulder;
+            var peak = chute; peak.y = GroundAt(peak) + 0.6f;
             for (int k = 0; k < 16; k++)
             {
                 var b = rim(k);
@@ -413,7 +413,7 @@ namespace ZalveZo
             main.startSpeed = new ParticleSystem.MinMaxCurve(4f, 8f);
             main.startSize = new ParticleSystem.MinMaxCurve(120f, 220f);
             main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2);
-            main.startColor = new Color(1f, 0.8f, Shoulder, 0.35f);
+            main.startColor = new Color(1f, 0.8f, 0.6f, 0.35f);
             main.maxParticles = 40;
             main.loop = true;
             main.prewarm = true;
@@ -426,7 +426,7 @@ namespace ZalveZo
             emission.rateOverTime = 0.5f;
             var size = particleSystem.sizeOverLifetime;
             size.enabled = true;
-            size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0, Shoulder), new Keyframe(1, 2.5f)));
+            size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0, 0.6f), new Keyframe(1, 2.5f)));
             var color = particleSystem.colorOverLifetime;
             color.enabled = true;
             var fade = new Gradient();
@@ -453,7 +453,7 @@ namespace ZalveZo
                 float radius = Range(7f, 11f);
                 SpaceSky.AddSphere(dome, p - Vector3.up * (radius * 0.35f), radius, 24, 14);
                 dome.Emit(root, "Dome", hull, true);
-                unlitBatches.For(warning).AddBox(p + Vector3.up * (radius * 0.65f + 0.3f), Quaternion.identity, new Vector3(Shoulder, Shoulder, Shoulder));
+                unlitBatches.For(warning).AddBox(p + Vector3.up * (radius * 0.65f + 0.3f), Quaternion.identity, new Vector3(0.6f, 0.6f, 0.6f));
                 GlowStrip(mats.RailMagenta, p + away * (radius * 0.95f) + Vector3.up * 1.2f,
                     away, Vector3.up, radius * 1.2f, 0.2f);
                 RequestLight(p + away * (radius + 3f) + Vector3.up * 3f, WorldMaterials.OrangePalette[3], 4000, 20, force: true, volumetric: true);
@@ -464,7 +464,7 @@ namespace ZalveZo
             // launch pad
             var pad = at - away * 30f;
             pad.y = GroundAt(pad) + 0.2f;
-            batches.For(mats.Concrete).AddBox(pad, Quaternion.LookRotation(away), new Vector3(24, Shoulder, 24), 4f);
+            batches.For(mats.Concrete).AddBox(pad, Quaternion.LookRotation(away), new Vector3(24, 0.6f, 24), 4f);
             for (int i = 0; i < 8; i++)
             {
                 float a = i * Mathf.PI / 4f;
@@ -536,7 +536,7 @@ namespace ZalveZo
                 batches.For(mats.Metal).AddBeam(p, top, 1.4f, Vector3.forward);
                 batches.For(mats.Metal).AddBox(top, Quaternion.identity, new Vector3(2.4f, 0.8f, 2.4f));
                 unlitBatches.For(warning).AddBox(top - Vector3.up * 4f + away * 0.8f, Quaternion.identity, new Vector3(0.7f, 0.7f, 0.7f));
-                BuildFlame(top + Vector3.up * Shoulder);
+                BuildFlame(top + Vector3.up * 0.6f);
                 var fire = CityBuilder.CreatePointLight(root, top + Vector3.up * 3f, new Color(1f, 0.32f, 0.1f), 60000, 90f, volumetric: true);
                 fire.gameObject.AddComponent<Firelight>();
                 AddSound(top, ProceduralAudio.FireLoop(), 0.9f, 15f, 140f);
@@ -563,7 +563,7 @@ namespace ZalveZo
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Cone;
             shape.angle = 8f;
-            shape.radius = Shoulder;
+            shape.radius = 0.6f;
             shape.rotation = new Vector3(-90f, 0, 0);
             var emission = ps.emission;
             emission.rateOverTime = 60f;

@@ -23,7 +23,7 @@ namespace ZalveZo
             canopy = WorldMaterials.Plain(mats.Metal, new Color(.03f, .045f, .02f), .3f, "CypressCanopy", 0, 0); // cypress needles
             moss = WorldMaterials.Plain(mats.Metal, new Color(.17f, .17f, .14f), .25f, "SpanishMoss", 0, 0);
             planks = WorldMaterials.Plain(mats.Metal, new Color(.07f, .055f, .04f), .4f, "Planks", 0, 0); // shack siding and jon boats
-            truckPaint = WorldMaterials.Plain(mats.Metal, new Color(.12f, .1f, .09f), Shoulder, "TruckPaint", .3f, Shoulder);
+            truckPaint = WorldMaterials.Plain(mats.Metal, new Color(.12f, .1f, .09f), .6f, "TruckPaint", .3f, .6f);
             eyes = Glow(new Color(1f, .5f, .12f) * 25f);
             bulbs = Glow(WorldMaterials.AmberPalette[3] * 30f);
         }
@@ -72,8 +72,8 @@ namespace ZalveZo
             // A bald cypress: a trunk flaring into knees, tufts of canopy on branches, and grey
             // beards hanging off each tuft.
             var trunk = batches.For(bark);
-            TracksideBuilder.AddPrism(trunk, foot - Vector3.up * Shoulder, height * .16f, height * .11f, height * .04f, 7); // Butt flare in the water
-            TracksideBuilder.AddPrism(trunk, foot + Vector3.up * (height * .16f - Shoulder), height * .55f, height * .04f, height * .018f, 6);
+            TracksideBuilder.AddPrism(trunk, foot - Vector3.up * .6f, height * .16f, height * .11f, height * .04f, 7); // Butt flare in the water
+            TracksideBuilder.AddPrism(trunk, foot + Vector3.up * (height * .16f - .6f), height * .55f, height * .04f, height * .018f, 6);
             int knees = rng.Next(2, 7);
             for (int k = 0; k < knees; k++) // Cypress knees poking out of the water around the trunk
             {
@@ -98,9 +98,9 @@ namespace ZalveZo
                 for (int i = first; i < leaves.Vertices.Count; i++) // Squash and push
                 {
                     Vector3 v = leaves.Vertices[i];
-                    leaves.Vertices[i] = centre + new Vector3(v.x * Range(.9f, 1.15f), v.y * Shoulder, v.z * Range(.9f, 1.15f));
+                    leaves.Vertices[i] = centre + new Vector3(v.x * Range(.9f, 1.15f), v.y * .6f, v.z * Range(.9f, 1.15f));
                     Vector3 n = leaves.Normals[i];
-                    leaves.Normals[i] = new Vector3(n.x, n.y / Shoulder, n.z).normalized;
+                    leaves.Normals[i] = new Vector3(n.x, n.y / .6f, n.z).normalized;
                 }
                 for (int bd = 0; bd < 5; bd++) // Beards: a sprung quad each, hanging down from the tuft
                 {
@@ -194,7 +194,7 @@ namespace ZalveZo
                 shape.scale = new Vector3(30, 3, 50);
                 var noise = ps.noise;
                 noise.enabled = true;
-                noise.strength = Shoulder;
+                noise.strength = .6f;
                 noise.frequency = .4f;
                 noise.scrollSpeed = .2f;
                 var emit = ps.emission;
@@ -287,11 +287,11 @@ namespace ZalveZo
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.simulationSpace = ParticleSystemSimulationSpace.World; // Left where the boat stood: the water goes back, the boat doesn't
-            main.startLifetime = new ParticleSystem.MinMaxCurve(Shoulder, 1.2f);
+            main.startLifetime = new ParticleSystem.MinMaxCurve(.6f, 1.2f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(1, 3);
             main.startSize = new ParticleSystem.MinMaxCurve(.8f, 1.8f);
             main.startColor = new Color(1f, .9f, .75f, .35f);
-            main.gravityModifier = Shoulder;
+            main.gravityModifier = .6f;
             main.maxParticles = 80;
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Cone;
@@ -344,7 +344,7 @@ namespace ZalveZo
                 var f = track.FrameAt(s + 40);
                 Vector3 outward = Flat(f.Right) * side, fwd = Flat(f.Forward);
                 Vector3 refAt = Level(f.Lateral(side * (f.HalfWidth + 14f))) + Vector3.up * .2f;
-                batches.For(planks).AddBox(refAt, Quaternion.LookRotation(fwd), new Vector3(20, Shoulder, 90), 2f); // Stage platform
+                batches.For(planks).AddBox(refAt, Quaternion.LookRotation(fwd), new Vector3(20, .6f, 90), 2f); // Stage platform
                 foreach ((float x, float z) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1), (0, -1), (0, 1) })
                     batches.For(bark).AddBeam(refAt + outward * (x * 9) + fwd * (z * 44) - Vector3.up * 2, refAt, .3f, fwd); // Pile driven into the mud and bog
                 for (int model = 0; model < 4; model++) // Parked, not on the guardrail

@@ -89,7 +89,7 @@ namespace ZalveZo
             // the low bank - kept below the eye line
             float below = Mathf.SmoothStep(-0.3f, 2.5f, (a - Shallows) / 9f);
             if (a < Beach)
-                return below + (Mathf.PerlinNoise(x * 0.2f, z * 0.2f) - 0.5f) * Shoulder;
+                return below + (Mathf.PerlinNoise(x * 0.2f, z * 0.2f) - 0.5f) * 0.6f;
 
             // the ramp, then the ledges carved over the whole face of it
             float till = (110f + 110f * Mathf.PerlinNoise(x * 0.002f + 4f, z * 0.002f + 11f))
@@ -252,7 +252,7 @@ namespace ZalveZo
                     if (ledge == null) continue;
                     double kind = rng.NextDouble();
                     if (kind < 0.3) AddJuniper(ledge.Value, Range(1.8f, 4.2f));
-                    else if (kind < 0.6) AddYucca(ledge.Value, Range(Shoulder, 1.1f), Chance(0.3));
+                    else if (kind < 0.6) AddYucca(ledge.Value, Range(0.6f, 1.1f), Chance(0.3));
                     else AddScrub(ledge.Value, Range(0.5f, 1.1f));
                 }
             }
@@ -270,7 +270,7 @@ namespace ZalveZo
             for (int i = 0; i < clumps; i++)
             {
                 Vector3 c = apex + new Vector3(Range(-0.45f, 0.45f), Range(-0.1f, 0.5f), Range(-0.45f, 0.45f)) * height;
-                float s = height * Range(0.35f, Shoulder);
+                float s = height * Range(0.35f, 0.6f);
                 b.AddBox(c, Quaternion.Euler(Range(-20f, 20f), Range(0f, 90f), Range(-20f, 20f)),
                     new Vector3(s, s * Range(0.5f, 0.75f), s * Range(0.8f, 1.1f)), 2f);
             }
@@ -448,11 +448,11 @@ namespace ZalveZo
             Vector3 outward = TracksideBuilder.Flat(f.Right) * side;
 
             // the path of the water, down the face, with spray where it breaks
-            var path = new List<Vector3> { lip + Vector3.up * Shoulder - outward * 2f };
+            var path = new List<Vector3> { lip + Vector3.up * 0.6f - outward * 2f };
             float lastBreak = lip.y;
             for (float d = reach - 0.75f; d > 5f; d -= 0.75f)
             {
-                Vector3 p = Beside(f, side, d) + Vector3.up * Shoulder - outward * 2f;
+                Vector3 p = Beside(f, side, d) + Vector3.up * 0.6f - outward * 2f;
                 path.Add(p);
                 if (lastBreak - p.y > 7f)
                 {
@@ -471,7 +471,7 @@ namespace ZalveZo
             AddSound(foot + Vector3.up * 3f, ProceduralAudio.FallsLoop(), 1f, near: 20f, far: 160f);
 
             RequestLight(foot + Vector3.up * 4f - outward * 3f, WorldMaterials.PurplePalette[3], 9000f, 40f, true, volumetric: true);
-            RequestLight(Vector3.Lerp(foot, lip, Shoulder) - outward * 6f, WorldMaterials.PurplePalette[2], 9000f, 45f, true, volumetric: true);
+            RequestLight(Vector3.Lerp(foot, lip, 0.6f) - outward * 6f, WorldMaterials.PurplePalette[2], 9000f, 45f, true, volumetric: true);
             AddTrailSign(distance - 70f, side, name, 1.1f, 3.2f);
             Debug.Log(string.Format("[ZalveZo] Canyon falls: lip {0:F0}, foot {1:F0}, {2:0} m high.",
                 lip, foot, lip.y - f.Position.y));
@@ -603,7 +603,7 @@ namespace ZalveZo
                 {
                     float t = Mathf.Lerp(0.16f, -0.18f, i / 3f);
                     Vector3 a = new Vector3(s * 1.25f, 0.30f, t);
-                    Vector3 b2 = a + new Vector3(s * Range(0.25f, 0.35f), 0.06f, t * Shoulder);
+                    Vector3 b2 = a + new Vector3(s * Range(0.25f, 0.35f), 0.06f, t * 0.6f);
                     TracksideBuilder.AddDoubleQuad(flier, a - Vector3.forward * 0.04f, b2 - Vector3.forward * 0.02f,
                         b2 + Vector3.forward * 0.02f, a + Vector3.forward * 0.04f);
                 }
@@ -773,7 +773,7 @@ namespace ZalveZo
                 var size = new Vector3(2.3f, Range(1.6f, 2.1f), 1.9f);
                 stone.AddBox(p + Vector3.up * (size.y * 0.5f - 0.2f), rot, size, 1f);
                 shadow.AddBox(p + toRiver * (size.z * 0.5f + 0.01f) + Vector3.up * (size.y * 0.45f),
-                              rot, new Vector3(Shoulder, Shoulder, 0.04f), 1f);
+                              rot, new Vector3(0.6f, 0.6f, 0.04f), 1f);
             }
             // a few stones fallen around them
             for (int i = 0; i < 6; i++)
@@ -879,7 +879,7 @@ namespace ZalveZo
             var deckBody = new GameObject("BlackBridgeDeck");
             deckBody.transform.SetParent(root, false);
             deckBody.transform.SetPositionAndRotation(new Vector3(mid.x, deck, mid.z), deckRot);
-            deckBody.AddComponent<BoxCollider>().size = new Vector3(2.6f, Shoulder, span * 2f);
+            deckBody.AddComponent<BoxCollider>().size = new Vector3(2.6f, 0.6f, span * 2f);
 
             // edge rails: a lit strip below, a black rail above
             foreach (int s in new[] { -1, 1 })

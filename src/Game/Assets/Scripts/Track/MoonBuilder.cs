@@ -193,7 +193,7 @@ namespace ZalveZo
                     return hub + axis * (3.2f * (r / 14f) * (r / 14f)) + (u * Mathf.Cos(ang) + v * Mathf.Sin(ang)) * r;
                 }
                 mb.AddBeam(baseP, hub - axis * 1.5f, 2.2f, Vector3.forward);
-                mb.AddBox(baseP + Vector3.up * Shoulder, Quaternion.LookRotation(TracksideBuilder.Flat(u)), new Vector3(7f, 1.2f, 7f),
+                mb.AddBox(baseP + Vector3.up * 0.6f, Quaternion.LookRotation(TracksideBuilder.Flat(u)), new Vector3(7f, 1.2f, 7f),
                     1f, true);
                 for (int ring = 0; ring < 5; ring++)
                     for (int seg = 0; seg < 28; seg++)
@@ -233,7 +233,7 @@ namespace ZalveZo
                     var next = center + f2 * ((i - 0.5f) * 30f); next.y = GroundAt(next);
                     batches.For(hull).AddBeam(c + Vector3.up * 2f, next + Vector3.up * 2f, 3.2f, Vector3.up); // connecting tube
                 }
-                GlowStrip(mats.LaneLight, c + right * (r * 0.92f) + Vector3.up * 2f, right, Vector3.up, r * 0.8f, Shoulder);
+                GlowStrip(mats.LaneLight, c + right * (r * 0.92f) + Vector3.up * 2f, right, Vector3.up, r * 0.8f, 0.6f);
                 RequestLight(c + right * (r + 3f) + Vector3.up * 3f, WorldMaterials.SilverPalette[3], 3500f, 18f,
                     force: true, volumetric: true);
                 Take(c, r + 3f);
