@@ -83,8 +83,8 @@ namespace ZalveZo
 
                     bc[y * W + x] = new Color(col.r, col.g, col.b, 1f).gamma;
 
-                    float smoothness = Mathf.Lerp(0.55f, 1f, roughNoise) * (1f - 0.25f * crust);
-                    mask[y * W + x] = new Color(0f, smoothness, 0f, 0.12f + 0.25f * crust);
+                    float occlusion = Mathf.Lerp(0.55f, 1f, roughNoise) * (1f - 0.25f * crust);
+                    mask[y * W + x] = new Color(0f, occlusion, 0f, 0.12f + 0.25f * crust);
 
                     height[y * W + x] = n1 * 0.7f + n2 * 0.15f + roughNoise * 0.15f;
                 }
