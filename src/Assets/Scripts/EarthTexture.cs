@@ -98,7 +98,7 @@ namespace ZalveZo
                     {
                         graze = Fbm(u, v, 24, 12, 5, 4) - 0.5f;
                         sand = Smooth(0.08f, 0.75f, Blob(Deserts, lon, lat) + graze * 0.9f + tone * 0.3f);
-                        forest = Smooth(NightGlow, 0.8f, Blob(Rainforests, lon, lat) + graze * 0.8f) * 0.8f;
+                        forest = Smooth(0.15f, 0.8f, Blob(Rainforests, lon, lat) + graze * 0.8f) * 0.8f;
                     }
                     // Boreal belt around 57° N.
                     float savanna = lat > 0 ? Mathf.Exp(-Mathf.Pow((lat - 57) / 7, 2)) : 0;
@@ -190,8 +190,8 @@ namespace ZalveZo
                     float rim = 1 - Mathf.Clamp01(-Vector3.Dot(n, view));
                     int i = y * W + x;
                     var surface = albedoPx[i].linear + atm * (NightGlow + 1.6f * rim * rim * rim);
-                    var lightsPx2 = (Color)lightsPx[i].linear * (1 - Smooth(-0.15f, 0.08f, ndl));
-                    var lin = surface * daylight + lightsPx2 * LitBrightness;
+                    var cityLights = lightsPx[i].linear * (1 - Smooth(-0.15f, 0.08f, ndl));
+                    var lin = surface * daylight + cityLights * LitBrightness;
                     px[y * W + x] = new Color(lin.r, lin.g, lin.b, 1).gamma;
                 }
             }
