@@ -360,7 +360,7 @@ namespace ZalveZo
 
             if (!Chance(ledChance)) return;
             // neon: four corner rails OR horizontal bands, magenta or cyan
-            var nm = unlitBatches.For(Chance(0.5) ? (Material)mats.RailMagenta : mats.RailCyan);
+            var nm = unlitBatches.For(Chance(0.5) ? mats.RailMagenta : mats.RailCyan);
             float hw = size.x * 0.5f + .1f, hd = size.z * 0.5f + .1f;
             if (Chance(0.6))
             {
