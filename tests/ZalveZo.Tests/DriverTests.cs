@@ -16,7 +16,7 @@ namespace ZalveZo.Tests
                 Assert.True(File.Exists(Path.Combine(folder, name)), name + " was not written in " + folder);
         }
 
-        /// <summary>Job 10: a race is recorded, watched from each camera, saved, loaded, made a video of and listed.</summary>
+        /// <summary>A race is recorded, watched from each camera, saved, loaded, made a video of and listed.</summary>
         [Fact]
         public void ReplayDriverWatchesSavesExportsAndListsTheRace()
         {
@@ -45,7 +45,7 @@ namespace ZalveZo.Tests
             Assert.Contains("REPLAYS", File.ReadAllText(Path.Combine(folder, "10_replays_page.png.txt")));
         }
 
-        /// <summary>Job 9: photo mode from the pause menu saves PNGs, keeps the camera near the craft, and gives the view back.</summary>
+        /// <summary>Photo mode from the pause menu saves PNGs, keeps the camera near the craft, and gives the view back.</summary>
         [Fact]
         public void PhotoDriverTakesPhotosAndGivesTheCameraBack()
         {
@@ -70,7 +70,7 @@ namespace ZalveZo.Tests
             Assert.Contains("TAKE PHOTO", File.ReadAllText(Path.Combine(folder, "2_photo_mode_help.png.txt")));
         }
 
-        /// <summary>Job 20: a pad dropping out pauses the race and asks for it back; pads take and keep their seats.</summary>
+        /// <summary>A pad dropping out pauses the race and asks for it back; pads take and keep their seats.</summary>
         [Fact]
         public void PadDropDriverPassesEveryCheck()
         {

@@ -111,7 +111,7 @@ namespace ZalveZo.Tests
             }
         }
 
-        /// <summary>Issue 13: with the throttle held and no steering the craft meets the wall at the first bend
+        /// <summary>With the throttle held and no steering the craft meets the wall at the first bend
         /// and runs on along it, not off the road.</summary>
         [Fact]
         public void AHeldThrottleMeetsTheWallAtTheFirstBendAndRunsOnAlongIt()

@@ -8,7 +8,7 @@ using Xunit;
 namespace ZalveZo.Tests
 {
     /// <summary>
-    /// The title menu's panels (issue 7; jobs 11 to 14): each opened with the keys from the title menu of a started
+    /// The title menu's panels: each opened with the keys from the title menu of a started
     /// game, its text on the screen and its main action done, then closed with Escape back to the title items.
     /// </summary>
     public class PanelTests

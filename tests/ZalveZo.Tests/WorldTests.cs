@@ -11,7 +11,7 @@ namespace ZalveZo.Tests
 {
     public class WorldTests
     {
-        /// <summary>Issue 6: each track started with -neonTrack builds its world under the title menu.</summary>
+        /// <summary>Each track started with -neonTrack builds its world under the title menu.</summary>
         [Fact]
         public void EveryTrackBuildsItsWorldAtTheStart()
         {
