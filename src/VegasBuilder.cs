@@ -63,8 +63,7 @@ namespace ZalveZo
         float RoadClearance(Vector3 p)
         {
             var f = track[track.ClosestIndex(p, -1, 50)];
-            var d = new Vector2(p.x - f.Position.x, p.z - f.Position.z).magnitude - f.HalfWidth;
-            return d;
+            return new Vector2(p.x - f.Position.x, p.z - f.Position.z).magnitude - f.HalfWidth;
         }
 
         bool Free(Vector3 c, float r)
