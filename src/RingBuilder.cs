@@ -45,7 +45,7 @@ namespace ZalveZo
             { District.Town, District.Farm, District.Park, District.Town, District.Farm, District.Park };
         private const float Radius = 500f;
         /// <summary>Radius of the walking surface.</summary>
-        private const float FloorRadius = Radius + 0.6f;
+        public const float FloorRadius = Radius + 0.6f;
         private const float HalfLength = 240f;
         private const float HubRadius = 45f;
         private const int MaxLights = 240;

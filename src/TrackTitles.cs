@@ -1263,19 +1263,19 @@ namespace ZalveZo
                 foreach (float across in new[] { 45f, -45f, 65f, -65f, 32f, -32f, 85f, -85f })
                 {
                     var facing = Vector3.right * -Mathf.Sign(across);
-                    float phi = Phi(start) + way * ahead / 500.6f;
+                    float phi = Phi(start) + way * ahead / RingBuilder.FloorRadius;
                     var along = Vector3.Cross(RingBuilder.UpAt(phi), -facing);
                     float run = Mathf.Sign(Vector3.Dot(along, RingBuilder.AroundAt(phi)));
-                    float first = run * way > 0f ? phi : phi + way * length / 500.6f;
+                    float first = run * way > 0f ? phi : phi + way * length / RingBuilder.FloorRadius;
                     bool ok = true;
                     var feet = new Vector3[text.Length];
                     var rots = new Quaternion[text.Length];
                     for (int i = 0; i < text.Length && ok; i++)
                     {
                         if (text[i] == ' ') continue;
-                        float a = first + run * at[i] * unit / 500.6f;
+                        float a = first + run * at[i] * unit / RingBuilder.FloorRadius;
                         var up = RingBuilder.UpAt(a);
-                        var foot = RingBuilder.OnRing(across, a, 500.6f) - up * 0.5f;
+                        var foot = RingBuilder.OnRing(across, a, RingBuilder.FloorRadius) - up * 0.5f;
                         feet[i] = foot;
                         rots[i] = Facing(facing, up);
                         var mid = foot + rots[i] * new Vector3(width * 0.5f, height * 0.5f, 0f);
@@ -1294,18 +1294,18 @@ namespace ZalveZo
                     int last = text.Length - 1;
                     var firstMid = feet[0] + rots[0] * new Vector3(width * 0.5f, height * 0.5f, 0f);
                     var lastMid = feet[last] + rots[last] * new Vector3(width * 0.5f, height * 0.5f, 0f);
-                    float middle = first + run * length * 0.5f / 500.6f;
+                    float middle = first + run * length * 0.5f / RingBuilder.FloorRadius;
                     title.Centre = feet[text[text.Length / 2] == ' ' ? text.Length / 2 + 1 : text.Length / 2];
                     title.PassUp = RingBuilder.UpAt(middle);
                     title.LookFrom = firstMid;
                     title.LookTo = lastMid;
-                    float from = first - run * 40f / 500.6f;
-                    float to = first + run * (length * 0.55f) / 500.6f;
+                    float from = first - run * 40f / RingBuilder.FloorRadius;
+                    float to = first + run * (length * 0.55f) / RingBuilder.FloorRadius;
                     foreach (float off in new[] { 75f, 60f, 45f, 30f })
                     {
                         float lane = across - Mathf.Sign(across) * off;
-                        title.PassFrom = RingBuilder.OnRing(lane, from, 500.6f - height * 0.4f);
-                        title.PassTo = RingBuilder.OnRing(lane, to, 500.6f - height * 0.7f);
+                        title.PassFrom = RingBuilder.OnRing(lane, from, RingBuilder.FloorRadius - height * 0.4f);
+                        title.PassTo = RingBuilder.OnRing(lane, to, RingBuilder.FloorRadius - height * 0.7f);
                         if (title.PassClear(3f)) break;
                     }
                     return title;
