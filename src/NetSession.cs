@@ -46,7 +46,7 @@ namespace ZalveZo {
         readonly Dictionary<int, float> waiting = new Dictionary<int, float>();
         INetTransport transport;
         SteamLobby lobby;
-        readonly MemoryStream outStream = new MemoryStream(1180);
+        readonly MemoryStream outStream = new MemoryStream(DirectIpTransport.MaxMessage);
         BinaryWriter writer;
         int sessionId;
 
@@ -133,7 +133,7 @@ namespace ZalveZo {
         public static bool DevJoinSteam => DevArgs.Has("-neonNetSteamJoin");
         public static bool DevStartsOnline => DevHostIp || DevHostSteam || DevJoinAddress != null || DevJoinSteam;
         public static string Version => DevArg("-neonNetVersion") ?? Application.version;
-        public static int Port => int.TryParse(DevArg("-neonNetPort"), out var p) && p > 0 && p < 65536 ? p : 47380;
+        public static int Port => int.TryParse(DevArg("-neonNetPort"), out var p) && p > 0 && p < 65536 ? p : DirectIpTransport.DefaultPort;
 
         // The name this game goes by online: a dev argument, else the saved
         // choice, else the Steam name. - leaves it empty (RACER-n).
@@ -261,7 +261,7 @@ namespace ZalveZo {
             var s = Make();
             s.Address = address.Trim();
             s.Phase = State.Connecting;
-            s.transport = DirectIpTransport.Connect(s.Address, 47380);
+            s.transport = DirectIpTransport.Connect(s.Address, DirectIpTransport.DefaultPort);
             Debug.Log($"[ZalveZo] Online: joining {s.Address} as {LocalName}");
             return s;
         }

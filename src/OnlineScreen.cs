@@ -614,7 +614,7 @@ public class OnlineScreen : MonoBehaviour
         else if (s.IsHost)
         {
             string addresses = this.addresses != null && this.addresses.Count > 0 ? string.Join("  OR  ", this.addresses) : "NONE FOUND";
-            string port = NetSession.Port == 47380 ? "" : ":" + NetSession.Port;
+            string port = NetSession.Port == DirectIpTransport.DefaultPort ? "" : ":" + NetSession.Port;
             NeonGui.Text(new Rect(x, 128, 1120, 28), "ON THE SAME ROUTER OR WI-FI, FRIENDS JOIN WITH  " + addresses + port + "   (OR FIND YOUR RACE IN THEIR LIST)", body, Color.white);
             // What's in the way, when something is; otherwise how to be reached over the internet.
             string blocked = FirewallCheck.Current == FirewallCheck.State.Blocked
