@@ -36,18 +36,19 @@ namespace ZalveZo
                 || !RaceManager.CurrentRaceCounts || Progression.DevUnlocked) return;
 
             int ms = Mathf.RoundToInt(seconds * 1000f);
-            if (boards.TryGetValue(BoardName(track), out var cached)) { Upload(track, cached, ms); return; }
+            string name = BoardName(track);
+            if (boards.TryGetValue(name, out var cached)) { Upload(track, cached, ms); return; }
 
             var find = CallResult<LeaderboardFindResult_t>.Create();
             pending.Add(find);
-            find.Set(SteamUserStats.FindOrCreateLeaderboard(BoardName(track),
+            find.Set(SteamUserStats.FindOrCreateLeaderboard(name,
                 ELeaderboardSortMethod.k_ELeaderboardSortMethodAscending,
                 ELeaderboardDisplayType.k_ELeaderboardDisplayTypeTimeMilliSeconds), (r, failed) =>
             {
                 pending.Remove(find);
                 if (failed || r.m_bLeaderboardFound == 0)
                 { Debug.LogWarning($"[ZalveZo] No leaderboard for {track.Name}"); return; }
-                boards[BoardName(track)] = r.m_hSteamLeaderboard;
+                boards[name] = r.m_hSteamLeaderboard;
                 Upload(track, r.m_hSteamLeaderboard, ms);
             });
         }
