@@ -67,11 +67,11 @@ namespace ZalveZo
                 var ep = (IPEndPoint)from;
                 var info = new byte[n - 4];
                 System.Buffer.BlockCopy(buffer, 4, info, 0, info.Length);
+                bool SameInvite(Game g) => g.EndPoint.Port == ep.Port && g.Info.AsSpan().SequenceEqual(info);
                 var game = Games.Find(g => g.EndPoint.Equals(ep))
                     // One machine, one game: a second answer over loopback
                     // carries the same invite but reports 127.0.0.1.
-                    ?? Games.Find(g => g.EndPoint.Port == ep.Port
-                        && g.Info.AsSpan().SequenceEqual(info));
+                    ?? Games.Find(SameInvite);
                 if (game == null) { game = new Game { EndPoint = ep }; Games.Add(game); }
                 else if (IPAddress.IsLoopback(game.EndPoint.Address)
                          && !IPAddress.IsLoopback(ep.Address))
@@ -81,8 +81,7 @@ namespace ZalveZo
                 game.Info = info;
                 game.SeenAt = now;
                 if (!IPAddress.IsLoopback(ep.Address))
-                    Games.RemoveAll(g => g != game && IPAddress.IsLoopback(g.EndPoint.Address)
-                        && g.EndPoint.Port == ep.Port && g.Info.AsSpan().SequenceEqual(info));
+                    Games.RemoveAll(g => g != game && IPAddress.IsLoopback(g.EndPoint.Address) && SameInvite(g));
             }
 
             Games.RemoveAll(g => now - g.SeenAt > 4f);
